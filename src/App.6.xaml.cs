@@ -1,5 +1,4 @@
 using Obtetec.Core;
-using Obtetec.Overlay;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

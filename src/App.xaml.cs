@@ -91,9 +91,6 @@ public partial class App : Application
         ShowMainWithGate();
     }
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool SetCursorPos(int x, int y);
-
     private void RunSystemWriteCheck()
     {
         var root = @"C:\Users\Administrator\OBTETEC-Preview\round11\system-write";

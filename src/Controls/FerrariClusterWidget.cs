@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media.Animation;
-using Obtetec.Services;
 
 namespace Obtetec.Controls;
 

@@ -928,8 +928,10 @@ public class FlowField : FrameworkElement
         // Size, centre, radius and colours are captured as locals so the worker bakes one snapshot
         // even if the properties change meanwhile.
         double w = _gw, h = _gh, cx = _cx, cy = _cy, r = _r;
-        var accent = AccentColor, accent2 = Accent2Color;
-        var canvasTop = CanvasTopColor, canvasBottom = CanvasBottomColor;
+        var accent = AccentColor;
+        var accent2 = Accent2Color;
+        var canvasTop = CanvasTopColor;
+        var canvasBottom = CanvasBottomColor;
         Task.Run(() =>
         {
             try

@@ -30,41 +30,6 @@ public enum HomeWidgetHeight
     ExtraTall = 4
 }
 
-/// <summary>
-/// Id is the key written to the settings file. Renaming one makes saved layouts lose that card on
-/// the next load, since unknown ids are dropped.
-/// </summary>
-public sealed record HomeWidgetDefinition(
-    string Id,
-    string Title,
-    string Summary,
-    string IconKey,
-    int NavIndex,
-    string Tag,
-    bool LiveData,
-    HomeWidgetSize DefaultSize,
-    bool Wide,
-    HomeWidgetHeight DefaultHeight,
-    string Scene,
-    string TechDetail = "");
-
-/// <summary>
-/// A WidthColumns or HeightPx of 0 means the card follows its Size and Height. Positive values are
-/// clamped to 0.5–4.0 columns and 148–460 pixels.
-/// </summary>
-public sealed record HomeWidgetLayout(
-    string Id,
-    HomeWidgetSize Size,
-    HomeWidgetHeight Height,
-    double WidthColumns = 0,
-    double HeightPx = 0);
-
-public sealed record HomeWidgetPreset(
-    string Id,
-    string Title,
-    string Summary,
-    IReadOnlyList<HomeWidgetLayout> Layouts);
-
 public static class HomeWidgets
 {
     /// <summary>

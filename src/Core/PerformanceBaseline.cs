@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Obtetec.Helpers;
 
 namespace Obtetec.Core;
 

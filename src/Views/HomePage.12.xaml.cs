@@ -323,10 +323,10 @@ public partial class HomePage : UserControl
             var code = MakeMono(def.Code, 9.5, "Accent");
             code.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             Grid.SetColumn(code, 0); h.Children.Add(code);
-            var title = MakeText(def.Title, 15.5, "InkSoft", FontWeights.Normal);
-            title.Margin = new Thickness(10, 0, 0, 0);
-            title.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            Grid.SetColumn(title, 1); h.Children.Add(title);
+            var titleText = MakeText(def.Title, 15.5, "InkSoft", FontWeights.Normal);
+            titleText.Margin = new Thickness(10, 0, 0, 0);
+            titleText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            Grid.SetColumn(titleText, 1); h.Children.Add(titleText);
             var chev = new Path
             {
                 Data = Geometry.Parse(def.IconData), Width = 15, Height = 15, Stretch = Stretch.Uniform,

@@ -7,8 +7,6 @@ using WpfPanel = System.Windows.Controls.Panel;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Obtetec.Controls;
-using Obtetec.Models;
-using Obtetec.Services;
 
 namespace Obtetec.Views
 {

@@ -9,8 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Obtetec.Core;
-using Obtetec.Tools;
-using Obtetec.Tools.Vcheck;
 using WpfShapes = System.Windows.Shapes;
 
 namespace Obtetec.Views

@@ -10,7 +10,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Obtetec.Core;
 
-public partial class HomePage : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class HomePage : System.Windows.Controls.UserControl
 {
     /// <summary>
     /// Shown on entering edit mode and restored after every drag.

@@ -11,7 +11,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Obtetec.Controls;
 using Obtetec.Core;
-using Obtetec.Core.Hardware;
+using static Obtetec.Core.Hardware;
 
 namespace Obtetec.Views;
 
