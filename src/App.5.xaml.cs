@@ -80,7 +80,7 @@ public partial class App : Application
                         // theme= is honoured only together with dark or light. An empty "theme="
                         // gives null.
                         string? wt = themeToken != null && themeToken.Length > 6 ? themeToken.Substring(6) : null;
-                        win.ApplyTheme(darkShot, applyGui: false, themeId: wt);
+                        win.ApplyTheme(darkShot, persist: false, id: wt);
                         // Let the theme change render before navigating, so the page is built
                         // under it.
                         await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -424,7 +424,7 @@ public partial class App : Application
                 bool dark = mode.Equals("dark", StringComparison.OrdinalIgnoreCase);
                 // Any mode other than "dark" gives the light theme. The theme is applied before
                 // the window is constructed.
-                Theme.Apply(dark, applyGui:false);
+                Theme.Apply(dark, persist: false);
                 // Centres a 1518x1192 footprint on the primary screen, clamped at 0. A 1920x1080
                 // screen gives Left 201 and Top 0.
                 var win = new MainWindow{ WindowStartupLocation=WindowStartupLocation.Manual,
@@ -472,8 +472,8 @@ public partial class App : Application
                 if (landWaitToken != null) int.TryParse(landWaitToken.Substring(9), out landWait);
                 // An empty "theme=" leaves themeId as "", which falls back to the plain dark/light
                 // apply.
-                if (!string.IsNullOrWhiteSpace(themeId)) Theme.Apply(themeId!, dark, applyGui:false);
-                else Theme.Apply(dark, applyGui:false);
+                if (!string.IsNullOrWhiteSpace(themeId)) Theme.Apply(themeId!, dark, persist: false);
+                else Theme.Apply(dark, persist: false);
                 var win = new MainWindow{ WindowStartupLocation=WindowStartupLocation.Manual,
                     Left=Math.Max(0,(SystemParameters.PrimaryScreenWidth-1518)/2),
                     Top=Math.Max(0,(SystemParameters.PrimaryScreenHeight-1192)/2) };

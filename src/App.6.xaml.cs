@@ -37,8 +37,8 @@ public partial class App : System.Windows.Application
                 // "theme=" is 6 characters, so the slice is the id after it. A bare "theme=" gives
                 // an empty id, which falls back to the current theme below.
                 string? themeId = explicitTheme?[6..];
-                if (!string.IsNullOrWhiteSpace(themeId)) Theme.Apply(themeId, dark, push: false);
-                else Theme.Apply(dark, push: false);
+                if (!string.IsNullOrWhiteSpace(themeId)) Theme.Apply(themeId, dark, persist: false);
+                else Theme.Apply(dark, persist: false);
                 // Placed as if the window were 1518×1192 and centred on the primary screen.
                 // Math.Max keeps it at 0 when the screen is smaller.
                 var win = new MainWindow
@@ -166,9 +166,9 @@ public partial class App : System.Windows.Application
                     // If the main window is gone, the theme is applied directly without the
                     // window.
                     if ((System.Windows.Application.Current.MainWindow as MainWindow) is { } recoverWin)
-                        recoverWin.ApplyTheme(originalDark, push: false, themeId: originalId);
+                        recoverWin.ApplyTheme(originalDark, persist: false, id: originalId);
                     else
-                        Theme.Apply(originalId, originalDark, push: false);
+                        Theme.Apply(originalId, originalDark, persist: false);
                     report.AppendLine($"恢复原始主题：当前 {(Theme.IsDark ? "深色" : "浅色")}");
                 }
                 catch (Exception ex) { report.AppendLine($"恢复原始主题失败：{ex.Message}"); }

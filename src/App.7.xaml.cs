@@ -235,7 +235,7 @@ public partial class App : Application
                         // Round 0 switches to the opposite theme and round 1 switches back, so the
                         // pages are opened once in each theme.
                         bool targetDark = round == 0 ? !Core.Theme.IsDark : originalDark;
-                        win.ApplyTheme(targetDark, intensify: false, originalId);
+                        win.ApplyTheme(targetDark, persist: false, originalId);
                         await Task.Delay(300);
                         report.AppendLine("切换主题：" + (Core.Theme.IsDark == targetDark ? "完成并校验通过" : "校验失败") + "，当前 " + (Core.Theme.IsDark ? "深色" : "浅色"));
                     }
@@ -249,7 +249,7 @@ public partial class App : Application
                 // failed.
                 try
                 {
-                    win.ApplyTheme(originalDark, intensify: false, originalId);
+                    win.ApplyTheme(originalDark, persist: false, originalId);
                     await Task.Delay(200);
                     report.AppendLine("恢复原始主题：" + (Core.Theme.IsDark == originalDark ? "通过" : "失败") + "，当前 " + (Core.Theme.IsDark ? "深色" : "浅色"));
                 }

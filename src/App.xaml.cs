@@ -57,10 +57,10 @@ public partial class App : Application
             var ifeo = Core.Scheduler.MigrateIfeo();
             // The migration is logged only when it changed or failed something. Any exception is
             // swallowed so startup continues.
-            if (ifeo.migrated > 0 || ifeo.cleaned > 0 || ifeo.failed > 0)
+            if (ifeo.migrated > 0 || ifeo.protectedSkip > 0 || ifeo.failed > 0)
             {
                 Core.Hardware.GpuLog(
-                    $"ifeo-migrate rule={ifeo.migrated} clean={ifeo.cleaned} failed={ifeo.failed}");
+                    $"ifeo-migrate rule={ifeo.migrated} clean={ifeo.protectedSkip} failed={ifeo.failed}");
             }
         }
         catch { }
@@ -69,7 +69,8 @@ public partial class App : Application
         try { Core.ScreenColor.Reset(); } catch { }
         Core.PowerLock.LoadAndStart();
         var theme = Core.Theme.LoadSavedState();
-        Core.Theme.Apply(theme.mode, theme.hidden, writeConfigFile: false);
+        Core.Theme.Apply(theme.id, theme.dark, persist: false);
+        Core.Theme.SetReduceMotion(theme.reduced, persist: false);
 
         if (Environment.GetEnvironmentVariable("OBTETEC_BROWSE") == "1")
             Core.Admin.BrowseOnly = true;
@@ -139,8 +140,8 @@ public partial class App : Application
             var rolled = Core.ScenePresets.Rollback(preset);
             // A rollback that restores nothing is counted as a failure, even if no exception was
             // thrown.
-            sceneRollbackOk = rolled.changed > 0;
-            sceneRollback = $"restored={rolled.changed} message={rolled.message}";
+            sceneRollbackOk = rolled.restored > 0;
+            sceneRollback = $"restored={rolled.restored} message={rolled.message}";
             Line("scene.rollback " + sceneRollback);
             var restored = Core.ScenePresets.Analyze(preset);
             Line("scene.restored conflicts=" + restored.Conflicts + " already=" + restored.AlreadyApplied + " pending=" + restored.Pending + " unreadable=" + restored.Unreadable);
@@ -153,7 +154,7 @@ public partial class App : Application
             try
             {
                 var rolled = Core.ScenePresets.Rollback(Core.ScenePresets.Get(scene));
-                sceneRollback = $"restored={rolled.changed} message={rolled.message}";
+                sceneRollback = $"restored={rolled.restored} message={rolled.message}";
                 Line("scene.rollback-after-exception " + sceneRollback);
             }
             catch (Exception rollbackEx)

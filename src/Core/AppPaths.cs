@@ -8,7 +8,7 @@ namespace Obtetec.Core;
 /// </summary>
 public static class AppPaths
 {
-    public static string Root
+    internal static string Root
     {
         get
         {

@@ -17,8 +17,7 @@ public static class AppPrefs
     public static bool GpuAcceleration => ReadBool("gpuAcceleration", true);
     public static bool ElevateAlways => ReadBool("elevateAlways", false);
     public static bool UpdateAutoCheck => ReadBool("updateAutoCheck", true);
-    public static string Language => Read().TryGetValue("language", out var v) && v.ValueKind == JsonValueKind.String
-        ? Localization.Normalize(v.GetString()) : Localization.Normalize(null);
+    public static string Language => Localization.Normalize(ReadString("language"));
 
     public static void SetGpuAcceleration(bool on) => Write("gpuAcceleration", on);
     public static void SetElevateAlways(bool on) => Write("elevateAlways", on);
@@ -40,6 +39,9 @@ public static class AppPrefs
     private static bool ReadBool(string key, bool fallback) =>
         Read().TryGetValue(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : fallback;
 
+    internal static string? ReadString(string key) =>
+        Read().TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
     private static Dictionary<string, JsonElement> Read()
     {
         try
@@ -55,7 +57,7 @@ public static class AppPrefs
     /// Rewrites the file with one key changed and the others kept. Failures are swallowed: the
     /// preference then only lasts until the next read.
     /// </summary>
-    private static void Write(string key, object value)
+    internal static void Write(string key, object value)
     {
         try
         {

@@ -158,7 +158,7 @@ public partial class ThemePage : UserControl
             // Marked handled so the click does not bubble past the card.
             e.Handled = true;
             // Keeps the current dark or light mode and changes only the theme id.
-            _owner.ApplyTheme(Core.Theme.IsDark, userInitiated: true, themeId: spec.Id);
+            _owner.ApplyTheme(Core.Theme.IsDark, persist: true, id: spec.Id);
         };
         card.MouseEnter += (_, _) =>
         {
@@ -365,10 +365,10 @@ public partial class ThemePage : UserControl
     {
         // IsChecked is nullable, and only true counts as on.
         var on = ReduceSwitch.IsChecked == true;
-        Core.Theme.SetReduceMotion(on, userInitiated: true);
+        Core.Theme.SetReduceMotion(on, persist: true);
         RefreshCopy();
     }
 
-    private void LightMode_Click(object sender, RoutedEventArgs e) => _owner.ApplyTheme(false, userInitiated: true);
-    private void DarkMode_Click(object sender, RoutedEventArgs e) => _owner.ApplyTheme(true, userInitiated: true);
+    private void LightMode_Click(object sender, RoutedEventArgs e) => _owner.ApplyTheme(false, persist: true);
+    private void DarkMode_Click(object sender, RoutedEventArgs e) => _owner.ApplyTheme(true, persist: true);
 }
