@@ -22,7 +22,7 @@ public static class HealthSnapshot
         try
         {
             var os = Hardware.OsInfo();
-            Add("系统", os.Edition, "good", os.Build);
+            Add("系统", os.friendly, "good", os.detail);
         }
         catch (Exception ex) { Add("系统", "读取失败", "warn", ex.Message); }
 

@@ -38,7 +38,7 @@ public sealed class PerfCapture
     /// <summary>
     /// A default capture time is replaced by now, and a blank title by the process name.
     /// </summary>
-    public static PerfCapture FromReport(PresentMonReport report, string scene, string gameTitle = "") => new()
+    public static PerfCapture FromReport(PerfCapture report, string scene, string gameTitle = "") => new()
     {
         CapturedAt = report.CapturedAt == default ? DateTime.Now : report.CapturedAt,
         GameKey = PerformanceBaseline.GameKey(report.ProcessName),
