@@ -33,17 +33,17 @@ public static class OptimizePlans
             "competitive", "竞技性能", "COMPETITIVE",
             "压输入链、网络排队与后台 UWP，切专业电源；适合排位与低延迟。",
             ["gametask", "throttle", "qos", "mouseaccel", "kbdqueue", "mousequeue", "powerthrottle", "uwpbg"],
-            useProPlan: true, needsRestart: true, recommendScenario: "竞技", leaveCaptureSettings: false),
+            UseProPlan: true, NeedsRestart: true, Kind: "竞技", IsDefault: false),
         new OptimizePlan(
             "balanced", "直播均衡", "BALANCED",
             "不修改录制与捕获；只优化游戏调度、网络排队和误触。",
             ["gametask", "throttle", "qos", "mouseaccel", "accesskeys"],
-            useProPlan: false, needsRestart: false, recommendScenario: "均衡", leaveCaptureSettings: true),
+            UseProPlan: false, NeedsRestart: false, Kind: "均衡", IsDefault: true),
         new OptimizePlan(
             "battery", "离电续航", "BATTERY",
             "关后台 UWP、菜单延迟与联网建议；适合离电与轻载。",
             ["uwpbg", "menu", "searchweb", "mouseaccel"],
-            useProPlan: false, needsRestart: false, recommendScenario: "续航", leaveCaptureSettings: false)
+            UseProPlan: false, NeedsRestart: false, Kind: "续航", IsDefault: false)
     ];
 
     /// <summary>

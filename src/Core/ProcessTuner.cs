@@ -91,7 +91,7 @@ public static class ProcessTuner
                 {
                     if ((g.Mask & bit) != 0)
                     {
-                        ccd = g.Ccd == "ALL" ? "CCD0" : g.Ccd;
+                        ccd = g.Label == "ALL" ? "CCD0" : g.Label;
                         if (l3.TryGetValue(g.Mask, out int kb)) mb = kb / 1048576;
                         break;
                     }

@@ -31,7 +31,7 @@ public partial class PriorityPage
     {
         InitializeComponent();
         // Only levels 1–5 are offered. Index 4 is the fifth entry.
-        LevelCombo.ItemsSource = Priority.Levels.Where(l => l.Key > 0 && l.Key <= 5).Select(l => new LevelItem { Label = l.Name, Value = l.Key }).ToList();
+        LevelCombo.ItemsSource = Priority.Levels.Where(l => l.Value > 0 && l.Value <= 5).Select(l => new LevelItem { Label = l.Label, Value = l.Value }).ToList();
         LevelCombo.SelectedIndex = 4;
         // Indices 0..2 map to I/O levels 1..3 through IoLevel.
         IoCombo.ItemsSource = new[] { "低", "常规", "高" };
@@ -63,7 +63,7 @@ public partial class PriorityPage
             new() { Label = "高性能 GPU", Value = 2 },
         };
         GpuPrefCombo.SelectedIndex = 0;
-        RuleLevelCombo.ItemsSource = Priority.Levels.Where(l => l.Key > 0 && l.Key <= 5).Select(l => new LevelItem { Label = l.Name, Value = l.Key }).ToList();
+        RuleLevelCombo.ItemsSource = Priority.Levels.Where(l => l.Value > 0 && l.Value <= 5).Select(l => new LevelItem { Label = l.Label, Value = l.Value }).ToList();
         RuleLevelCombo.SelectedIndex = 4;
 
         // Chips are built before SetMask so the initial pick has chips to paint.
