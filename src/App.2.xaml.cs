@@ -93,7 +93,7 @@ public partial class App : Application
                             // memory value.
                             int st = before.BoostReadable
                                 ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nv)
-                                : NvGpuApi.SetOffsets(coreOffsetMhz: before.EffectiveCoreOffset, memoryOffsetMhz: null, out nv);
+                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nv);
                             sb.AppendLine($"fallback.core.status={st} err={nv}");
                         }
                     }
@@ -108,7 +108,7 @@ public partial class App : Application
                         {
                             int st = before.BoostReadable
                                 ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nv)
-                                : NvGpuApi.SetOffsets(coreOffsetMhz: before.EffectiveCoreOffset, memoryOffsetMhz: null, out nv);
+                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nv);
                             sb.AppendLine($"fallback.core.status={st} err={nv}");
                         }
                     }

@@ -231,7 +231,7 @@ public partial class App : Application
 
         Section("GPU", () =>
         {
-            var g = Core.GpuTuning.Read(force: true);
+            var g = Core.GpuTuning.Read(includeOptional: true);
             sb.AppendLine("  watts=" + g.PowerW);
             sb.AppendLine("  temp=" + g.TempC);
             sb.AppendLine("  core=" + g.CoreMhz);
@@ -601,7 +601,7 @@ public partial class App : Application
         {
             try
             {
-                var snapshot = Core.GpuTuning.Read(force: true);
+                var snapshot = Core.GpuTuning.Read(includeOptional: true);
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("ok=" + snapshot.Ok);
                 sb.AppendLine("error=" + snapshot.Error);

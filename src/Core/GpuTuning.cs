@@ -22,10 +22,10 @@ public static class GpuTuning
     /// </summary>
     private static readonly object Gate = new();
 
-    public static GpuTuningSnapshot Read(bool includeThermal = false)
+    public static GpuTuningSnapshot Read(bool includeOptional = false)
     {
         lock (Gate)
-            return ReadCore(includeThermal);
+            return ReadCore(includeOptional);
     }
 
     private static GpuTuningSnapshot ReadCore(bool includeThermal)
@@ -542,7 +542,7 @@ public static class GpuTuning
         => value > 0 ? "+" + value : value.ToString();
 }
 
-internal sealed class SmiTelemetry
+public class SmiTelemetry
 {
     public string Name = "";
     public string Driver = "";
@@ -563,7 +563,7 @@ internal sealed class SmiTelemetry
     public int VramTotalMb;
 }
 
-internal sealed class SmiThermal
+public sealed class SmiThermal
 {
     /// <summary>
     /// These values stand in for any line nvidia-smi does not print.
@@ -574,7 +574,7 @@ internal sealed class SmiThermal
     public int HotspotC;
 }
 
-internal static class NvidiaSmi
+public static class NvidiaSmi
 {
     private static readonly string Exe = Path.Combine(Environment.SystemDirectory, "nvidia-smi.exe");
 
@@ -631,7 +631,16 @@ internal static class NvidiaSmi
             error = string.IsNullOrWhiteSpace(stderr) ? "nvidia-smi 查询失败" : stderr.Trim();
             return null;
         }
+        return ParseTelemetry(stdout, out error);
+    }
 
+    /// <summary>
+    /// Reads the first line of the CSV query in ReadTelemetry; null with an error when there is no
+    /// line or fewer than 17 fields.
+    /// </summary>
+    public static SmiTelemetry? ParseTelemetry(string stdout, out string error)
+    {
+        error = "";
         var line = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         if (string.IsNullOrWhiteSpace(line))
         {
@@ -683,7 +692,12 @@ internal static class NvidiaSmi
             error = stderr.Trim();
             return null;
         }
+        return ParseThermal(stdout);
+    }
 
+    /// <summary>Reads the target, maximum and hotspot lines of "nvidia-smi -q -d TEMPERATURE".</summary>
+    public static SmiThermal ParseThermal(string stdout)
+    {
         var result = new SmiThermal();
         foreach (var raw in stdout.Split('\n'))
         {
@@ -781,7 +795,7 @@ internal static class NvidiaSmi
     }
 }
 
-public sealed class GpuTuningProfile
+public sealed class GpuTuningSettings
 {
     /// <summary>True when the slot holds a profile; false is an empty slot.</summary>
     public bool Occupied { get; set; }
@@ -796,7 +810,7 @@ public sealed class GpuTuningProfile
 
 public sealed class GpuTuningSaveState
 {
-    public List<GpuTuningProfile> Profiles { get; set; } = new();
+    public List<GpuTuningSettings> Profiles { get; set; } = new();
     public GpuTuningSettings LastApplied { get; set; } = new();
     public string Updated { get; set; } = "";
 }

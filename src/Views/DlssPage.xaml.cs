@@ -516,7 +516,7 @@ public partial class DlssPage : UserControl
     private void ApplyTex_Click(object sender, RoutedEventArgs e)
     {
         if (TexCombo.SelectedItem is not OptionItem option) return;
-        _ = RunAsync((api, row) => api.ApplySetting(row.Exe, NvApi.SID_TEXTURE_FILTER, (uint)option.Value)
+        _ = RunAsync((api, row) => api.ApplySetting(row.Exe, NvIds.TextureFilterQuality, (uint)option.Value)
             ? (true, option.Label) : (false, api.LastError), TexStatus,
             "纹理过滤 " + option.Label);
     }
@@ -524,7 +524,7 @@ public partial class DlssPage : UserControl
     private void ApplyPower_Click(object sender, RoutedEventArgs e)
     {
         if (PowerCombo.SelectedItem is not OptionItem option) return;
-        _ = RunAsync((api, row) => api.ApplySetting(row.Exe, NvApi.SID_POWER_MODE, (uint)option.Value)
+        _ = RunAsync((api, row) => api.ApplySetting(row.Exe, NvIds.PowerManagement, (uint)option.Value)
             ? (true, option.Label) : (false, api.LastError), PowerStatus,
             "电源模式 " + option.Label);
     }
