@@ -21,7 +21,11 @@ public static class AurkynRuntime
 
 	public static bool IsRunning => Engine?.IsRunning ?? false;
 
-	public enum StartResult { Started = 0, AlreadyRunning = 1, AnotherInstance = 2, Failed = 3 }
+	/// <summary>
+	/// ElevationDeclined: browse-only mode (elevation was declined or a read-only preview);
+	/// ElevationFailed: the process is not elevated for another reason.
+	/// </summary>
+	public enum StartResult { Started = 0, AlreadyRunning = 1, AnotherInstance = 2, Failed = 3, ElevationDeclined = 4, ElevationFailed = 5 }
 
 	/// <summary>
 	/// Idempotent and guarded by Sync. Settings and Engine stay null until the first call, so every
@@ -44,6 +48,12 @@ public static class AurkynRuntime
 		{
 			Initialize();
 			if (Engine.IsRunning) return StartResult.AlreadyRunning;
+			// Switching display modes is a system write, so it follows RequireAdmin like the others.
+			if (!Admin.RequireAdmin("启动分辨率巡航"))
+			{
+				AurkynSettings.Log("需要管理员权限，巡航未启动");
+				return Admin.BrowseOnly ? StartResult.ElevationDeclined : StartResult.ElevationFailed;
+			}
 			// The lock file is opened with FileShare.None, so while one process holds it, another
 			// process fails to open it and gets AnotherInstance.
 			if (!AcquireEngineLock()) return StartResult.AnotherInstance;
