@@ -407,7 +407,7 @@ public partial class App : System.Windows.Application
                 var outcome = await System.Threading.Tasks.Task.Run(() => DiagnosticPackage.Create(report));
                 File.WriteAllText(Path.Combine(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Obtetec"),
-                    "diagtest.txt"), (outcome.Ok ? "OK" : "FAIL") + Environment.NewLine + outcome.Detail + Environment.NewLine + outcome.Path);
+                    "diagtest.txt"), (outcome.ok ? "OK" : "FAIL") + Environment.NewLine + outcome.message + Environment.NewLine + outcome.path);
             }
             catch (Exception ex)
             {

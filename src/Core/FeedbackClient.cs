@@ -15,6 +15,19 @@ public static class FeedbackClient
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private const string Endpoint = "https://203.0.113.10/api/feedback";
 
+    /// <summary>
+    /// The feedback address. A non-blank OBTETEC_FEEDBACK_URL replaces it, as OBTETEC_UPDATE_URL
+    /// does for UpdateService; SendAsync accepts plain HTTP only for a loopback host.
+    /// </summary>
+    private static string EndpointUrl
+    {
+        get
+        {
+            var env = Environment.GetEnvironmentVariable("OBTETEC_FEEDBACK_URL");
+            return string.IsNullOrWhiteSpace(env) ? Endpoint : env.Trim();
+        }
+    }
+
     public static string Version => AppVersion.Number;
     public static string OsText
     {
@@ -67,7 +80,11 @@ public static class FeedbackClient
 
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+            var uri = new Uri(EndpointUrl, UriKind.Absolute);
+            // The refusal is caught below and returned as a failure with this message.
+            if (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback)
+                throw new InvalidOperationException("反馈地址必须使用 HTTPS");
+            using var req = new HttpRequestMessage(HttpMethod.Post, uri);
             req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             req.Headers.UserAgent.ParseAdd("OBTETEC/" + Version + " (Windows)");
             using var resp = await Http.SendAsync(req);

@@ -446,7 +446,7 @@ public static class ShaderMaintenance
     /// 一键修复（合并 清 PSO + 清 D3DSCache）。
     /// d3dOverride 为空时使用系统 D3DSCache。
     /// </summary>
-    public static (long bytes, int files, long d3dBytes, int d3dFiles, List<string> locks)
+    public static (long DxBytes, int DxFiles, long D3dBytes, int D3dFiles, List<string> Failed)
         ClearForAsd(string psoPath, string? d3dOverride = null)
     {
         long bytes = 0, d3dBytes = 0;

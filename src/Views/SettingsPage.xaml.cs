@@ -94,7 +94,7 @@ public partial class SettingsPage : UserControl
 
         switch (result.Status)
         {
-            case UpdateCheckStatus.Latest:
+            case UpdateCheckStatus.UpToDate:
                 UpdateStatusText.Text = Localization.T("已是最新版本 v{0}", AppVersion.Number);
                 SetUpdateColor("Ok");
                 break;
@@ -288,12 +288,12 @@ public partial class SettingsPage : UserControl
         Say("正在创建系统还原点，可能需要几十秒…", true);
         var result = await Task.Run(() => ExperimentMode.EnsureCheckpoint("设置页"));
         ExperimentSwitch.IsEnabled = true;
-        if (!result.Ok)
+        if (!result.ok)
         {
             ExperimentMode.Stop();
             ExperimentSwitch.IsChecked = false;
             ExperimentStatusText.Text = ExperimentMode.StatusText;
-            MessageBox.Show(result.Message + "\n\n实验模式未开启。可在备份还原页手动创建还原点后重试。",
+            MessageBox.Show(result.message + "\n\n实验模式未开启。可在备份还原页手动创建还原点后重试。",
                 "还原点未创建", MessageBoxButton.OK, MessageBoxImage.Warning);
             Say("实验模式未开启：还原点创建失败。", false);
             return;
