@@ -55,6 +55,14 @@ public sealed class AmbientBackdrop : FrameworkElement
     public static readonly DependencyProperty MotionScaleProperty =
         DependencyProperty.Register(nameof(MotionScale), typeof(double), typeof(AmbientBackdrop),
             new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender, OnMotionScaleChanged));
+    /// <summary>"High" (the default) smooths the stretched field frame with Fant scaling; any other value uses plain linear scaling.</summary>
+    public static readonly DependencyProperty AntialiasingProperty =
+        DependencyProperty.Register(nameof(Antialiasing), typeof(string), typeof(AmbientBackdrop),
+            new FrameworkPropertyMetadata("High", (d, e) => RenderOptions.SetBitmapScalingMode(d,
+                (string)e.NewValue == "High" ? BitmapScalingMode.Fant : BitmapScalingMode.Linear)));
+    /// <summary>Frames per second of the GPU field; read when its timer is first created.</summary>
+    public static readonly DependencyProperty FrameRateProperty =
+        DependencyProperty.Register(nameof(FrameRate), typeof(int), typeof(AmbientBackdrop), new FrameworkPropertyMetadata(30));
 
     private static readonly Color Violet = Color.FromRgb(0x93, 0x7C, 0xFF);
     private static readonly Color Aqua = Color.FromRgb(0x63, 0xE0, 0xFF);
@@ -128,6 +136,8 @@ public sealed class AmbientBackdrop : FrameworkElement
     public string? ThemeOverride { get => (string?)GetValue(ThemeOverrideProperty); set => SetValue(ThemeOverrideProperty, value); }
     public bool? DarkOverride { get => (bool?)GetValue(DarkOverrideProperty); set => SetValue(DarkOverrideProperty, value); }
     public double MotionScale { get => (double)GetValue(MotionScaleProperty); set => SetValue(MotionScaleProperty, value); }
+    public string Antialiasing { get => (string)GetValue(AntialiasingProperty); set => SetValue(AntialiasingProperty, value); }
+    public int FrameRate { get => (int)GetValue(FrameRateProperty); set => SetValue(FrameRateProperty, value); }
     public Color BaseTopColor { get => (Color)GetValue(BaseTopColorProperty); set => SetValue(BaseTopColorProperty, value); }
     public Color BaseBottomColor { get => (Color)GetValue(BaseBottomColorProperty); set => SetValue(BaseBottomColorProperty, value); }
     public Color AccentColor { get => (Color)GetValue(AccentColorProperty); set => SetValue(AccentColorProperty, value); }
@@ -388,7 +398,7 @@ public sealed class AmbientBackdrop : FrameworkElement
         if (_off || _gpu is null || !_active || !IsVisible) return;
         // Created once and hooked once, so repeated restarts never stack Tick handlers that would
         // each render a frame.
-        _gpuTimer ??= new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
+        _gpuTimer ??= new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000.0 / Math.Max(1, FrameRate)) };
         if (!_gpuTimerHooked)
         {
             _gpuTimerHooked = true;
@@ -423,7 +433,7 @@ public sealed class AmbientBackdrop : FrameworkElement
                 FirstFrame?.Invoke();
             }
             InvalidateVisual();
-            // Reduced motion renders once and stops; otherwise 30fps.
+            // Reduced motion renders once and stops; otherwise FrameRate frames a second.
             if (Theme.ReduceMotion) StopGpuTimer();
         }
         else if (++_gpuMisses >= 45)

@@ -29,12 +29,35 @@ public sealed class CrownEmblem : FrameworkElement
         DependencyProperty.Register(nameof(HalfSweep), typeof(double), typeof(CrownEmblem),
             new FrameworkPropertyMetadata(Math.PI / 2, FrameworkPropertyMetadataOptions.AffectsRender));
 
+    /// <summary>The hairline drawn on top of the bright rim.</summary>
+    public static readonly DependencyProperty StrokeProperty =
+        DependencyProperty.Register(nameof(Stroke), typeof(Brush), typeof(CrownEmblem),
+            new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(0xF4, 0xFB, 0xFF)), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty StrokeThicknessProperty =
+        DependencyProperty.Register(nameof(StrokeThickness), typeof(double), typeof(CrownEmblem),
+            new FrameworkPropertyMetadata(1.7, FrameworkPropertyMetadataOptions.AffectsRender));
+
+    /// <summary>The tint of the outermost contour arc, drawn at its own faint alpha.</summary>
+    public static readonly DependencyProperty ColorProperty =
+        DependencyProperty.Register(nameof(Color), typeof(Color), typeof(CrownEmblem),
+            new FrameworkPropertyMetadata(Color.FromRgb(0x63, 0xE0, 0xFF), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    /// <summary>A transform applied to the whole drawing, about the element's origin.</summary>
+    public static readonly DependencyProperty LayoutProperty =
+        DependencyProperty.Register(nameof(Layout), typeof(Transform), typeof(CrownEmblem),
+            new FrameworkPropertyMetadata(Transform.Identity, FrameworkPropertyMetadataOptions.AffectsRender));
+
     private const double Half = Math.PI / 2;
 
     public double HalfSweep { get => (double)GetValue(HalfSweepProperty); set => SetValue(HalfSweepProperty, value); }
     public double Radius { get => (double)GetValue(RadiusProperty); set => SetValue(RadiusProperty, value); }
     public double CenterX { get => (double)GetValue(CenterXProperty); set => SetValue(CenterXProperty, value); }
     public double CenterY { get => (double)GetValue(CenterYProperty); set => SetValue(CenterYProperty, value); }
+    public Brush Stroke { get => (Brush)GetValue(StrokeProperty); set => SetValue(StrokeProperty, value); }
+    public double StrokeThickness { get => (double)GetValue(StrokeThicknessProperty); set => SetValue(StrokeThicknessProperty, value); }
+    public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
+    public Transform Layout { get => (Transform)GetValue(LayoutProperty); set => SetValue(LayoutProperty, value); }
 
     protected override void OnRender(DrawingContext dc)
     {
@@ -44,6 +67,7 @@ public sealed class CrownEmblem : FrameworkElement
             return;
         }
 
+        dc.PushTransform(Layout);
         double cx = CenterX;
         double cy = CenterY;
         // The clamp keeps the ticks within a half circle and stops them collapsing to one point.
@@ -68,14 +92,14 @@ public sealed class CrownEmblem : FrameworkElement
         double outer = Math.Max(0.9, radius * 0.0032);
         Arc(dc, cx, cy, radius * 0.80, half, Make(0x12FFFFFF, outer));
         Arc(dc, cx, cy, radius * 0.90, half, Make(0x24C9A268, Math.Max(1.0, radius * 0.0038)));
-        Arc(dc, cx, cy, radius * 0.952, half, Make(0x3C63E0FF, Math.Max(1.0, radius * 0.0038)));
+        Arc(dc, cx, cy, radius * 0.952, half, Make(0x3C000000u | (uint)Color.R << 16 | (uint)Color.G << 8 | Color.B, Math.Max(1.0, radius * 0.0038)));
 
         // The mark itself: a thick soft rim, a brighter narrower stroke, and a hairline on top.
         Arc(dc, cx, cy, radius, half, Make(0x38FFFFFF, Math.Min(18.0, Math.Max(7.0, radius * 0.030))));
         // Later strokes paint over earlier ones, so the order matters. At radius 400 this stroke
         // is 4.4 wide.
         Arc(dc, cx, cy, radius, half, Make(0x7CFFFFFF, Math.Min(5.0, Math.Max(2.4, radius * 0.011))));
-        Arc(dc, cx, cy, radius, half, Make(0xFFF4FBFF, 1.7));
+        Arc(dc, cx, cy, radius, half, new Pen(Stroke, StrokeThickness));
 
         // Short ticks along the bright rim.
         var sparkle = Make(0xB4EAF6FF);
@@ -90,6 +114,7 @@ public sealed class CrownEmblem : FrameworkElement
             double d = Math.Max(5.0, radius * 0.022);
             dc.DrawLine(sparkle, new Point(x - d * 0.25, y), new Point(x + d, y));
         }
+        dc.Pop();
     }
 
     /// <summary>Half-circle arc from (cx, cy-r) to (cx, cy+r) through the right apex at (cx+r, cy).</summary>

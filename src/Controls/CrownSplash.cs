@@ -43,6 +43,33 @@ public class CrownSplash : FrameworkElement
         set => SetValue(GroundFadeProperty, value);
     }
 
+    /// The crown radius is at least CrownRight × the rim x; a change re-bakes the still layers.
+    public static readonly DependencyProperty CrownRightProperty = DependencyProperty.Register(nameof(CrownRight),
+        typeof(double), typeof(CrownSplash), new FrameworkPropertyMetadata(1.02,
+            FrameworkPropertyMetadataOptions.AffectsRender, (d, _) => ((CrownSplash)d)._bakeGround = null));
+    /// Where the baked ground layer's bottom edge sits, as a fraction of the height.
+    public static readonly DependencyProperty GroundAtProperty = Register(nameof(GroundAt), 1.0);
+    /// Whether the rim emits the fence of short dashes that run out from it (the front layer).
+    public static readonly DependencyProperty EmitsXFenceProperty = Register(nameof(EmitsXFence), true);
+    /// Set by MainWindow.xaml; the current drawing has no crown outline, rise or nose that reads them.
+    public static readonly DependencyProperty HeightRatioProperty = Register(nameof(HeightRatio), 0.0),
+        CrownLeftProperty = Register(nameof(CrownLeft), 0.0), CrownBreadthProperty = Register(nameof(CrownBreadth), 0.0),
+        CrownRiseProperty = Register(nameof(CrownRise), 0.0), NoseStartProperty = Register(nameof(NoseStart), 0.0),
+        NoseEndProperty = Register(nameof(NoseEnd), 0.0);
+
+    private static DependencyProperty Register(string name, object defaultValue) => DependencyProperty.Register(name,
+        defaultValue.GetType(), typeof(CrownSplash), new FrameworkPropertyMetadata(defaultValue, FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public double CrownRight { get => (double)GetValue(CrownRightProperty); set => SetValue(CrownRightProperty, value); }
+    public double GroundAt { get => (double)GetValue(GroundAtProperty); set => SetValue(GroundAtProperty, value); }
+    public bool EmitsXFence { get => (bool)GetValue(EmitsXFenceProperty); set => SetValue(EmitsXFenceProperty, value); }
+    public double HeightRatio { get => (double)GetValue(HeightRatioProperty); set => SetValue(HeightRatioProperty, value); }
+    public double CrownLeft { get => (double)GetValue(CrownLeftProperty); set => SetValue(CrownLeftProperty, value); }
+    public double CrownBreadth { get => (double)GetValue(CrownBreadthProperty); set => SetValue(CrownBreadthProperty, value); }
+    public double CrownRise { get => (double)GetValue(CrownRiseProperty); set => SetValue(CrownRiseProperty, value); }
+    public double NoseStart { get => (double)GetValue(NoseStartProperty); set => SetValue(NoseStartProperty, value); }
+    public double NoseEnd { get => (double)GetValue(NoseEndProperty); set => SetValue(NoseEndProperty, value); }
+
     /// Set externally (e.g. by a verification tool) to drive the animation to a fixed
     /// time instead of the wall clock. Negative = live clock.
     public double DevTime { get; set; } = -1;
@@ -289,7 +316,7 @@ public class CrownSplash : FrameworkElement
         _w = w; _h = h;
         _cy = h * 0.492;
         _rimX = w * 0.635;
-        _R = Math.Max(h * 1.36, _rimX * 1.02);
+        _R = Math.Max(h * 1.36, _rimX * CrownRight);
         // The centre is placed so the circle's rightmost point lands on the rim x. Because the
         // radius is at least 1.02 × rim x, the centre always sits left of the element. At
         // 1242×700: rim x 788.7, radius 952, centre (−163.3, 344.4).
@@ -350,7 +377,7 @@ public class CrownSplash : FrameworkElement
             double g = Ramp(age, 0.6, 1.6) * (1 - Clamp(GroundFade, 0, 1));
             // Example: age 1.1 and GroundFade 0.5 give 0.5 × 0.5 = 0.25 opacity. Below 0.01 the
             // bitmap is skipped.
-            if (g > 0.01) { dc.PushOpacity(g); dc.DrawImage(_bakeGround, new Rect(0, 0, w, h)); dc.Pop(); }
+            if (g > 0.01) { dc.PushOpacity(g); dc.DrawImage(_bakeGround, new Rect(0, h * GroundAt - h, w, h)); dc.Pop(); }
         }
         // The crown field is baked too (its own DrawingContext, like the ground).
         if (_bakeCrown is not null) { dc.PushOpacity(Ramp(age, 0.6, 1.6)); dc.DrawImage(_bakeCrown, new Rect(0, 0, w, h)); dc.Pop(); }
@@ -369,7 +396,7 @@ public class CrownSplash : FrameworkElement
 
         // Front structure stays below the mark; only the ghost arcs may cross it.
         UseCrownPalette();
-        DrawFront(dc, w, h, t, Ramp(age, 1.95, 2.7));
+        if (EmitsXFence) DrawFront(dc, w, h, t, Ramp(age, 1.95, 2.7));
         if (!_offArcs) DrawArcs(dc, w, h, t, age);
 
         // The mark sits above the whole structure.

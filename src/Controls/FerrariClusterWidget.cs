@@ -139,9 +139,9 @@ public partial class FerrariClusterWidget : System.Windows.Controls.UserControl,
             };
             // One animation instance drives all three dials, and HoldEnd keeps them at the target
             // value.
-            A_Dial.BeginAnimation(LuxuryDial.ValueProperty, anim);
-            B_Dial.BeginAnimation(LuxuryDial.ValueProperty, anim);
-            C_Dial.BeginAnimation(LuxuryDial.ValueProperty, anim);
+            A_Dial.BeginAnimation(FerrariDial.ValueProperty, anim);
+            B_Dial.BeginAnimation(FerrariDial.ValueProperty, anim);
+            C_Dial.BeginAnimation(FerrariDial.ValueProperty, anim);
         }
     }
 }

@@ -63,7 +63,7 @@ public partial class StripGauge : UserControl
             };
             // A new animation takes over from the meter's current animated value instead of
             // jumping.
-            Meter.BeginAnimation(SegmentMeter.ValueProperty, anim);
+            Meter.BeginAnimation(LinearMeter.ValueProperty, anim);
         }
 
         ValueText.Text = u.ToString("0");
