@@ -4,13 +4,13 @@ using System.Text.Json;
 namespace Obtetec.Core;
 
 /// <summary>
-/// Append-only record of the system changes the program made, one JSON object per line in
-/// changes.jsonl under AppPaths.Logs. Crash attribution and the diagnostic package read it back.
+/// Record of the system changes the program made, a JSON array in changes.json in the data folder,
+/// where the diagnostic package picks it up. Crash attribution reads it back.
 /// </summary>
 public static class ChangeJournal
 {
     private static readonly object Gate = new();
-    private static string FilePath => Path.Combine(AppPaths.Logs, "changes.jsonl");
+    private static string FilePath => Path.Combine(AppPaths.Root, "changes.json");
 
     /// <summary>
     /// Appends one entry stamped with the local time. A failed write is swallowed: the change
@@ -25,35 +25,34 @@ public static class ChangeJournal
         };
         try
         {
-            lock (Gate) File.AppendAllText(FilePath, JsonSerializer.Serialize(entry) + Environment.NewLine);
+            lock (Gate)
+            {
+                var all = All;
+                all.Add(entry);
+                Directory.CreateDirectory(AppPaths.Root);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(all));
+            }
         }
         catch { }
     }
 
     /// <summary>
-    /// Every readable entry, oldest first. Lines that do not parse are skipped; a missing file
-    /// gives an empty list.
+    /// Every entry, oldest first. A missing or unreadable file gives an empty list.
     /// </summary>
     public static List<ChangeJournalEntry> All
     {
         get
         {
-            var list = new List<ChangeJournalEntry>();
-            string[] lines;
             lock (Gate)
-            {
-                if (!File.Exists(FilePath)) return list;
-                lines = File.ReadAllLines(FilePath);
-            }
-            foreach (var line in lines)
             {
                 try
                 {
-                    if (JsonSerializer.Deserialize<ChangeJournalEntry>(line) is { } e) list.Add(e);
+                    if (File.Exists(FilePath))
+                        return JsonSerializer.Deserialize<List<ChangeJournalEntry>>(File.ReadAllText(FilePath)) ?? new();
                 }
                 catch (JsonException) { }
+                return new();
             }
-            return list;
         }
     }
 }

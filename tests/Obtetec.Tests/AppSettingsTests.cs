@@ -50,10 +50,9 @@ public class AppSettingsTests : TempDataTest
     }
 
     [Fact]
-    public void ChangeJournalReadsBackWhatWasRecordedAndSkipsDamagedLines()
+    public void ChangeJournalReadsBackWhatWasRecordedAndABrokenFileReadsEmpty()
     {
         ChangeJournal.Record("plan", "competitive", "方案 · 竞技", "执行 3 项", "中", 3, backupAvailable: true);
-        File.AppendAllText(Path.Combine(AppPaths.Logs, "changes.jsonl"), "not json\n");
         ChangeJournal.Record("tweak", "gamedvr", "关闭 GameDVR", "写入推荐值", "低", 1);
 
         var all = ChangeJournal.All;
@@ -62,6 +61,9 @@ public class AppSettingsTests : TempDataTest
         Assert.True(all[0].BackupAvailable);
         Assert.Equal(3, all[0].Count);
         Assert.True(DateTime.Now - all[1].At < TimeSpan.FromMinutes(1));
+
+        File.WriteAllText(Path.Combine(Dir, "Obtetec", "changes.json"), "[{ broken");
+        Assert.Empty(ChangeJournal.All);
     }
 
     [Fact]
