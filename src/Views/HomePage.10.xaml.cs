@@ -154,7 +154,7 @@ namespace Obtetec.Views
         {
             _widgetLayouts = HomeWidgets.LoadLayouts();
             RebuildWidgetLayout();
-            RefreshWidgetsLive(stackLayout: true);
+            RefreshWidgetsLive(force: true);
         }
 
         private void OnWidgetStackSizeChanged(object sender, SizeChangedEventArgs e)

@@ -432,6 +432,73 @@ public partial class HomePage : UserControl
         return footer;
     }
 
+    /// <summary>
+    /// The card body under the header. system-vitals is the gauge cluster alone. Every other card
+    /// gets a large value over a detail line, plus the parts RefreshWidgetsLive fills for its id:
+    /// metrics and a 0–240 bar for fps-live, the frame-time line and its empty note for frame-ecg,
+    /// metric lines for perf-snapshot and stutter-box. Live cards start at "—" and their summary;
+    /// cards without live data show their entry label and summary.
+    /// </summary>
+    private FrameworkElement BuildWidgetBody(HomeWidgetDefinition def, HomeWidgetLayout layout, bool featured, out WidgetRefs refs)
+    {
+        if (def.Id == "system-vitals")
+        {
+            var cluster = CreateGaugeCluster();
+            refs = new WidgetRefs { Cluster = cluster };
+            return (FrameworkElement)cluster;
+        }
+
+        bool live = def.Id is "fps-live" or "live-guard" or "perf-snapshot" or "frame-ecg" or "game-library" or "stutter-box" or "optimize";
+        var value = MakeText(live ? "—" : WidgetEntryLabel(def.Id), live ? (featured ? 40 : 28) : 16, "Ink", FontWeights.SemiBold);
+        var detail = MakeText(def.Subtitle, 11, "InkFaint");
+        TextBlock? metric1 = null, metric2 = null, metric3 = null;
+        ProgressBar? bar = null;
+        Polyline? spark = null;
+        var body = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 8, 0, 0) };
+        body.Children.Add(value);
+        switch (def.Id)
+        {
+            case "fps-live":
+                metric1 = MakeMono("FPS · 等待游戏启动", 9.5, "InkSoft");
+                body.Children.Add(metric1);
+                bar = new ProgressBar { Maximum = 240, Height = 4, Margin = new Thickness(0, 6, 0, 6) };
+                body.Children.Add(bar);
+                var lows = new StackPanel { Orientation = Orientation.Horizontal };
+                metric2 = MakeMono("—", 10, "Ink");
+                metric3 = MakeMono("—", 10, "Ink");
+                lows.Children.Add(MakeMono("1% LOW ", 10, "InkFaint"));
+                lows.Children.Add(metric2);
+                lows.Children.Add(MakeMono("   AVG ", 10, "InkFaint"));
+                lows.Children.Add(metric3);
+                body.Children.Add(lows);
+                break;
+            case "perf-snapshot":
+                metric1 = MakeMono("AVG —", 10, "InkSoft");
+                metric2 = MakeMono("P99 —", 10, "InkSoft");
+                body.Children.Add(metric1);
+                body.Children.Add(metric2);
+                break;
+            case "frame-ecg":
+                spark = new Polyline { Height = 24, StrokeThickness = 1.2, Margin = new Thickness(0, 6, 0, 4) };
+                spark.SetResourceReference(Shape.StrokeProperty, "Accent");
+                metric1 = MakeMono("暂无帧时间数据", 10, "InkFaint");
+                body.Children.Add(spark);
+                body.Children.Add(metric1);
+                break;
+            case "stutter-box":
+                metric1 = MakeMono("等待一次完整采样", 10, "InkSoft");
+                body.Children.Add(metric1);
+                break;
+        }
+        body.Children.Add(detail);
+        refs = new WidgetRefs
+        {
+            Value = value, Detail = detail, Metric1 = metric1!, Metric2 = metric2!, Metric3 = metric3!,
+            Bar = bar!, Spark = spark!, ValueBaseFontSize = value.FontSize
+        };
+        return body;
+    }
+
     private TextBlock MakeText(string text, double size, string colorKey, FontWeight? weight = null)
     {
         var tb = new TextBlock

@@ -17,7 +17,7 @@ namespace Obtetec.Views
         /// time in milliseconds from the animation's start, the value to reach there, and an
         /// optional easing.
         /// </summary>
-        internal static DoubleAnimationUsingKeyFrames BuildLoopFrames(double durationMs, params (double AtMs, double Value, IEasingFunction Ease)[] frames)
+        internal static DoubleAnimationUsingKeyFrames BuildLoopFrames(double durationMs, params (double AtMs, double Value, IEasingFunction? Ease)[] frames)
         {
             var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
             foreach (var (atMs, value, ease) in frames)
@@ -56,7 +56,7 @@ namespace Obtetec.Views
                 animatable.BeginAnimation(property, animation);
         }
 
-        internal static DoubleAnimationUsingKeyFrames BuildStagedFrames(double durationMs, params (double AtMs, double Value, IEasingFunction Ease)[] frames)
+        internal static DoubleAnimationUsingKeyFrames BuildStagedFrames(double durationMs, params (double AtMs, double Value, IEasingFunction? Ease)[] frames)
         {
             var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
             foreach (var (atMs, value, ease) in frames)
@@ -94,7 +94,7 @@ namespace Obtetec.Views
                 animatable.BeginAnimation(property, animation);
         }
 
-        internal static DoubleAnimationUsingKeyFrames BuildStagedFramesAlt(double durationMs, params (double AtMs, double Value, IEasingFunction Ease)[] frames)
+        internal static DoubleAnimationUsingKeyFrames BuildStagedFramesAlt(double durationMs, params (double AtMs, double Value, IEasingFunction? Ease)[] frames)
         {
             var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
             foreach (var (atMs, value, ease) in frames)
@@ -124,7 +124,7 @@ namespace Obtetec.Views
                 animatable.BeginAnimation(property, animation);
         }
 
-        internal static DoubleAnimationUsingKeyFrames BuildFrames(double durationMs, params (double AtMs, double Value, IEasingFunction Ease)[] frames)
+        internal static DoubleAnimationUsingKeyFrames BuildFrames(double durationMs, params (double AtMs, double Value, IEasingFunction? Ease)[] frames)
         {
             var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
             foreach (var (atMs, value, ease) in frames)
@@ -156,7 +156,7 @@ namespace Obtetec.Views
                 animatable.BeginAnimation(property, animation);
         }
 
-        internal static DoubleAnimationUsingKeyFrames BuildFramesAlt(double durationMs, params (double AtMs, double Value, IEasingFunction Ease)[] frames)
+        internal static DoubleAnimationUsingKeyFrames BuildFramesAlt(double durationMs, params (double AtMs, double Value, IEasingFunction? Ease)[] frames)
         {
             var animation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
             foreach (var (atMs, value, ease) in frames)

@@ -63,4 +63,7 @@ public partial class HomePage : System.Windows.Controls.UserControl
 
     /// <summary>Ease-in-out cubic -- gentle in/out on a 0..1 value.</summary>
     internal static double Easeio3(double x) => x < 0.5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2;
+
+    /// <summary>Easeio3 on the value clamped to 0..1, so inputs past either end hold at 0 or 1.</summary>
+    internal static double Ease01(double x) => Easeio3(Clamp01(x));
 }

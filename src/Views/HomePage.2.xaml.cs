@@ -94,5 +94,18 @@ namespace Obtetec.Views
             // happens only after it has faded out.
             Anim(WmSheenShift, TranslateTransform.XProperty, 8000, (0, -0.65), (2200, -0.65), (6100, 1.25, easeInOut), (6400, 1.25), (8000, -0.65));
         }
+
+        /// <summary>
+        /// The OBTETEC_WM_DELAY start delay that StartWordmarkV2 reads; every V2 track starts this late.
+        /// </summary>
+        private TimeSpan startDelay;
+
+        /// <summary>
+        /// V2's track call: frames are (ms, value) or (ms, value, ease), built by BuildLoopFrames
+        /// (a missing ease is linear) and looped by StartLoop after <see cref="startDelay"/>.
+        /// </summary>
+        private void Anim(DependencyObject target, DependencyProperty property, double durationMs, params System.Runtime.CompilerServices.ITuple[] frames) =>
+            StartLoop(target, property, BuildLoopFrames(durationMs, Array.ConvertAll(frames,
+                f => (Convert.ToDouble(f[0]), Convert.ToDouble(f[1]), f.Length > 2 ? (IEasingFunction?)f[2] : null))), startDelay);
     }
 }

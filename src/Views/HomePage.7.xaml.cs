@@ -58,72 +58,72 @@ namespace Obtetec.Views
             var ease = new SineEase { EasingMode = EasingMode.EaseOut };
             var easeO = new SineEase { EasingMode = EasingMode.EaseInOut };
             var cease = new CubicEase { EasingMode = EasingMode.EaseOut };
-            aee(WmBaseBlur, BlurEffect.RadiusProperty, aed(1500, new (double, double, IEasingFunction)[]
+            Start(WmBaseBlur, BlurEffect.RadiusProperty, BuildFrames(1500, new (double, double, IEasingFunction)[]
                 { (0, 3, null), (500, 2.2, easeO), (950, 1, easeO), (1350, 0, ease) }), false, 0);
             // The last argument grows by 95 per letter (90, 185, 280, 375, 470), so the letters
             // are uncovered one after another. At the end value 0.92, the fade spans 0.92 to 1.06.
             for (int i = 0; i < bins.Length; i++)
-                aee(isx[i], TranslateTransform.XProperty, aed(430, new (double, double, IEasingFunction)[]
+                Start(isx[i], TranslateTransform.XProperty, BuildFrames(430, new (double, double, IEasingFunction)[]
                     { (0, -0.2, null), (380, 0.92, easeO) }), false, 90 + (i * 95));
-            aee(WmScale, ScaleTransform.ScaleYProperty, aed(700, new (double, double, IEasingFunction)[]
+            Start(WmScale, ScaleTransform.ScaleYProperty, BuildFrames(700, new (double, double, IEasingFunction)[]
                 { (0, 1.012, null), (620, 1, cease) }), false, 380);
             // Streak opacity and width both hold until 880 ms, so the streak shows only as it
             // starts to widen.
-            aee(WmStreak, UIElement.OpacityProperty, aed(2600, new (double, double, IEasingFunction)[]
+            Start(WmStreak, UIElement.OpacityProperty, BuildFrames(2600, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (880, 0, null), (980, 0.30, ease), (1600, 0.16, easeO), (2200, 0.10, ease), (2600, 0.08, null) }), false, 0);
-            aee(WmStreakScale, ScaleTransform.ScaleXProperty, aed(1700, new (double, double, IEasingFunction)[]
+            Start(WmStreakScale, ScaleTransform.ScaleXProperty, BuildFrames(1700, new (double, double, IEasingFunction)[]
                 { (0, 0.08, null), (880, 0.10, null), (1600, 1, cease) }), false, 0);
-            aee(WmSheenWord, UIElement.OpacityProperty, aed(1600, new (double, double, IEasingFunction)[]
+            Start(WmSheenWord, UIElement.OpacityProperty, BuildFrames(1600, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (900, 0, null), (1120, 0.60, ease), (1500, 0.20, easeO), (1600, 0, ease) }), false, 0);
-            aee(WmSheenShift, TranslateTransform.XProperty, aed(1500, new (double, double, IEasingFunction)[]
+            Start(WmSheenShift, TranslateTransform.XProperty, BuildFrames(1500, new (double, double, IEasingFunction)[]
                 { (0, -0.72, null), (100, -0.72, null), (1350, 1.28, easeO) }), false, 0);
             // The deep, mid, far and bevel layers hold at 0 until 800, 850, 900 and 850 ms. Each
             // then fades and slides to its offset over the next 800 ms, for example deep reaches Y
             // 8.5 at 1600.
-            aee(WmDepthDeep, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthDeep, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (800, 0, null), (1600, 1, ease) }), false, 0);
-            aee(WmDepthDeepT, TranslateTransform.XProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthDeepT, TranslateTransform.XProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (800, 0, null), (1600, 1.1, ease) }), false, 0);
-            aee(WmDepthDeepT, TranslateTransform.YProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthDeepT, TranslateTransform.YProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (800, 0, null), (1600, 8.5, ease) }), false, 0);
-            aee(WmDepthMid, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthMid, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, 0.44, ease) }), false, 0);
-            aee(WmDepthMidT, TranslateTransform.XProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthMidT, TranslateTransform.XProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, 0.45, ease) }), false, 0);
-            aee(WmDepthMidT, TranslateTransform.YProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthMidT, TranslateTransform.YProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, 4, ease) }), false, 0);
-            aee(WmDepthFar, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthFar, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (900, 0, null), (1700, 0.40, ease) }), false, 0);
-            aee(WmDepthFarT, TranslateTransform.XProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthFarT, TranslateTransform.XProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (900, 0, null), (1700, 2.2, ease) }), false, 0);
-            aee(WmDepthFarT, TranslateTransform.YProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmDepthFarT, TranslateTransform.YProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (900, 0, null), (1700, 13, ease) }), false, 0);
-            aee(WmBevel, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmBevel, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, 0.40, ease) }), false, 0);
-            aee(WmBevelT, TranslateTransform.XProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmBevelT, TranslateTransform.XProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, -0.4, ease) }), false, 0);
-            aee(WmBevelT, TranslateTransform.YProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmBevelT, TranslateTransform.YProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1650, -1, ease) }), false, 0);
-            aee(WmHalo, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmHalo, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (1000, 0, null), (1450, 0.10, easeO), (1950, 0.05, ease) }), false, 0);
-            aee(WmSoft, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmSoft, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (1000, 0, null), (1450, 0.08, easeO), (1850, 0.02, easeO), (2150, 0, ease) }), false, 0);
-            aee(WmGhostC, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmGhostC, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1150, 0.05, easeO), (1550, 0, ease) }), false, 0);
-            aee(WmGhostM, UIElement.OpacityProperty, aed(2400, new (double, double, IEasingFunction)[]
+            Start(WmGhostM, UIElement.OpacityProperty, BuildFrames(2400, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (850, 0, null), (1150, 0.04, easeO), (1550, 0, ease) }), false, 0);
             // Looping tracks start and end at the same value (0 here), so each 7000 ms cycle joins
             // the next without a jump.
-            aee(WmDrift, TranslateTransform.XProperty, aed(7000, new (double, double, IEasingFunction)[]
+            Start(WmDrift, TranslateTransform.XProperty, BuildFrames(7000, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (3000, 1.2, easeO), (4800, -0.9, easeO), (6500, 0.5, null), (7000, 0, null) }), true, 1900);
-            aee(WmDrift, TranslateTransform.YProperty, aed(7000, new (double, double, IEasingFunction)[]
+            Start(WmDrift, TranslateTransform.YProperty, BuildFrames(7000, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (3200, -0.6, easeO), (5000, 0.4, easeO), (6800, -0.2, null), (7000, 0, null) }), true, 1900);
             // These two loops target the same properties as the one-shot sheen above. The slide
             // back from 1.26 to -0.7 runs while the opacity falls to 0 at 4500, and the opacity
             // stays at 0 until 7000.
-            aee(WmSheenWord, UIElement.OpacityProperty, aed(7000, new (double, double, IEasingFunction)[]
+            Start(WmSheenWord, UIElement.OpacityProperty, BuildFrames(7000, new (double, double, IEasingFunction)[]
                 { (0, 0, null), (2600, 0, null), (3000, 0.38, ease), (3900, 0.26, easeO), (4500, 0, easeO), (7000, 0, null) }), true, 2300);
-            aee(WmSheenShift, TranslateTransform.XProperty, aed(7000, new (double, double, IEasingFunction)[]
+            Start(WmSheenShift, TranslateTransform.XProperty, BuildFrames(7000, new (double, double, IEasingFunction)[]
                 { (0, -0.7, null), (2600, -0.7, null), (4100, 1.26, easeO), (7000, -0.7, null) }), true, 2200);
         }
     }

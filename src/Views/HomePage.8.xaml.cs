@@ -113,7 +113,7 @@ public partial class HomePage : UserControl
         var ce = new CubicEase { EasingMode = EasingMode.EaseOut };
 
         // Phase 1: THE GHOST: Base appears as a whisper
-        Animate(WmBase, UIElement.OpacityProperty, Track(1200,
+        Animate(WmBase, UIElement.OpacityProperty, BuildFramesAlt(1200,
             (0, 0.28, null),
             (260, 0.55, s),
             (700, 0.88, si),
@@ -121,7 +121,7 @@ public partial class HomePage : UserControl
         ));
 
         // Metals manifest: compressed, weak, overlapping - pulled by gravity
-        Animate(WmScale, ScaleTransform.ScaleXProperty, Track(1500,
+        Animate(WmScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(1500,
             (0,    0.58, null),
             (450,  0.66, si),
             (850,  0.82, si),
@@ -129,14 +129,14 @@ public partial class HomePage : UserControl
             (1320, 1.045, s),  // Compress/charge squash
             (1480, 1.0,  si)
         ));
-        Animate(WmScale, ScaleTransform.ScaleYProperty, Track(1300,
+        Animate(WmScale, ScaleTransform.ScaleYProperty, BuildFramesAlt(1300,
             (0,    1.04, null),
             (600,  1.02, si),
             (1200, 1.0,  ce)
         ));
 
         // Base blur resolves: focus on the combined form
-        Animate(WmBaseBlur, BlurEffect.RadiusProperty, Track(1500,
+        Animate(WmBaseBlur, BlurEffect.RadiusProperty, BuildFramesAlt(1500,
             (0,    7.0,  null),
             (350,  5.6,  si),
             (800,  3.2,  si),
@@ -145,14 +145,14 @@ public partial class HomePage : UserControl
         ));
 
         // Energy resolves (one-directional, very soft)
-        Animate(WmStreak, UIElement.OpacityProperty, Track(2400,
+        Animate(WmStreak, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.12, null),
             (500,  0.17, si),
             (1200, 0.13, si),
             (1900, 0.09, s),
             (2400, 0.08, null)
         ));
-        Animate(WmStreakScale, ScaleTransform.ScaleXProperty, Track(1200,
+        Animate(WmStreakScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(1200,
             (0,   0.35, null),
             (300, 0.55, si),
             (900, 1.02, ce),
@@ -160,65 +160,65 @@ public partial class HomePage : UserControl
         ));
 
         // Sheen: soft radial glow floating left→right
-        Animate(WmSheenWord, UIElement.OpacityProperty, Track(1500,
+        Animate(WmSheenWord, UIElement.OpacityProperty, BuildFramesAlt(1500,
             (0,    0.0,  null),
             (650,  0.0,  null),
             (850,  0.55, s),
             (1200, 0.25, si),
             (1450, 0.0,  s)
         ));
-        Animate(WmSheenShift, TranslateTransform.XProperty, Track(1300,
+        Animate(WmSheenShift, TranslateTransform.XProperty, BuildFramesAlt(1300,
             (0,    -0.72, null),
             (0,    -0.72, null),
             (1150,  1.28,  si)
         ));
 
         // Depth + mid + far + bevel (monolithic)
-        Animate(WmDepthDeep, UIElement.OpacityProperty, Track(2400,
+        Animate(WmDepthDeep, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1000, 0.0, null), (1750, 1.0, s)));
-        Animate(WmDepthDeepT, TranslateTransform.XProperty, Track(2400,
+        Animate(WmDepthDeepT, TranslateTransform.XProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1000, 0.0, null), (1750, 1.1, s)));
-        Animate(WmDepthDeepT, TranslateTransform.YProperty, Track(2400,
+        Animate(WmDepthDeepT, TranslateTransform.YProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1000, 0.0, null), (1750, 8.5, s)));
 
-        Animate(WmDepthMid, UIElement.OpacityProperty, Track(2400,
+        Animate(WmDepthMid, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, 0.44, s)));
-        Animate(WmDepthMidT, TranslateTransform.XProperty, Track(2400,
+        Animate(WmDepthMidT, TranslateTransform.XProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, 0.45, s)));
-        Animate(WmDepthMidT, TranslateTransform.YProperty, Track(2400,
+        Animate(WmDepthMidT, TranslateTransform.YProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, 4.0, s)));
 
-        Animate(WmDepthFar, UIElement.OpacityProperty, Track(2400,
+        Animate(WmDepthFar, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1100, 0.0, null), (1850, 0.4, s)));
-        Animate(WmDepthFarT, TranslateTransform.XProperty, Track(2400,
+        Animate(WmDepthFarT, TranslateTransform.XProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1100, 0.0, null), (1850, 2.2, s)));
-        Animate(WmDepthFarT, TranslateTransform.YProperty, Track(2400,
+        Animate(WmDepthFarT, TranslateTransform.YProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1100, 0.0, null), (1850, 13.0, s)));
 
-        Animate(WmBevel, UIElement.OpacityProperty, Track(2400,
+        Animate(WmBevel, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, 0.4, s)));
-        Animate(WmBevelT, TranslateTransform.XProperty, Track(2400,
+        Animate(WmBevelT, TranslateTransform.XProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, -0.4, s)));
-        Animate(WmBevelT, TranslateTransform.YProperty, Track(2400,
+        Animate(WmBevelT, TranslateTransform.YProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1050, 0.0, null), (1800, -1.0, s)));
 
         // Halo + soft present in final composition
-        Animate(WmHalo, UIElement.OpacityProperty, Track(2400,
+        Animate(WmHalo, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1150, 0.0, null), (1600, 0.10, si), (2100, 0.05, s)));
         // Soft fades back to 0 by 2250 ms, while halo keeps 0.05 until its loop takes over.
-        Animate(WmSoft, UIElement.OpacityProperty, Track(2400,
+        Animate(WmSoft, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1150, 0.0, null),
             (1600, 0.08, si), (2000, 0.02, si), (2250, 0.0, s)));
 
         // Chromatic ghost subtle at settle
-        Animate(WmGhostC, UIElement.OpacityProperty, Track(2400,
+        Animate(WmGhostC, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (950, 0.0, null), (1250, 0.05, si), (1650, 0.0, s)));
-        Animate(WmGhostM, UIElement.OpacityProperty, Track(2400,
+        Animate(WmGhostM, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (950, 0.0, null), (1250, 0.04, si), (1650, 0.0, s)));
 
         // === ENDLESS LIVE LOOP (breath + shimmer) ===
         // Breathing drift
-        Animate(WmDrift, TranslateTransform.XProperty, Track(6000,
+        Animate(WmDrift, TranslateTransform.XProperty, BuildFramesAlt(6000,
             (0,    0.0,   null),
             (2400, 1.2,   si),
             (4200,-0.9,   si),
@@ -226,7 +226,7 @@ public partial class HomePage : UserControl
             (6000, 0.0,   null)
         ), repeat: true, beginOffsetMs: 2000);
 
-        Animate(WmDrift, TranslateTransform.YProperty, Track(6000,
+        Animate(WmDrift, TranslateTransform.YProperty, BuildFramesAlt(6000,
             (0,    0.0,   null),
             (2600,-0.6,   si),
             (4400, 0.4,   si),
@@ -235,7 +235,7 @@ public partial class HomePage : UserControl
         ), repeat: true, beginOffsetMs: 2000);
 
         // Subtle scale breathe
-        Animate(WmScale, ScaleTransform.ScaleXProperty, Track(6000,
+        Animate(WmScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(6000,
             (0,    1.0,   null),
             (900,  1.012, si),
             (1800, 1.0,   si),
@@ -243,7 +243,7 @@ public partial class HomePage : UserControl
         ), repeat: true, beginOffsetMs: 1900);
 
         // Halo breathes
-        Animate(WmHalo, UIElement.OpacityProperty, Track(6000,
+        Animate(WmHalo, UIElement.OpacityProperty, BuildFramesAlt(6000,
             (0,     0.07, null),
             (1100,  0.12, si),
             (2300,  0.07, si),
@@ -251,7 +251,7 @@ public partial class HomePage : UserControl
         ), repeat: true, beginOffsetMs: 1900);
 
         // Sheen re-traverses every ~6s
-        Animate(WmSheenWord, UIElement.OpacityProperty, Track(6000,
+        Animate(WmSheenWord, UIElement.OpacityProperty, BuildFramesAlt(6000,
             (0,    0.0,  null),
             (900,  0.0,  null),
             (1350, 0.55, s),
@@ -263,13 +263,20 @@ public partial class HomePage : UserControl
         // The loop restarts the shift at -0.7 while the intro left it at 1.28. The jump stays
         // invisible because sheen opacity is 0 from 1450 ms, and the loop's opacity stays 0 until
         // 900 ms after its 2400 ms start.
-        Animate(WmSheenShift, TranslateTransform.XProperty, Track(6000,
+        Animate(WmSheenShift, TranslateTransform.XProperty, BuildFramesAlt(6000,
             (0,    -0.7, null),
             (900,  -0.7, null),
             (2400,  1.26, si),
             (6000, -0.7, null)
         ), repeat: true, beginOffsetMs: 2300);
     }
+
+    /// <summary>
+    /// V10's track call: StartAlt, repeating when <paramref name="repeat"/> is set, after
+    /// <paramref name="beginOffsetMs"/> ms.
+    /// </summary>
+    private static void Animate(DependencyObject target, DependencyProperty property, DoubleAnimationUsingKeyFrames animation, bool repeat = false, double beginOffsetMs = 0) =>
+        StartAlt(target, property, animation, repeat, beginOffsetMs);
 
     public void RestartWordmarkForDisplayChange()
     {

@@ -103,7 +103,7 @@ public partial class HomePage : UserControl
             double head = 0d, peak = 0d;
             if (t < 1300d)
             {
-                double z = Smooth01(Ease01(t / 1300d));
+                double z = Clamp01(Ease01(t / 1300d));
                 // The head runs from 1.2 down to 0 over the reveal. Starting above 1 keeps the
                 // soft edge fully outside the brush on the first frames.
                 head = 1.2 * (1d - z);
@@ -280,7 +280,7 @@ public partial class HomePage : UserControl
         if (_loadedStatic)
         {
             // 返回首页时不重复执行重型硬件枚举，但立即重采样实时状态。
-            SampleAsync(force: true);
+            SampleAsync(withGpu: true);
             RefreshCruise();
             return;
         }
@@ -310,7 +310,7 @@ public partial class HomePage : UserControl
         _memTotalGb = (int)Math.Round(total / 1024d);
 
         DrawGpuFallback();
-        SampleAsync(force: true);
+        SampleAsync(withGpu: true);
     }
 
     private void OnGpuSpoofChanged()

@@ -118,17 +118,17 @@ public partial class HomePage : UserControl
         var sin = new SineEase { EasingMode = EasingMode.EaseInOut };
         var sinOut = new SineEase { EasingMode = EasingMode.EaseOut };
         var cubicOut = new CubicEase { EasingMode = EasingMode.EaseOut };
-        Anim(WmFlash, UIElement.OpacityProperty, Seq(T,
+        Anim(WmFlash, UIElement.OpacityProperty, BuildStagedFrames(T,
             (0, 1, null),
             (110, 1, null),
             (300, 0.75, sin),
             (520, 0.12, sinOut),
             (700, 0, null)), false, 0, ref startDelay);
         // X and Y get the same keyframes so the flash grows evenly in both directions.
-        Anim(WmFlashS, ScaleTransform.ScaleXProperty, Seq(T, (0, 0.55, null), (120, 0.62, null), (420, 1.45, sinOut), (700, 1.6, null)), false, 0, ref startDelay);
-        Anim(WmFlashS, ScaleTransform.ScaleYProperty, Seq(T, (0, 0.55, null), (120, 0.62, null), (420, 1.45, sinOut), (700, 1.6, null)), false, 0, ref startDelay);
-        Anim(WmBaseBlur, BlurEffect.RadiusProperty, Seq(T, (0, 7.5, null), (140, 7, sin), (520, 3.2, sin), (760, 1, sin), (1050, 0, sinOut)), false, 0, ref startDelay);
-        Anim(WmSoft, UIElement.OpacityProperty, Seq(T, (0, 0.58, null), (160, 0.62, sin), (460, 0.3, sin), (720, 0, sinOut)), false, 0, ref startDelay);
+        Anim(WmFlashS, ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 0.55, null), (120, 0.62, null), (420, 1.45, sinOut), (700, 1.6, null)), false, 0, ref startDelay);
+        Anim(WmFlashS, ScaleTransform.ScaleYProperty, BuildStagedFrames(T, (0, 0.55, null), (120, 0.62, null), (420, 1.45, sinOut), (700, 1.6, null)), false, 0, ref startDelay);
+        Anim(WmBaseBlur, BlurEffect.RadiusProperty, BuildStagedFrames(T, (0, 7.5, null), (140, 7, sin), (520, 3.2, sin), (760, 1, sin), (1050, 0, sinOut)), false, 0, ref startDelay);
+        Anim(WmSoft, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0.58, null), (160, 0.62, sin), (460, 0.3, sin), (720, 0, sinOut)), false, 0, ref startDelay);
 
         for (int i = 0; i < letters.Length; i++)
         {
@@ -137,53 +137,59 @@ public partial class HomePage : UserControl
             // so the last settles at 838, well inside T.
             int appear = 130 + i * 22;
             int settle = appear + 620;
-            Anim(lifts[i], TranslateTransform.XProperty, Seq(T, (0, center, null), (appear, center, null), (settle, 0, cubicOut)), false, 0, ref startDelay);
-            Anim(scales[i], ScaleTransform.ScaleXProperty, Seq(T, (0, 0.86, null), (appear, 0.86, null), (settle, 1, cubicOut)), false, 0, ref startDelay);
-            Anim(rotates[i], RotateTransform.AngleProperty, Seq(T, (0, angles[i], null), (appear, angles[i], null), (settle, 0, cubicOut)), false, 0, ref startDelay);
+            Anim(lifts[i], TranslateTransform.XProperty, BuildStagedFrames(T, (0, center, null), (appear, center, null), (settle, 0, cubicOut)), false, 0, ref startDelay);
+            Anim(scales[i], ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 0.86, null), (appear, 0.86, null), (settle, 1, cubicOut)), false, 0, ref startDelay);
+            Anim(rotates[i], RotateTransform.AngleProperty, BuildStagedFrames(T, (0, angles[i], null), (appear, angles[i], null), (settle, 0, cubicOut)), false, 0, ref startDelay);
         }
 
         // A 1.03 pulse of the whole word, placed after the first letter settles at 750.
-        Anim(WmScale, ScaleTransform.ScaleXProperty, Seq(T, (0, 1, null), (700, 1, null), (820, 1.03, cubicOut), (940, 1, sin)), false, 0, ref startDelay);
-        Anim(WmScale, ScaleTransform.ScaleYProperty, Seq(T, (0, 1, null), (700, 1, null), (820, 1.03, cubicOut), (940, 1, sin)), false, 0, ref startDelay);
+        Anim(WmScale, ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 1, null), (700, 1, null), (820, 1.03, cubicOut), (940, 1, sin)), false, 0, ref startDelay);
+        Anim(WmScale, ScaleTransform.ScaleYProperty, BuildStagedFrames(T, (0, 1, null), (700, 1, null), (820, 1.03, cubicOut), (940, 1, sin)), false, 0, ref startDelay);
 
         // The depth layers fade in at 520, 540 and 620 and slide down by 7.6, 4.4 and 10.8, which
         // builds a stacked offset.
-        Anim(WmDepthDeep, UIElement.OpacityProperty, Seq(T, (0, 0, null), (520, 0, null), (980, 0.62, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthDeepT, TranslateTransform.XProperty, Seq(T, (0, 0, null), (520, 0, null), (980, 1.2, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthDeepT, TranslateTransform.YProperty, Seq(T, (0, 0, null), (520, 0, null), (980, 7.6, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthDeep, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (520, 0, null), (980, 0.62, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthDeepT, TranslateTransform.XProperty, BuildStagedFrames(T, (0, 0, null), (520, 0, null), (980, 1.2, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthDeepT, TranslateTransform.YProperty, BuildStagedFrames(T, (0, 0, null), (520, 0, null), (980, 7.6, sinOut)), false, 0, ref startDelay);
 
-        Anim(WmDepthMid, UIElement.OpacityProperty, Seq(T, (0, 0, null), (540, 0, null), (980, 0.48, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthMidT, TranslateTransform.XProperty, Seq(T, (0, 0, null), (540, 0, null), (980, 0.55, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthMidT, TranslateTransform.YProperty, Seq(T, (0, 0, null), (540, 0, null), (980, 4.4, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthMid, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (540, 0, null), (980, 0.48, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthMidT, TranslateTransform.XProperty, BuildStagedFrames(T, (0, 0, null), (540, 0, null), (980, 0.55, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthMidT, TranslateTransform.YProperty, BuildStagedFrames(T, (0, 0, null), (540, 0, null), (980, 4.4, sinOut)), false, 0, ref startDelay);
 
-        Anim(WmDepthFar, UIElement.OpacityProperty, Seq(T, (0, 0, null), (620, 0, null), (1060, 0.46, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthFarT, TranslateTransform.XProperty, Seq(T, (0, 0, null), (620, 0, null), (1060, 2, sinOut)), false, 0, ref startDelay);
-        Anim(WmDepthFarT, TranslateTransform.YProperty, Seq(T, (0, 0, null), (620, 0, null), (1060, 10.8, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthFar, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (620, 0, null), (1060, 0.46, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthFarT, TranslateTransform.XProperty, BuildStagedFrames(T, (0, 0, null), (620, 0, null), (1060, 2, sinOut)), false, 0, ref startDelay);
+        Anim(WmDepthFarT, TranslateTransform.YProperty, BuildStagedFrames(T, (0, 0, null), (620, 0, null), (1060, 10.8, sinOut)), false, 0, ref startDelay);
 
-        Anim(WmBevel, UIElement.OpacityProperty, Seq(T, (0, 0, null), (600, 0, null), (980, 0.18, sinOut)), false, 0, ref startDelay);
-        Anim(WmBevelT, TranslateTransform.XProperty, Seq(T, (0, 0, null), (600, 0, null), (980, -0.35, sinOut)), false, 0, ref startDelay);
-        Anim(WmBevelT, TranslateTransform.YProperty, Seq(T, (0, 0, null), (600, 0, null), (980, -0.9, sinOut)), false, 0, ref startDelay);
+        Anim(WmBevel, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (600, 0, null), (980, 0.18, sinOut)), false, 0, ref startDelay);
+        Anim(WmBevelT, TranslateTransform.XProperty, BuildStagedFrames(T, (0, 0, null), (600, 0, null), (980, -0.35, sinOut)), false, 0, ref startDelay);
+        Anim(WmBevelT, TranslateTransform.YProperty, BuildStagedFrames(T, (0, 0, null), (600, 0, null), (980, -0.9, sinOut)), false, 0, ref startDelay);
 
-        Anim(WmHalo, UIElement.OpacityProperty, Seq(T, (0, 0.4, null), (420, 0.44, sin), (900, 0.24, sin), (1400, 0.15, sinOut)), false, 0, ref startDelay);
-        Anim(WmReflection, UIElement.OpacityProperty, Seq(T, (0, 0.17, null), (240, 0.22, sin), (620, 0.27, sin), (1100, 0.16, sin), (1500, 0.12, sinOut)), false, 0, ref startDelay);
-        Anim(WmStreak, UIElement.OpacityProperty, Seq(T, (0, 0, null), (420, 0, null), (560, 0.55, sinOut), (780, 0.30, sin), (1050, 0, sinOut)), false, 0, ref startDelay);
-        Anim(WmStreakScale, ScaleTransform.ScaleXProperty, Seq(T, (0, 0.06, null), (420, 0.06, null), (900, 1.26, sin), (1100, 1.32, null)), false, 0, ref startDelay);
-        Anim(WmSpark, UIElement.OpacityProperty, Seq(T, (0, 0, null), (700, 0, null), (840, 0.95, sinOut), (1100, 0.78, sin), (1500, 0.66, sin)), false, 0, ref startDelay);
-        Anim(WmSparkS, ScaleTransform.ScaleXProperty, Seq(T, (0, 0.2, null), (700, 0.2, null), (860, 1.18, cubicOut), (980, 1, sin)), false, 0, ref startDelay);
-        Anim(WmSparkS, ScaleTransform.ScaleYProperty, Seq(T, (0, 0.2, null), (700, 0.2, null), (860, 1.18, cubicOut), (980, 1, sin)), false, 0, ref startDelay);
+        Anim(WmHalo, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0.4, null), (420, 0.44, sin), (900, 0.24, sin), (1400, 0.15, sinOut)), false, 0, ref startDelay);
+        Anim(WmReflection, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0.17, null), (240, 0.22, sin), (620, 0.27, sin), (1100, 0.16, sin), (1500, 0.12, sinOut)), false, 0, ref startDelay);
+        Anim(WmStreak, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (420, 0, null), (560, 0.55, sinOut), (780, 0.30, sin), (1050, 0, sinOut)), false, 0, ref startDelay);
+        Anim(WmStreakScale, ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 0.06, null), (420, 0.06, null), (900, 1.26, sin), (1100, 1.32, null)), false, 0, ref startDelay);
+        Anim(WmSpark, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (700, 0, null), (840, 0.95, sinOut), (1100, 0.78, sin), (1500, 0.66, sin)), false, 0, ref startDelay);
+        Anim(WmSparkS, ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 0.2, null), (700, 0.2, null), (860, 1.18, cubicOut), (980, 1, sin)), false, 0, ref startDelay);
+        Anim(WmSparkS, ScaleTransform.ScaleYProperty, BuildStagedFrames(T, (0, 0.2, null), (700, 0.2, null), (860, 1.18, cubicOut), (980, 1, sin)), false, 0, ref startDelay);
         // The second spark turns -360, the opposite way to this one.
-        Anim(WmSparkR, RotateTransform.AngleProperty, Seq(T, (0, 0, null), (700, 0, null), (1400, 360, sinOut)), false, 0, ref startDelay);
+        Anim(WmSparkR, RotateTransform.AngleProperty, BuildStagedFrames(T, (0, 0, null), (700, 0, null), (1400, 360, sinOut)), false, 0, ref startDelay);
 
-        Anim(WmSpark2, UIElement.OpacityProperty, Seq(T, (0, 0, null), (940, 0, null), (1060, 0.9, sinOut), (1400, 0.55, sin)), false, 0, ref startDelay);
-        Anim(WmSpark2S, ScaleTransform.ScaleXProperty, Seq(T, (0, 0.2, null), (940, 0.2, null), (1100, 1, cubicOut)), false, 0, ref startDelay);
-        Anim(WmSpark2S, ScaleTransform.ScaleYProperty, Seq(T, (0, 0.2, null), (940, 0.2, null), (1100, 1, cubicOut)), false, 0, ref startDelay);
-        Anim(WmSpark2R, RotateTransform.AngleProperty, Seq(T, (0, 0, null), (940, 0, null), (1560, -360, sinOut)), false, 0, ref startDelay);
+        Anim(WmSpark2, UIElement.OpacityProperty, BuildStagedFrames(T, (0, 0, null), (940, 0, null), (1060, 0.9, sinOut), (1400, 0.55, sin)), false, 0, ref startDelay);
+        Anim(WmSpark2S, ScaleTransform.ScaleXProperty, BuildStagedFrames(T, (0, 0.2, null), (940, 0.2, null), (1100, 1, cubicOut)), false, 0, ref startDelay);
+        Anim(WmSpark2S, ScaleTransform.ScaleYProperty, BuildStagedFrames(T, (0, 0.2, null), (940, 0.2, null), (1100, 1, cubicOut)), false, 0, ref startDelay);
+        Anim(WmSpark2R, RotateTransform.AngleProperty, BuildStagedFrames(T, (0, 0, null), (940, 0, null), (1560, -360, sinOut)), false, 0, ref startDelay);
 
         // These four share a 6000 cycle and take different trailing arguments from the one-shot
         // intro calls above.
-        Anim(WmDrift, TranslateTransform.XProperty, Seq(6000, (0, 0, null), (2500, 2.1, sin), (4100, -1.7, sin), (5600, 0.9, sin), (6000, 0, null)), true, 1750, ref startDelay);
-        Anim(WmDrift, TranslateTransform.YProperty, Seq(6000, (0, 0, null), (2800, -1.1, sin), (4400, 0.8, sin), (5800, -0.4, sin), (6000, 0, null)), true, 1750, ref startDelay);
-        Anim(WmSheenWord, UIElement.OpacityProperty, Seq(6000, (0, 0, null), (1600, 0, null), (1900, 0.78, sinOut), (2800, 0.55, sin), (3400, 0, sin), (6000, 0, null)), true, 1750, ref startDelay);
-        Anim(WmSheenShift, TranslateTransform.XProperty, Seq(6000, (0, -0.7, null), (1600, -0.7, null), (3100, 1.28, sin), (6000, -0.7, null)), true, 1750, ref startDelay);
+        Anim(WmDrift, TranslateTransform.XProperty, BuildStagedFrames(6000, (0, 0, null), (2500, 2.1, sin), (4100, -1.7, sin), (5600, 0.9, sin), (6000, 0, null)), true, 1750, ref startDelay);
+        Anim(WmDrift, TranslateTransform.YProperty, BuildStagedFrames(6000, (0, 0, null), (2800, -1.1, sin), (4400, 0.8, sin), (5800, -0.4, sin), (6000, 0, null)), true, 1750, ref startDelay);
+        Anim(WmSheenWord, UIElement.OpacityProperty, BuildStagedFrames(6000, (0, 0, null), (1600, 0, null), (1900, 0.78, sinOut), (2800, 0.55, sin), (3400, 0, sin), (6000, 0, null)), true, 1750, ref startDelay);
+        Anim(WmSheenShift, TranslateTransform.XProperty, BuildStagedFrames(6000, (0, -0.7, null), (1600, -0.7, null), (3100, 1.28, sin), (6000, -0.7, null)), true, 1750, ref startDelay);
     }
+
+    /// <summary>
+    /// V3's track call: StartStaged with the caller's OBTETEC_WM_DELAY start delay.
+    /// </summary>
+    private static void Anim(DependencyObject target, DependencyProperty property, DoubleAnimationUsingKeyFrames animation, bool forever, double beginMs, ref TimeSpan startDelay) =>
+        StartStaged(target, property, animation, startDelay, forever, beginMs);
 }

@@ -131,8 +131,8 @@ public partial class HomePage : UserControl
         else if (_homeVariant == "F") ApplyConsoleStripVariant();
         else if (_homeVariant == "G") ApplySplitWorkbenchVariant();
         else if (_homeVariant == "H") ApplyGalleryVariant();
-        else if (_homeVariant == "I") ApplyTriptychVariant(galaxy: false);
-        else if (_homeVariant == "J") ApplyTriptychVariant(galaxy: true);
+        else if (_homeVariant == "I") ApplyTriptychVariant(narrow: false);
+        else if (_homeVariant == "J") ApplyTriptychVariant(narrow: true);
         else if (_homeVariant == "K") ApplyInstrumentFirstVariant();
         BuildWidgets();
         WidgetStack.SizeChanged += OnWidgetStackSizeChanged;
@@ -160,7 +160,7 @@ public partial class HomePage : UserControl
             var gpuAt = mark.Elapsed.TotalMilliseconds;
             // The heavy sample runs only every third tick (ticks 3, 6, 9, about every 3 s) and
             // never while a fullscreen game is running.
-            SampleAsync(heavy: _tick % 3 == 0 && !game);
+            SampleAsync(withGpu: _tick % 3 == 0 && !game);
             RefreshCruise();
             var cruiseAt = mark.Elapsed.TotalMilliseconds;
             RefreshWidgetsLive(false);
