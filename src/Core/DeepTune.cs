@@ -300,6 +300,14 @@ namespace Obtetec.Core
             var disabled = LoadDisabled();
             foreach (var item in list)
                 item.Enabled = !disabled.ContainsKey(item.Source + "|" + item.Name);
+            // 被禁用的项已从 Run 键移走，从备份里列出来，才能一键恢复
+            foreach (var (token, command) in disabled)
+            {
+                var source = token.Split('|', 2)[0];
+                if (list.Any(i => i.Source + "|" + i.Name == token)) continue;
+                list.Add(new StartupItem { Name = token[(source.Length + 1)..], Command = command, Source = source, Hive = source, Enabled = false,
+                    Path = source == "HKLM" ? @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run" : @"Software\Microsoft\Windows\CurrentVersion\Run" });
+            }
             return list;
         }
 

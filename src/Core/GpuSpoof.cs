@@ -1,12 +1,17 @@
+using System.IO;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Win32;
 
 namespace Obtetec.Core;
 
 /// <summary>
 /// 显卡伪装：列出本机显示适配器及其当前显示名。List only reads; it never throws and gives an
-/// empty list where WMI or the registry cannot be read.
+/// empty list where WMI or the registry cannot be read. Apply renames one adapter by writing its
+/// device FriendlyName (the shown name) and keeps its DriverDesc, so List still tells a renamed
+/// adapter by the two differing; Restore puts back exactly the FriendlyName Apply found.
 /// </summary>
 public static class GpuSpoof
 {
@@ -73,6 +78,150 @@ public static class GpuSpoof
             list.Insert(0, primary);
         }
         return list;
+    }
+
+    /// <summary>
+    /// Makes name the adapter's shown name by writing its device FriendlyName; DriverDesc stays.
+    /// A backup of the instance's DeviceDesc, FriendlyName and class-key DriverDesc is saved
+    /// first, and nothing is written when that fails. Raises Changed on success. The name goes
+    /// through SetupAPI, as the device's Enum key itself is writable only by SYSTEM.
+    /// </summary>
+    public static bool Apply(GpuAdapter adapter, string name, out string message)
+    {
+        name = name.Trim();
+        if (name.Length == 0) { message = "请先填写新的显示名。"; return false; }
+        if (string.IsNullOrEmpty(adapter.InstanceId)) { message = "读不到这块显卡的设备实例路径，无法伪装。"; return false; }
+        try
+        {
+            using (var device = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + adapter.InstanceId))
+            using (var cls = string.IsNullOrEmpty(adapter.DeviceKey) ? null : Registry.LocalMachine.OpenSubKey(adapter.DeviceKey))
+            {
+                SaveBackup(new GpuBackup
+                {
+                    InstanceId = adapter.InstanceId,
+                    DeviceDesc = device?.GetValue("DeviceDesc") as string,
+                    FriendlyName = device?.GetValue("FriendlyName") as string,
+                    ClassKey = adapter.DeviceKey,
+                    DriverDesc = cls?.GetValue("DriverDesc") as string,
+                    AppliedName = name,
+                    OriginalName = adapter.LiveName,
+                    Time = DateTime.Now,
+                });
+            }
+            SetFriendlyName(adapter.InstanceId, name);
+        }
+        catch (Exception ex)
+        {
+            message = "伪装失败：" + ex.Message;
+            return false;
+        }
+        Changed?.Invoke();
+        message = "已把显示名改为「" + name + "」，原名已备份，可随时还原。";
+        return true;
+    }
+
+    /// <summary>
+    /// Writes back the FriendlyName the instance's backup holds (deleting it where the device had
+    /// none), then drops that backup and raises Changed. False, with nothing written, when the
+    /// instance has no backup.
+    /// </summary>
+    public static bool Restore(string instanceId, out string message)
+    {
+        var backup = Backup(instanceId);
+        if (backup == null) { message = "这块显卡没有伪装备份，无需还原。"; return false; }
+        try
+        {
+            SetFriendlyName(instanceId, backup.FriendlyName);
+            var all = LoadBackups();
+            all.RemoveAll(b => SameInstance(b, instanceId));
+            WriteBackups(all);
+        }
+        catch (Exception ex)
+        {
+            message = "还原失败：" + ex.Message;
+            return false;
+        }
+        Changed?.Invoke();
+        message = "已还原为「" + backup.OriginalName + "」。";
+        return true;
+    }
+
+    private static string BackupFile => Path.Combine(AppPaths.Root, "gpu-spoof-backup.json");
+
+    /// <summary>The saved backup of one device instance (matched case-insensitively), else null.</summary>
+    public static GpuBackup? Backup(string instanceId) => LoadBackups().FirstOrDefault(b => SameInstance(b, instanceId));
+
+    /// <summary>
+    /// Stores backup for its instance. An instance that already has one keeps its first original
+    /// values, so renaming twice still restores the real name; only AppliedName and Time move on.
+    /// Throws when the file cannot be written.
+    /// </summary>
+    public static void SaveBackup(GpuBackup backup)
+    {
+        var all = LoadBackups();
+        var kept = all.FirstOrDefault(b => SameInstance(b, backup.InstanceId));
+        if (kept == null) all.Add(backup);
+        else
+        {
+            kept.AppliedName = backup.AppliedName;
+            kept.Time = backup.Time;
+        }
+        WriteBackups(all);
+    }
+
+    private static bool SameInstance(GpuBackup b, string instanceId) => string.Equals(b.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A missing or unreadable file reads as no backups.</summary>
+    private static List<GpuBackup> LoadBackups()
+    {
+        try { return File.Exists(BackupFile) ? JsonSerializer.Deserialize<List<GpuBackup>>(File.ReadAllText(BackupFile)) ?? [] : []; }
+        catch { return []; }
+    }
+
+    private static void WriteBackups(List<GpuBackup> all)
+    {
+        Directory.CreateDirectory(AppPaths.Root);
+        File.WriteAllText(BackupFile, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SP_DEVINFO_DATA
+    {
+        public int cbSize;
+        public Guid ClassGuid;
+        public int DevInst;
+        public IntPtr Reserved;
+    }
+
+    private const int SPDRP_FRIENDLYNAME = 0x0C;
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    private static extern IntPtr SetupDiCreateDeviceInfoList(IntPtr classGuid, IntPtr hwndParent);
+
+    [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool SetupDiOpenDeviceInfo(IntPtr set, string instanceId, IntPtr hwndParent, int flags, ref SP_DEVINFO_DATA data);
+
+    [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool SetupDiSetDeviceRegistryProperty(IntPtr set, ref SP_DEVINFO_DATA data, int property, byte[]? buffer, int size);
+
+    [DllImport("setupapi.dll", SetLastError = true)]
+    private static extern bool SetupDiDestroyDeviceInfoList(IntPtr set);
+
+    /// <summary>Sets the device's FriendlyName, or deletes it when name is null. Throws on failure.</summary>
+    private static void SetFriendlyName(string instanceId, string? name)
+    {
+        var set = SetupDiCreateDeviceInfoList(IntPtr.Zero, IntPtr.Zero);
+        if (set == new IntPtr(-1)) throw new System.ComponentModel.Win32Exception();
+        try
+        {
+            var data = new SP_DEVINFO_DATA { cbSize = Marshal.SizeOf<SP_DEVINFO_DATA>() };
+            if (!SetupDiOpenDeviceInfo(set, instanceId, IntPtr.Zero, 0, ref data))
+                throw new System.ComponentModel.Win32Exception();
+            var bytes = name == null ? null : Encoding.Unicode.GetBytes(name + "\0");
+            if (!SetupDiSetDeviceRegistryProperty(set, ref data, SPDRP_FRIENDLYNAME, bytes, bytes?.Length ?? 0))
+                throw new System.ComponentModel.Win32Exception();
+        }
+        finally { SetupDiDestroyDeviceInfoList(set); }
     }
 
     /// <summary>The PCI vendor id names the three GPU makers; anything else keeps WMI's text.</summary>
