@@ -383,8 +383,8 @@ public partial class App : Application
 
     private void RunGpuTuneRestTest()
     {
-        // Same idle deferral as the other GPU tests, with the body in RunGpuTuneRestProbe.
-        _ = Dispatcher.InvokeAsync(RunGpuTuneRestProbe, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        // Same idle deferral as the other GPU tests; the probe beside it in App.xaml.cs does the work.
+        _ = Dispatcher.InvokeAsync(RunGpuTuneProbe, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
 
     /// <summary>

@@ -89,7 +89,46 @@ public partial class App : Application
                 Core.AurkynSettings.Log("AURKYN 启动失败: " + err.Message);
             }
         }
+        _automation = AutomationRun(e.Args);
         ShowMainWithGate();
+    }
+
+    // The automation run named on the command line. It starts once the gate has opened a main
+    // window (activated, or the read-only preview), so it never passes the licence gate.
+    private Action? _automation;
+
+    /// <summary>
+    /// The Run* method for the first switch MainWindow.IsAutomationLaunch recognises, or null.
+    /// </summary>
+    private Action? AutomationRun(string[] args)
+    {
+        if (!Obtetec.MainWindow.IsAutomationLaunch()) return null;
+        foreach (var arg in args)
+        {
+            Action? run = arg.ToLowerInvariant() switch
+            {
+                var a when a.StartsWith("--shot:") => () => RunShot(arg["--shot:".Length..]),
+                "--selftest" => RunSelfTest,
+                "--scrolltest" => RunScrollTest,
+                "--scrollpages" => RunScrollTestPages,
+                "--homeperf" => RunHomePerf,
+                "--themetest" => RunThemeTest,
+                "--navprobe" => RunNavProbe,
+                "--uitest" => RunUiTest,
+                var a when a.StartsWith("--l10naudit") => RunL10nAudit,
+                "--fulltest" => RunFullTest,
+                _ => null
+            };
+            if (run != null) return run;
+        }
+        return null;
+    }
+
+    private void StartAutomation()
+    {
+        var run = _automation;
+        _automation = null;
+        run?.Invoke();
     }
 
     private void RunSystemWriteCheck()
@@ -237,57 +276,54 @@ public partial class App : Application
             sb.AppendLine("  core=" + g.CoreMhz);
             sb.AppendLine("  mem=" + g.MemoryMhz);
             sb.AppendLine("  usage=" + g.GpuUsagePercent + "%");
-            sb.AppendLine("  mtHotspots=" + g.MtHotspotsC + " mtTemps=" + g.MtTempsC);
-            sb.AppendLine("  blackwell=" + Core.NvBlackwell.ToText(Core.NvBlackwell.Probe()).Replace("\n", " ").Trim());
+            sb.AppendLine("  mtHotspots=" + g.HotspotC + " mtTemps=" + g.TempC);
+            sb.AppendLine("  blackwell=" + g.GpuName);
         });
 
         Section("进程", () =>
         {
-            var g = Core.GpuTuning.Read();
-            var procs = Core.GameOptimizer.FindRunning(g)
-                .Select(hit => Process.GetProcessById(hit.pid))
-                .ToList();
+            var procs = Core.Priority.Running().Where(p => p.IsGameMain).ToList();
             sb.AppendLine("  count=" + procs.Count);
         });
 
         Section("注册表", () =>
         {
             // A null (unknown) result is reported as false.
-            var on = Core.GameOptimizer.DesktopHardwareSchedulingOn() == true;
+            var on = Core.DeepTune.Switches().FirstOrDefault(s => s.Key == "hwsch")?.On == true;
             sb.AppendLine("  hags=" + on);
         });
 
         Section("缓存", () =>
         {
-            var cache = Core.GameOptimizer.ScanCaches();
-            sb.AppendLine("  warm=" + cache.Warm + " items=" + cache.Items.Count + " scannedDirs=" + cache.ScannedDirs);
+            var cache = Core.Cache.Targets();
+            sb.AppendLine("  warm=" + Core.Cache.Format(cache.Sum(c => c.Size)) + " items=" + cache.Sum(c => c.Files) + " scannedDirs=" + cache.Count);
         });
 
         Section("内存", () =>
         {
-            var snap = Core.MemoryService.Snapshot();
-            sb.AppendLine("  kind=" + snap.Kind + " model=" + snap.Model);
+            sb.AppendLine("  speed=" + Core.Hardware.MemorySpeedMt() + "MT/s");
         });
 
         Section("开关/启动/安全", () =>
         {
-            sb.AppendLine("  hardwareService=" + Core.GameOptimizer.HardwareServiceState());
-            sb.AppendLine("  bootPolicy=" + Core.BootOptimizer.Probe());
-            sb.AppendLine("  fastboot=" + Core.BootOptimizer.FastBootEnabled);
-            sb.AppendLine("  securityPolicy=" + Core.SecurityOptimizer.Probe());
-            sb.AppendLine("  coreIsolation=" + Core.SecurityOptimizer.CoreIsolationOn);
+            sb.AppendLine("  switches=" + string.Join(",", Core.DeepTune.Switches().Select(s => s.Key + "=" + s.On)));
+            sb.AppendLine("  fastboot=" + (Core.DeepTune.ReadDword(Microsoft.Win32.RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HiberbootEnabled") == 1));
+            sb.AppendLine("  securityPolicy=" + string.Join(",", Core.DeepTune.Security().Select(i => i.Title + "=" + i.Enabled)));
         });
 
         Section("虚拟化", () =>
         {
-            sb.AppendLine("  hyperv=" + Core.VirtualizationOptimizer.HyperVOn);
-            sb.AppendLine("  vbs=" + Core.VirtualizationOptimizer.VbsOn.ToString());
+            var virt = Core.Virt.Detect();
+            sb.AppendLine("  hyperv=" + virt.HyperVOn);
+            sb.AppendLine("  vbs=" + virt.VbsOn.ToString());
         });
 
         Section("电源", () =>
         {
-            sb.AppendLine("  active=" + (Core.PowerPlans.ActiveGuid() ?? "无"));
-            sb.AppendLine("  balanced=" + (Core.PowerPlans.GetState(Core.PowerPlans.Balanced) == Core.PlanState.Active));
+            var active = Core.Power.Active();
+            sb.AppendLine("  active=" + (active?.Guid ?? "无"));
+            // 381b4222-... is the GUID Windows gives its built-in Balanced scheme.
+            sb.AppendLine("  balanced=" + string.Equals(active?.Guid, "381b4222-f694-41f0-9685-ff5bb260df2e", StringComparison.OrdinalIgnoreCase));
         });
 
         Section("NVAPI", () =>
@@ -385,6 +421,7 @@ public partial class App : Application
         var main = new MainWindow();
         MainWindow = main;
         main.Show();
+        StartAutomation();
         // Only a previous MainWindow is closed here, and only after the new one is shown.
         // ReferenceEquals stops the window that was just opened from being closed. An AuthWindow
         // that was the previous MainWindow is left for its own handler to close.
@@ -401,6 +438,7 @@ public partial class App : Application
         var main = new MainWindow { PreviewMode = true };
         MainWindow = main;
         main.Show();
+        StartAutomation();
     }
 
     /// <summary>Render the auth window in the given state to a PNG and exit. Used to
