@@ -100,7 +100,7 @@ public static class AurkynDisplay
     public static void Current(string dev, out int w, out int h, out int hz)
     {
         w = h = hz = 0;
-        var mode = AurkynNative.DevMode.Create();
+        var mode = AurkynNative.NewDevMode();
         try
         {
             if (!AurkynNative.EnumDisplaySettings(Device(dev), AurkynNative.EnumCurrentSettings, ref mode)) return;
@@ -113,14 +113,14 @@ public static class AurkynDisplay
 
     private static string? Device(string? dev) => string.IsNullOrWhiteSpace(dev) ? null : dev;
 
-    private static List<AurkynNative.DevMode> Modes(string? dev)
+    private static List<DisplayAudit.DevMode> Modes(string? dev)
     {
-        var list = new List<AurkynNative.DevMode>();
+        var list = new List<DisplayAudit.DevMode>();
         try
         {
             for (int i = 0; ; i++)
             {
-                var mode = AurkynNative.DevMode.Create();
+                var mode = AurkynNative.NewDevMode();
                 if (!AurkynNative.EnumDisplaySettings(Device(dev), i, ref mode)) break;
                 list.Add(mode);
             }

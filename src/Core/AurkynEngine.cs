@@ -183,7 +183,7 @@ public sealed class AurkynEngine
     private bool SetMode(string dev, int w, int h, int hz)
     {
         var device = Device(dev);
-        var mode = AurkynNative.DevMode.Create();
+        var mode = AurkynNative.NewDevMode();
         if (!AurkynNative.EnumDisplaySettings(device, AurkynNative.EnumCurrentSettings, ref mode))
         {
             Note("读取当前显示模式失败");
@@ -192,7 +192,7 @@ public sealed class AurkynEngine
         if (hz <= 0)
         {
             var rates = AurkynDisplay.RefreshRates(dev, w, h);
-            var saved = AurkynNative.DevMode.Create();
+            var saved = AurkynNative.NewDevMode();
             int system = AurkynNative.EnumDisplaySettings(device, AurkynNative.EnumRegistrySettings, ref saved) ? (int)saved.DisplayFrequency : 0;
             hz = rates.Contains(system) ? system : rates.FirstOrDefault();
         }

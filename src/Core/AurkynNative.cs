@@ -25,44 +25,9 @@ public static class AurkynNative
     private const uint PrimaryDeviceFlag = 0x00000004;
 
     /// <summary>
-    /// The wide-character DEVMODE for displays. Size must hold the marshalled size before a call.
+    /// A display DEVMODE (the one DisplayAudit declares) with its Size set, ready for a call.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct DevMode
-    {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
-        public ushort SpecVersion;
-        public ushort DriverVersion;
-        public ushort Size;
-        public ushort DriverExtra;
-        public uint Fields;
-        public int PositionX;
-        public int PositionY;
-        public uint DisplayOrientation;
-        public uint DisplayFixedOutput;
-        public short Color;
-        public short Duplex;
-        public short YResolution;
-        public short TTOption;
-        public short Collate;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string FormName;
-        public ushort LogPixels;
-        public uint BitsPerPel;
-        public uint PelsWidth;
-        public uint PelsHeight;
-        public uint DisplayFlags;
-        public uint DisplayFrequency;
-        public uint IcmMethod;
-        public uint IcmIntent;
-        public uint MediaType;
-        public uint DitherType;
-        public uint Reserved1;
-        public uint Reserved2;
-        public uint PanningWidth;
-        public uint PanningHeight;
-
-        public static DevMode Create() => new() { Size = (ushort)Marshal.SizeOf<DevMode>() };
-    }
+    internal static DisplayAudit.DevMode NewDevMode() => new() { Size = (ushort)Marshal.SizeOf<DisplayAudit.DevMode>() };
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct DisplayDevice
@@ -82,13 +47,13 @@ public static class AurkynNative
     private static extern bool EnumDisplayDevices(string? device, uint index, ref DisplayDevice info, uint flags);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    public static extern bool EnumDisplaySettings(string? deviceName, int modeNum, ref DevMode devMode);
+    internal static extern bool EnumDisplaySettings(string? deviceName, int modeNum, ref DisplayAudit.DevMode devMode);
 
     /// <summary>
     /// A null mode with flags 0 returns the device to the mode saved in the registry.
     /// </summary>
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    public static extern int ChangeDisplaySettingsEx(string? deviceName, ref DevMode devMode, nint hwnd, uint flags, nint param);
+    internal static extern int ChangeDisplaySettingsEx(string? deviceName, ref DisplayAudit.DevMode devMode, nint hwnd, uint flags, nint param);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "ChangeDisplaySettingsExW")]
     public static extern int ChangeDisplaySettingsExReset(string? deviceName, nint devMode, nint hwnd, uint flags, nint param);

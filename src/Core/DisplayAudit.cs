@@ -34,7 +34,7 @@ public static class DisplayAudit
     /// marshalled size before the call.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DevMode
+    internal struct DevMode
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
         public ushort SpecVersion;

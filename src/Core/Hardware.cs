@@ -137,10 +137,10 @@ public static class Hardware
     {
         try
         {
-            var m = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
-            if (!GlobalMemoryStatusEx(ref m)) return (0, 0, 0);
-            long total = (long)(m.TotalPhys / (1024 * 1024));
-            long used = (long)((m.TotalPhys - m.AvailPhys) / (1024 * 1024));
+            var m = new ProcessTuner.MemoryStatusEx { Length = (uint)Marshal.SizeOf<ProcessTuner.MemoryStatusEx>() };
+            if (!ProcessTuner.GlobalMemoryStatusEx(ref m)) return (0, 0, 0);
+            long total = (long)(m.TotalPhysical / (1024 * 1024));
+            long used = (long)((m.TotalPhysical - m.AvailablePhysical) / (1024 * 1024));
             return (total, used, (int)m.MemoryLoad);
         }
         catch { return (0, 0, 0); }
@@ -395,13 +395,6 @@ public static class Hardware
         public uint Number, MaxMhz, CurrentMhz, MhzLimit, MaxIdleState, CurrentIdleState;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatusEx
-    {
-        public uint Length, MemoryLoad;
-        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
-    }
-
     /// <summary>PDH_FMT_COUNTERVALUE with the double member of its union.</summary>
     [StructLayout(LayoutKind.Sequential)]
     private struct CounterValue
@@ -420,9 +413,6 @@ public static class Hardware
 
     [DllImport("kernel32.dll")]
     private static extern bool GetSystemTimes(out long idle, out long kernel, out long user);
-
-    [DllImport("kernel32.dll")]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
 
     [DllImport("powrprof.dll")]
     private static extern uint CallNtPowerInformation(int level, nint input, int inputLength,

@@ -31,7 +31,7 @@ public static class ProcessTuner
     [DllImport("gdi32.dll")] private static extern int D3DKMTGetProcessSchedulingPriorityClass(nint handle, out int priority);
     [DllImport("gdi32.dll")] private static extern int D3DKMTSetProcessSchedulingPriorityClass(nint handle, int priority);
     [DllImport("psapi.dll")] private static extern bool EmptyWorkingSet(nint handle);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
+    [DllImport("kernel32.dll", SetLastError = true)] internal static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
     [DllImport("kernel32.dll")] private static extern bool SetPriorityClass(nint handle, int cls);
     [DllImport("kernel32.dll")] private static extern bool SetProcessAffinityMask(nint handle, nuint mask);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern int GetLogicalProcessorInformation(nint buffer, ref uint length);
@@ -485,7 +485,7 @@ public static class ProcessTuner
     private struct MemoryPriorityInfo { public uint MemoryPriority; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatusEx
+    internal struct MemoryStatusEx
     {
         public uint Length, MemoryLoad;
         public ulong TotalPhysical, AvailablePhysical, TotalPageFile, AvailablePageFile, TotalVirtual, AvailableVirtual, AvailableExtendedVirtual;
