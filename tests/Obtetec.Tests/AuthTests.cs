@@ -20,14 +20,6 @@ public class AuthTests : TempDataTest, IDisposable
         base.Dispose();
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task TheServiceRefusesLoginAndRegistrationWithItsMessageAndNobodyIsSignedIn()

@@ -14,14 +14,6 @@ public class CompanionServerTests : TempDataTest
 {
     private static readonly HttpClient Http = new(new SocketsHttpHandler { UseProxy = false });
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>Starts the server the way CompanionPage does: port and token from companion.json.</summary>
     private static CompanionServer StartFromPrefs(int port)

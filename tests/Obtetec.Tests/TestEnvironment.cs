@@ -22,6 +22,16 @@ public abstract class TempDataTest : IDisposable
         Environment.SetEnvironmentVariable("OBTETEC_DATA_DIR", Path.Combine(Dir, "Obtetec"));
     }
 
+    /// <summary>A loopback port that was free a moment ago, for a server a test starts.</summary>
+    protected static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);

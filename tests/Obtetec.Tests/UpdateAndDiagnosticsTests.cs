@@ -224,14 +224,6 @@ public class UpdateAndDiagnosticsTests : TempDataTest, IDisposable
         Environment.SetEnvironmentVariable(name, value);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     private byte[] PublishInstaller(string name, int size)
     {
