@@ -25,14 +25,21 @@ public partial class App : Application
             Shutdown(r.Ok ? 0 : 2);
             return;
         }
-        // A second launch only hands focus to the running copy and exits with 0. It returns before
-        // any watcher or exception handler is set up.
+        // A second launch only asks the running copy to show itself and exits with 0. It returns
+        // before any watcher or exception handler is set up.
         if (!Core.SingleInstance.TryAcquire())
         {
             Core.SingleInstance.ActivateExisting();
             Shutdown(0);
             return;
         }
+        // A later launch signals this copy: the main window comes back from the tray or from behind
+        // other windows (before it exists, the sign-in window comes forward).
+        Core.SingleInstance.ListenForShow(() => Dispatcher.InvokeAsync(() =>
+        {
+            if (MainWindow is MainWindow main) main.RestoreFromTray();
+            else MainWindow?.Activate();
+        }));
         Core.StorageJanitor.Start();
         // Both handlers are attached before the rest of startup, so a throw from later
         // initialisation still reaches Log. A non-Exception object thrown across the domain
@@ -582,12 +589,16 @@ public partial class App : Application
                 // ACPI sensor is present. A true result means this instance opens no window.
                 if (Core.Admin.RelaunchElevated()) return;
             }
+            // The gate is the only window while it is shown, so its closing must not end the
+            // application; the last-window rule applies again once it is closed.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var gate = new Views.StartupGate { };
             if (gate.ShowDialog() == true)
             {
                 if (gate.Remember) Core.AppPrefs.SetElevateAlways(true);
                 if (Core.Admin.RelaunchElevated()) return;
             }
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             // Every path that does not return ends in read-only mode. This covers a declined gate
             // and a relaunch that failed.
             Core.Admin.BrowseOnly = true;

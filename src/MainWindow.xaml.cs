@@ -228,7 +228,7 @@ namespace Obtetec
             // the splash, the home page is selected at once and the startup layer is hidden.
             bool animate = !IsAutomationLaunch()
                 && !File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Obtetec", "nosplash.on"));
-            if (!animate) Nav0.IsChecked = true;
+            if (!animate) GoTo(0);
             // Browse-only ribbon.
             BrowseBar.Visibility = Admin.BrowseOnly ? Visibility.Visible : Visibility.Collapsed;
             // The rail starts compact and widens only on hover.
@@ -720,7 +720,9 @@ namespace Obtetec
             if (_closeWithoutPrompt) return;
             if (_exitForReal) return;
             var mode = ClosePrefs.Load();
-            if (mode == "exit") { _exitForReal = true; return; }  // X == real exit
+            // X == real exit, as the prompt's "退出": a never-shown hosted AuthWindow would keep
+            // the last-window shutdown from happening.
+            if (mode == "exit") { e.Cancel = true; ExitForReal(); return; }
             if (mode == "tray") { e.Cancel = true; HideToTray(); return; }
             // "ask": cancel the close and show a themed 3-option dialog.
             e.Cancel = true;
@@ -1237,7 +1239,7 @@ namespace Obtetec
             // the splash may end during the wait.
             if (_startupFinished) return;
             // The home page must exist before PrepareStartup looks for its AuroraFrame.
-            if (!_pages.ContainsKey(0)) Nav0.IsChecked = true;
+            if (!_pages.ContainsKey(0)) GoTo(0);
             await Dispatcher.Yield(DispatcherPriority.Background);
             if (_startupFinished) return;
             // The probes start before the animation, on below-normal threads, so they overlap the

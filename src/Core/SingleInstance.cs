@@ -1,5 +1,6 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace Obtetec.Core;
 
@@ -9,6 +10,7 @@ namespace Obtetec.Core;
 public static class SingleInstance
 {
     private const string MutexName = @"Local\Obtetec.SingleInstance";
+    private const string ShowEventName = @"Local\Obtetec.SingleInstance.Show";
     private static Mutex? _mutex;
 
     /// <summary>
@@ -17,7 +19,11 @@ public static class SingleInstance
     public static bool TryAcquire()
     {
         if (_mutex != null) return true;
-        var m = new Mutex(true, MutexName, out bool created);
+        Mutex m;
+        bool created;
+        // A lock held by an elevated copy cannot be opened without elevation: it is held all the same.
+        try { m = new Mutex(true, MutexName, out created); }
+        catch (UnauthorizedAccessException) { return false; }
         if (!created)
         {
             m.Dispose();
@@ -39,50 +45,30 @@ public static class SingleInstance
     }
 
     /// <summary>
-    /// Restores and brings forward the main window of the first copy: its top-level, unowned,
-    /// titled window, which is found even while hidden in the tray.
+    /// Calls show on a pool thread each time a later copy starts (ActivateExisting). The event
+    /// grants this user full control, so copies with and without elevation can signal and share it.
+    /// </summary>
+    public static void ListenForShow(Action show)
+    {
+        var security = new EventWaitHandleSecurity();
+        security.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User!,
+            EventWaitHandleRights.FullControl, AccessControlType.Allow));
+        var signal = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, ShowEventName, out _, security);
+        ThreadPool.RegisterWaitForSingleObject(signal, (_, _) => show(), null, Timeout.Infinite, executeOnlyOnce: false);
+    }
+
+    /// <summary>
+    /// Asks the first copy to show its main window again, and lets it take the foreground.
     /// </summary>
     public static void ActivateExisting()
     {
-        var self = Process.GetCurrentProcess();
-        foreach (var p in Process.GetProcessesByName(self.ProcessName))
-        {
-            if (p.Id == self.Id) continue;
-            IntPtr found = IntPtr.Zero;
-            EnumWindows((hwnd, _) =>
-            {
-                GetWindowThreadProcessId(hwnd, out uint pid);
-                if (pid != p.Id || GetWindow(hwnd, GwOwner) != IntPtr.Zero || GetWindowTextLength(hwnd) == 0) return true;
-                found = hwnd;
-                return false;
-            }, IntPtr.Zero);
-            if (found == IntPtr.Zero) continue;
-            ShowWindow(found, SwRestore);
-            SetForegroundWindow(found);
-            return;
-        }
+        AllowSetForegroundWindow(AsfwAny);
+        if (!EventWaitHandle.TryOpenExisting(ShowEventName, out var signal)) return;
+        using (signal) signal.Set();
     }
 
-    private const int SwRestore = 9;
-    private const uint GwOwner = 4;
-
-    private delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+    private const int AsfwAny = -1;
 
     [DllImport("user32.dll")]
-    private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetWindow(IntPtr hwnd, uint cmd);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetWindowTextLength(IntPtr hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hwnd, int cmd);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr hwnd);
+    private static extern bool AllowSetForegroundWindow(int processId);
 }

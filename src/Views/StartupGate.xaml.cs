@@ -21,7 +21,7 @@ public partial class StartupGate : Window
 
     private void Border_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        // DragMove throws unless the left button is down, so other presses are ignored.
+        // DragMove throws unless the left button is down, so only left presses are wired here.
         if (e.ButtonState == MouseButtonState.Pressed)
             DragMove();
     }
