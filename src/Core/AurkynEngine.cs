@@ -24,7 +24,7 @@ public sealed class AurkynEngine
     private bool _failed;
     private DateTime _seenAt;
 
-    public AurkynEngine(AurkynSettings cfg) => _cfg = cfg;
+    public AurkynEngine(AurkynSettings cfg) => _cfg = cfg.Clone();
 
     public bool IsRunning => _thread?.IsAlive == true;
     public bool GameRunning { get; private set; }
@@ -64,15 +64,16 @@ public sealed class AurkynEngine
     }
 
     /// <summary>
-    /// Takes new settings at once. If the game mode is set and its size, rate or display changed,
-    /// the desktop is restored first so the next poll switches to the new mode.
+    /// Takes a copy of new settings at once, so later edits of the caller's object do not reach the
+    /// engine. If the game mode is set and its size, rate or display changed, the desktop is
+    /// restored first so the next poll switches to the new mode.
     /// </summary>
     public void ApplySettings(AurkynSettings cfg)
     {
         lock (_gate)
         {
             var old = _cfg;
-            _cfg = cfg;
+            _cfg = cfg.Clone();
             if (_switched && (old.GameW != cfg.GameW || old.GameH != cfg.GameH || old.GameHz != cfg.GameHz || old.DisplayDevice != cfg.DisplayDevice))
             {
                 Restore(old);

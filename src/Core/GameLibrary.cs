@@ -127,7 +127,7 @@ public static class GameLibrary
         return "";
     }
 
-    private static bool IsRunning(string processName)
+    public static bool IsRunning(string processName)
     {
         try { return Process.GetProcessesByName(processName).Length != 0; }
         catch { return false; }

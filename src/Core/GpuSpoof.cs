@@ -10,8 +10,9 @@ namespace Obtetec.Core;
 /// <summary>
 /// 显卡伪装：列出本机显示适配器及其当前显示名。List only reads; it never throws and gives an
 /// empty list where WMI or the registry cannot be read. Apply renames one adapter by writing its
-/// device FriendlyName (the shown name) and keeps its DriverDesc, so List still tells a renamed
-/// adapter by the two differing; Restore puts back exactly the FriendlyName Apply found.
+/// device FriendlyName and its driver's DriverDesc (the name games and the pages read), after
+/// backing both up; List tells a renamed adapter by that backup, and Restore puts back exactly
+/// the FriendlyName and DriverDesc Apply found.
 /// </summary>
 public static class GpuSpoof
 {
@@ -24,12 +25,13 @@ public static class GpuSpoof
     /// The present display adapters (WMI Win32_VideoController) with their registry names: Name is
     /// the driver's DriverDesc, LiveName the name the device shows (FriendlyName, else DeviceDesc),
     /// HardwareName the adapter string the driver reads from the card. An adapter counts as
-    /// spoofed when LiveName differs from Name. The adapter with the most memory is the primary
+    /// spoofed while a backup of its instance exists. The adapter with the most memory is the primary
     /// one and comes first; the rest keep WMI's order.
     /// </summary>
     public static List<GpuAdapter> List()
     {
         var list = new List<GpuAdapter>();
+        var backups = LoadBackups();
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID, AdapterCompatibility, AdapterRAM FROM Win32_VideoController");
@@ -60,7 +62,7 @@ public static class GpuSpoof
                         Name = name,
                         LiveName = live,
                         HardwareName = Text(cls?.GetValue("HardwareInformation.AdapterString")),
-                        Spoofed = !string.Equals(live, name, StringComparison.OrdinalIgnoreCase),
+                        Spoofed = backups.Any(b => SameInstance(b, id)),
                         InstanceId = id,
                         DeviceKey = classKey,
                         Vendor = Vendor(id, mo["AdapterCompatibility"] as string ?? ""),
@@ -81,10 +83,11 @@ public static class GpuSpoof
     }
 
     /// <summary>
-    /// Makes name the adapter's shown name by writing its device FriendlyName; DriverDesc stays.
-    /// A backup of the instance's DeviceDesc, FriendlyName and class-key DriverDesc is saved
-    /// first, and nothing is written when that fails. Raises Changed on success. The name goes
-    /// through SetupAPI, as the device's Enum key itself is writable only by SYSTEM.
+    /// Makes name the adapter's shown name by writing its device FriendlyName and, under its class
+    /// key, its DriverDesc. A backup of the instance's DeviceDesc, FriendlyName and class-key
+    /// DriverDesc is saved first, and nothing is written when that fails. Raises Changed on
+    /// success. FriendlyName goes through SetupAPI, as the device's Enum key itself is writable
+    /// only by SYSTEM.
     /// </summary>
     public static bool Apply(GpuAdapter adapter, string name, out string message)
     {
@@ -109,6 +112,7 @@ public static class GpuSpoof
                 });
             }
             SetFriendlyName(adapter.InstanceId, name);
+            SetDriverDesc(adapter.DeviceKey, name);
         }
         catch (Exception ex)
         {
@@ -121,9 +125,9 @@ public static class GpuSpoof
     }
 
     /// <summary>
-    /// Writes back the FriendlyName the instance's backup holds (deleting it where the device had
-    /// none), then drops that backup and raises Changed. False, with nothing written, when the
-    /// instance has no backup.
+    /// Writes back the FriendlyName and the class key's DriverDesc the instance's backup holds
+    /// (deleting either where the device had none), then drops that backup and raises Changed.
+    /// False, with nothing written, when the instance has no backup.
     /// </summary>
     public static bool Restore(string instanceId, out string message)
     {
@@ -132,6 +136,7 @@ public static class GpuSpoof
         try
         {
             SetFriendlyName(instanceId, backup.FriendlyName);
+            SetDriverDesc(backup.ClassKey, backup.DriverDesc);
             var all = LoadBackups();
             all.RemoveAll(b => SameInstance(b, instanceId));
             WriteBackups(all);
@@ -222,6 +227,19 @@ public static class GpuSpoof
                 throw new System.ComponentModel.Win32Exception();
         }
         finally { SetupDiDestroyDeviceInfoList(set); }
+    }
+
+    /// <summary>
+    /// Sets DriverDesc under the adapter's class key, or deletes it when name is null; an adapter
+    /// without a known class key has none to write. Throws on failure.
+    /// </summary>
+    private static void SetDriverDesc(string? classKey, string? name)
+    {
+        if (string.IsNullOrEmpty(classKey)) return;
+        using var cls = Registry.LocalMachine.OpenSubKey(classKey, writable: true)
+            ?? throw new InvalidOperationException("读不到显卡的驱动注册表项。");
+        if (name == null) cls.DeleteValue("DriverDesc", throwOnMissingValue: false);
+        else cls.SetValue("DriverDesc", name);
     }
 
     /// <summary>The PCI vendor id names the three GPU makers; anything else keeps WMI's text.</summary>

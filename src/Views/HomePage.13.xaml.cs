@@ -261,7 +261,7 @@ namespace Obtetec.Views
         private void QuickDlss_Click(object sender, RoutedEventArgs e) => _host.GoTo(4);
         private void QuickRuntime_Click(object sender, RoutedEventArgs e) => _host.GoTo(7);
         private void QuickSystem_Click(object sender, RoutedEventArgs e) => _host.GoTo(1);
-        private void QuickBoost_Click(object sender, RoutedEventArgs e) => _host.GoTo(11);
+        private void QuickBoost_Click(object sender, RoutedEventArgs e) => _host.GoTo(24);
         private void QuickGpuTune_Click(object sender, RoutedEventArgs e) => _host.GoTo(15);
         private void QuickPriority_Click(object sender, RoutedEventArgs e) => _host.GoTo(6);
         private void QuickIcc_Click(object sender, RoutedEventArgs e) => _host.GoTo(10);

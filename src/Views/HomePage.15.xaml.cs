@@ -66,4 +66,11 @@ public partial class HomePage : System.Windows.Controls.UserControl
 
     /// <summary>Easeio3 on the value clamped to 0..1, so inputs past either end hold at 0 or 1.</summary>
     internal static double Ease01(double x) => Easeio3(Clamp01(x));
+
+    /// <summary>Smoothstep on the value clamped to 0..1: x*x*(3-2x), flat at both ends.</summary>
+    internal static double Smooth01(double x)
+    {
+        x = Clamp01(x);
+        return x * x * (3 - 2 * x);
+    }
 }

@@ -103,7 +103,7 @@ public partial class HomePage : UserControl
             double head = 0d, peak = 0d;
             if (t < 1300d)
             {
-                double z = Clamp01(Ease01(t / 1300d));
+                double z = Smooth01(Ease01(t / 1300d));
                 // The head runs from 1.2 down to 0 over the reveal. Starting above 1 keeps the
                 // soft edge fully outside the brush on the first frames.
                 head = 1.2 * (1d - z);

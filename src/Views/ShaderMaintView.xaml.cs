@@ -20,6 +20,8 @@ public partial class ShaderMaintView : UserControl
     public ShaderMaintView()
     {
         InitializeComponent();
+        // The launch option the copy button puts on the clipboard.
+        CommandText.Text = ShaderMaintenance.WarmCommand;
         Loaded += (_, _) =>
         {
             // Loaded fires each time the control re-enters the visual tree, so only the first load

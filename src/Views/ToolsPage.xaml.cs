@@ -328,7 +328,7 @@ public partial class ToolsPage : UserControl
     {
         if (_busy) return;
         var live = FpsMonitor.Snapshot;
-        var target = _games.FirstOrDefault(g => g.IsActive && g.Running)?.ProcessName;
+        var target = _games.FirstOrDefault(g => g.IsActive && GameLibrary.IsRunning(g.ProcessName))?.ProcessName;
         if (string.IsNullOrEmpty(target)) target = GameLibrary.RunningProcess();
         if (string.IsNullOrEmpty(target) && live.Running) target = live.ProcessName;
         if (string.IsNullOrEmpty(target))

@@ -138,4 +138,18 @@ public class IccAndAurkynTests : TempDataTest
         }
         finally { Admin.BrowseOnly = false; }
     }
+
+    [Fact]
+    public void TheCruiseEngineKeepsItsOwnCopyOfAppliedSettings()
+    {
+        // ProductPage goes on editing the object it applied; the engine sees edits only on Apply.
+        var applied = new AurkynSettings { GameExes = "applied.exe" };
+        var engine = new AurkynEngine(new AurkynSettings { GameExes = "first.exe" });
+        engine.ApplySettings(applied);
+        applied.GameExes = "edited.exe";
+
+        engine.Start();
+        try { Assert.Equal("监听已启动: applied.exe", engine.LastMsg); }
+        finally { engine.Stop(); }
+    }
 }
