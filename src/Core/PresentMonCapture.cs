@@ -25,8 +25,9 @@ public static class PresentMonCapture
                 var release = Directory.Exists(tools)
                     ? Directory.EnumerateFiles(tools, "PresentMon*.exe").Order(StringComparer.OrdinalIgnoreCase).FirstOrDefault()
                     : null;
+                if (release != null) return release;
                 var installed = Plugins.Load().FirstOrDefault(p => p.Id == "presentmon")?.ResolvedExe;
-                return release ?? (string.IsNullOrEmpty(installed) ? null : installed);
+                return string.IsNullOrEmpty(installed) ? null : installed;
             }
             catch { return null; }
         }
