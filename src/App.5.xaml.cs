@@ -93,14 +93,16 @@ public partial class App : Application
 
                     foreach (var part in parts.Skip(1))
                     {
-                        // This second pass matches "wait=" case-sensitively and reads the value as
-                        // seconds, replacing whatever the first pass set. "wait=2" gives 2000 ms;
+                        // This second pass matches "wait=" case-sensitively. A value the first pass
+                        // took as milliseconds is kept; any other value is read as seconds and
+                        // replaces it. "wait=2.5" gives 2500 ms;
                         // anything under 0.12 s, or an unparsable value (s becomes 0), gives 120
                         // ms.
                         if (part.StartsWith("wait="))
                         {
                             double.TryParse(part[5..], out double s);
-                            waitMs = Math.Max(120, (int)(s * 1000));
+                            if (!(int.TryParse(part[5..], out int wm) && wm >= 0 && wm <= 20000))
+                                waitMs = Math.Max(120, (int)(s * 1000));
                         }
                         else if (part.Equals("reentry", StringComparison.OrdinalIgnoreCase))
                         {
