@@ -308,7 +308,7 @@ public partial class App : System.Windows.Application
                 EventHandler render = (_, _) =>
                 {
                     double now = System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency * 1000;
-                    frames.Add(now - lastFrame);
+                    if (lastFrame > 0) frames.Add(now - lastFrame);
                     lastFrame = now;
                 };
                 System.Windows.Media.CompositionTarget.Rendering += render;
@@ -372,7 +372,7 @@ public partial class App : System.Windows.Application
                 EventHandler resizeRender = (_, _) =>
                 {
                     double now = System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency * 1000;
-                    resizeFrames.Add(now - resizeLast);
+                    if (resizeLast > 0) resizeFrames.Add(now - resizeLast);
                     resizeLast = now;
                 };
                 System.Windows.Media.CompositionTarget.Rendering += resizeRender;
