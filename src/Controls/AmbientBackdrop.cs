@@ -196,7 +196,7 @@ public sealed class AmbientBackdrop : FrameworkElement
         a._paletteDirty = true;
         a._baseDirty = true;
         a.StopField();
-        if (a._active && a.IsVisible) a.RestartField();
+        if (a._active && a.IsVisible) { a.RestartField(); if (!a.UseField) a.SyncTimer(); }
         a.InvalidateVisual();
     }
 
