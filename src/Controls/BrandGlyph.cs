@@ -24,8 +24,8 @@ public sealed class BrandGlyph : FrameworkElement
         // and cancel the bounds origin, which need not be zero.
         double s = Math.Min(w / b.Width, h / b.Height);
         double tx = (w - b.Width * s) / 2 - b.X * s;
-        double ty = (h - b.Height * s) / 2 - b.Y * s;
-        dc.PushTransform(new MatrixTransform(s, 0, 0, s, tx, ty));
+        double ty = (h - b.Height * s) / 2 + (b.Y + b.Height) * s;
+        dc.PushTransform(new MatrixTransform(s, 0, 0, -s, tx, ty));
         dc.DrawGeometry(Brushes.White, null, Glyph);
         dc.Pop();
     }
