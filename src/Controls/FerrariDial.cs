@@ -40,7 +40,7 @@ public sealed class FerrariDial : FrameworkElement
     {
         double w = ActualWidth, h = ActualHeight;
         double size = Math.Min(w, h);
-        if (size < 30) return;
+        if (size < 60) return;
         var c = new Point(w / 2, h / 2);
         // The 26 px margin leaves room for rings drawn out to radius + 18, plus the shadow's
         // offset of up to 5.
