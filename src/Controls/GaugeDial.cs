@@ -98,7 +98,7 @@ public sealed class GaugeDial : FrameworkElement
         // Needle + hub.
         var needleAngle = -135 + 270 * value / 100.0;
         var needlePen = new Pen(Accent, 1.8) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-        dc.DrawLine(needlePen, Polar(center, needleAngle, 24), Polar(center, needleAngle, radius - 7));
+        dc.DrawLine(needlePen, Polar(center, needleAngle, Math.Min(24, (radius - 7) / 2.0)), Polar(center, needleAngle, radius - 7));
         dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(204, 11, 15, 16)), new Pen(WithOpacity(Accent, 0.8), 1.0),
             center, 5.2, 5.2);
         dc.DrawEllipse(Accent, null, center, 1.7, 1.7);
