@@ -285,10 +285,13 @@ namespace Obtetec.Controls
             // from the element and trigger a MouseLeave.
             st.Adorner = new GlowAdorner(el, GetRadius(el)) { Opacity = st.Inside ? 1 : 0, IsHitTestVisible = false };
             layer.Add(st.Adorner);
-            // Drops the fallback shadow, since the aura can now show. Note that this clears
-            // whatever Effect the element has.
-            st.Fallback = false;
-            el.Effect = null;
+            // Drops the fallback shadow, since the aura can now show. An Effect the element
+            // set itself is kept.
+            if (st.Fallback)
+            {
+                st.Fallback = false;
+                el.Effect = null;
+            }
         }
 
         /// <summary>Whether the adorner is still among the layer's adorners for the element
