@@ -184,15 +184,18 @@ internal static class DeepBoost98SnapshotStore
     static DeepBoost98File Load()
     {
         if (_cache is not null) return _cache;
-        // A missing or unreadable file becomes an empty store and is cached. The next Save
-        // replaces the unreadable file.
+        // A missing or malformed file becomes an empty store and is cached. The next Save
+        // replaces the malformed file. A file that cannot be read yields an uncached empty store
+        // that is never saved.
         try { _cache = File.Exists(FilePath) ? JsonSerializer.Deserialize<DeepBoost98File>(File.ReadAllText(FilePath)) ?? new DeepBoost98File() : new DeepBoost98File(); }
-        catch { _cache = new DeepBoost98File(); }
+        catch (JsonException) { _cache = new DeepBoost98File(); }
+        catch { return new DeepBoost98File(); }
         return _cache;
     }
 
     static void Save(DeepBoost98File file)
     {
+        if (!ReferenceEquals(file, _cache)) throw new IOException("快照文件暂不可读");
         var dir = System.IO.Path.GetDirectoryName(FilePath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         // The file is written to a temporary path and then moved over the real one. An interrupted
@@ -471,7 +474,7 @@ public static class DeepBoost98
             Dword("game_gpu_priority", "GPU 调度", "提高游戏 GPU 优先级", "将 MMCSS Games 的 GPU 优先级设为 8，减少渲染线程排队。", DeepBoost98Tier.Deep, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games", "GPU Priority", 8, 2),
             Dword("mmcss", "进程 / 调度", "提高游戏任务优先级", "把 MMCSS 的游戏 CPU 预留设为 10，让游戏线程更靠前。", DeepBoost98Tier.Extreme, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness", 10, 20),
             Dword("priority", "进程 / 调度", "调整前台时间片", "Win32PrioritySeparation = 26，偏向短时间片和前台响应。", DeepBoost98Tier.Extreme, RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", 26, 2),
-            Dword("powerthrottle", "进程 / 调度", "关闭电源节流", "避免后台进程被 Power Throttling 限速，减少调度抖动。", DeepBoost98Tier.Extreme, RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Power", "PowerThrottlingOff", 1, 0),
+            Dword("powerthrottle", "进程 / 调度", "关闭电源节流", "避免后台进程被 Power Throttling 限速，减少调度抖动。", DeepBoost98Tier.Extreme, RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Power\PowerThrottling", "PowerThrottlingOff", 1, 0),
             Dword("gamemode", "进程 / 调度", "开启游戏模式", "让 Windows 优先把 CPU/GPU 资源分配给当前游戏。", DeepBoost98Tier.Deep, RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", 1, 0, false),
             Dword("throttle", "网络 / TCP", "解除网络限流", "关闭 MMCSS 每毫秒 10 个包的节流，降低多人游戏的排队延迟。", DeepBoost98Tier.Deep, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", -1, 10),
         }.OrderBy(i => i.Group == "系统基础" ? 0 : i.Group == "GPU 调度" ? 1 : i.Group == "进程 / 调度" ? 2 : 3).ThenBy(i => i.Title).ToList();
