@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Obtetec.Core;
 
@@ -26,7 +27,7 @@ public static class DiagnosticPackage
             var path = Path.Combine(folder, $"OBTETEC-diag-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
             using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
             AddText(zip, "health.txt", Redact(report.ToText()));
-            AddText(zip, "health.json", Redact(JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true })));
+            AddText(zip, "health.json", Redact(JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping })));
             AddText(zip, "system.txt", Redact(SystemText()));
             var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Obtetec");
             // Only these names are read, and missing ones are skipped silently.
@@ -86,6 +87,9 @@ public static class DiagnosticPackage
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Blank values are skipped because Replace throws on an empty search string.
         if (!string.IsNullOrWhiteSpace(user)) text = text.Replace(user, "<user>", StringComparison.OrdinalIgnoreCase);
+        // The packed JSON files were written with the default encoder, which escapes a non-ASCII
+        // name as \u sequences.
+        if (!string.IsNullOrWhiteSpace(user)) text = text.Replace(JsonEncodedText.Encode(user).ToString(), "<user>", StringComparison.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(machine)) text = text.Replace(machine, "<machine>", StringComparison.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(profile)) text = text.Replace(profile, "<profile>", StringComparison.OrdinalIgnoreCase);
         return text;
