@@ -10,6 +10,7 @@ public static class GameWatch
     [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hWnd, out RECT rect);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hWnd, out uint pid);
     [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(nint hWnd, System.Text.StringBuilder className, int maxCount);
 
     /// <summary>前台窗口是否铺满整屏（关菜单/推送/耗资源项保帧；不绑某款游戏）。</summary>
     public static bool FullscreenAppRunning()
@@ -19,6 +20,9 @@ public static class GameWatch
             // Reports true only when the foreground window of another process covers at least the
             // whole primary screen.
             nint h = GetForegroundWindow(); if (h == IntPtr.Zero) return false;
+            var cls = new System.Text.StringBuilder(64);
+            GetClassName(h, cls, cls.Capacity);
+            if (cls.ToString() is "Progman" or "WorkerW") return false;       // 桌面
             GetWindowThreadProcessId(h, out uint pid);
             if ((int)pid == Environment.ProcessId) return false;             // 自己
             if (!GetWindowRect(h, out var r)) return false;
