@@ -454,8 +454,9 @@ public static class Localization
 
     private static void TranslateTextBox(TextBox textBox)
     {
-        // A focused box is skipped so text the user is editing is not overwritten.
-        if (GetIgnore(textBox) || textBox.IsKeyboardFocused) return;
+        // Only read-only boxes are translated, and a focused one is skipped, so text the user
+        // typed is never overwritten.
+        if (GetIgnore(textBox) || textBox.IsKeyboardFocused || !textBox.IsReadOnly) return;
         if (!string.IsNullOrWhiteSpace(textBox.Text))
             TranslateString(textBox, OriginalTextProperty, textBox.Text, value =>
             {
@@ -474,7 +475,7 @@ public static class Localization
         if (GetIgnore(textBlock)) return;
         // 先记下 Run 内联，设置 Text 后它们会被替换。
         var runs = textBlock.Inlines.OfType<Run>().ToList();
-        if (!string.IsNullOrEmpty(textBlock.Text))
+        if (!string.IsNullOrEmpty(textBlock.Text) && textBlock.Inlines.Count <= 1 && !runs.Any(r => BindingOperations.IsDataBound(r, Run.TextProperty)))
             TranslateString(textBlock, OriginalTextProperty, textBlock.Text, value =>
             {
                 if (BindingOperations.IsDataBound(textBlock, TextBlock.TextProperty)) textBlock.SetCurrentValue(TextBlock.TextProperty, value);
@@ -632,7 +633,21 @@ public static class Localization
         {
             // The descriptor reports every change, including writes made by this class.
             // TranslatingProperty keeps those writes from looping.
-            DependencyPropertyDescriptor.FromProperty(property, ownerType)?.AddValueChanged(target, (_, _) => action());
+            var descriptor = DependencyPropertyDescriptor.FromProperty(property, ownerType);
+            if (descriptor == null) return;
+            EventHandler handler = (_, _) => action();
+            descriptor.AddValueChanged(target, handler);
+            // Removed on Unloaded; Hooked is cleared so the next Loaded hooks the element again.
+            RoutedEventHandler? unloaded = null;
+            unloaded = (_, _) =>
+            {
+                descriptor.RemoveValueChanged(target, handler);
+                target.SetValue(HookedProperty, false);
+                if (target is FrameworkElement unloadedElement) unloadedElement.Unloaded -= unloaded;
+                else if (target is FrameworkContentElement unloadedContent) unloadedContent.Unloaded -= unloaded;
+            };
+            if (target is FrameworkElement element) element.Unloaded += unloaded;
+            else if (target is FrameworkContentElement contentElement) contentElement.Unloaded += unloaded;
         }
         catch { }
     }
