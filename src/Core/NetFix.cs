@@ -115,6 +115,18 @@ public static class NetFix
     private static bool IsIpv4(string s) =>
         IPAddress.TryParse(s, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork;
 
+    private static List<string> ManualDns(string id)
+    {
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey($@"{InterfaceRoot}\{id}");
+            var ns = key?.GetValue("NameServer") as string ?? "";
+            return ns.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+        }
+        catch { return new List<string>(); }
+    }
+
     // ---------------------------------------------------------------------
     // 动作
     // ---------------------------------------------------------------------
@@ -170,12 +182,13 @@ public static class NetFix
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(BackupPath)!);
+            var manual = adapter.Dhcp ? ManualDns(adapter.Id) : new List<string>();
             var data = new BackupData
             {
                 Id = adapter.Id,
                 Connection = adapter.Connection,
-                Dhcp = adapter.Dhcp,
-                Dns = adapter.Dns.ToArray()
+                Dhcp = adapter.Dhcp && manual.Count == 0,
+                Dns = manual.Count > 0 ? manual.ToArray() : adapter.Dns.ToArray()
             };
             File.WriteAllText(BackupPath, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
             message = $"已备份原 DNS：{(adapter.Dns.Count > 0 ? adapter.DnsText : "自动获取")}";
