@@ -432,6 +432,7 @@ public static class NvGpuApi
             if (infoStatus != 0 || statusStatus != 0 || controlStatus != 0)
             {
                 // Reports the first failing call, in the order info, status, control.
+                if (infoStatus == -10 || statusStatus == -10 || controlStatus == -10) _ready = false;
                 result.Error = StatusText(infoStatus != 0 ? infoStatus : statusStatus != 0 ? statusStatus : controlStatus);
                 return result;
             }
