@@ -631,8 +631,8 @@ public sealed class NvApi : IDisposable
         cfg.Found = true;
         uint sr = VAL_NOT_SET;
         uint srPreset = VAL_NOT_SET;
-        ReadUserValue(p, SrOverrideId, out sr);
-        ReadUserValue(p, SrPresetId, out srPreset);
+        if (!ReadUserValue(p, SrOverrideId, out sr)) sr = VAL_NOT_SET;
+        if (!ReadUserValue(p, SrPresetId, out srPreset)) srPreset = VAL_NOT_SET;
         cfg.SrOverride = ToInt(sr);
         cfg.SrMode = ToInt(ReadUserValue(p, SrModeId, out uint sm) ? sm : VAL_NOT_SET);
         cfg.RrOverride = ToInt(ReadUserValue(p, RrOverrideId, out uint rr) ? rr : VAL_NOT_SET);
