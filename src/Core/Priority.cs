@@ -182,7 +182,7 @@ public static class Priority
                         string folderName = Path.GetFileName(loc.TrimEnd('\\')).ToLowerInvariant();
                         if (folderName == "launcher" || folderName == "bin" || folderName == "game" || folderName == "client")
                         {
-                            string up = Path.GetDirectoryName(loc);
+                            string up = Path.GetDirectoryName(loc.TrimEnd('\\'));
                             if (!string.IsNullOrEmpty(up))
                             {
                                 loc = up;
