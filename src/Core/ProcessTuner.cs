@@ -41,7 +41,7 @@ public static class ProcessTuner
     {
         [FieldOffset(0)] public nuint Mask;
         [FieldOffset(8)] public int Relationship;
-        [FieldOffset(12)] public int CacheSize;
+        [FieldOffset(20)] public int CacheSize;
         [FieldOffset(16)] public byte Flags;
         [FieldOffset(16)] public byte Level;
     }
