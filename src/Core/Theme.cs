@@ -13,6 +13,8 @@ namespace Obtetec.Core
     {
         private const string LightUri = "Palettes/Light.xaml";
         private const string DarkUri = "Palettes/Dark.xaml";
+        // The palette dictionary created by Apply when none was merged; it has no Source.
+        private static ResourceDictionary? CreatedPalette;
         /// <summary>
         /// Matches the fallback id in LoadSavedState.
         /// </summary>
@@ -107,13 +109,14 @@ namespace Obtetec.Core
             // The live palette is found by a merged dictionary whose Source contains "Palettes/".
             // Reusing it lets brush instances already handed out be recoloured rather than
             // orphaned.
-            var palette = System.Linq.Enumerable.FirstOrDefault(dictionaries, d =>
+            var palette = System.Linq.Enumerable.FirstOrDefault(dictionaries, d => ReferenceEquals(d, CreatedPalette) ||
                 (d.Source?.OriginalString ?? "").Contains("Palettes/", StringComparison.OrdinalIgnoreCase));
             if (palette == null)
             {
                 // The new dictionary goes in at index 0. Merged dictionaries added later take
                 // precedence over it in lookups.
                 palette = new ResourceDictionary();
+                CreatedPalette = palette;
                 CopyPalette(palette, src);
                 CopyPalette(palette, merged);
                 dictionaries.Insert(0, palette);
