@@ -298,6 +298,7 @@ public partial class DlssPage : UserControl
                 catch (Exception ex) { return ((NvConfig?)null, ex.Message); }
             });
             if (cfg != null) _configCache[row.Exe] = cfg;
+            if (_current != row) return; // 读取期间已切到别的游戏
         }
 
         if (cfg == null)
@@ -456,7 +457,7 @@ public partial class DlssPage : UserControl
                 if (cfg != null)
                 {
                     _configCache[row.Exe] = cfg; // 缓存与驱动保持一致，不必回源
-                    BindConfig(cfg);
+                    if (_current == row) BindConfig(cfg);
                 }
             }
             else Say(sink, action + " · 未生效：" + error, false);
