@@ -81,7 +81,7 @@ namespace Obtetec.Views
 
         private void Border_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
+            if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed) DragMove();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => Close();
