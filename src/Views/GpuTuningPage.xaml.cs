@@ -1188,10 +1188,11 @@ public partial class GpuTuningPage : UserControl
             SaveStatusText.Text = "还没有可保存的 GPU 读数。";
             return;
         }
-        // Slots save the live GPU readings, not the slider targets. Memory uses the boost-table
-        // offset, then a positive clock gap, then the Pstates offset. This chain has no Pstates20
-        // branch, unlike Render.
-        var boostMem = _snap.BoostMemoryReadable ? _snap.BoostMemoryOffset
+        // Slots save the live GPU readings, not the slider targets. Memory uses the Pstates20
+        // offset when memory is writable, then the boost-table offset, then a positive clock gap,
+        // then the Pstates offset, in the same order as Render.
+        var boostMem = _snap.MemorySupported ? _snap.MemoryOffset
+            : _snap.BoostMemoryReadable ? _snap.BoostMemoryOffset
             : (_snap.MaxMemoryMhz > 0 && _snap.MemoryMhz > _snap.MaxMemoryMhz
                 ? _snap.MemoryMhz - _snap.MaxMemoryMhz : _snap.MemoryOffset);
         var s = new GpuTuningSettings
