@@ -24,6 +24,8 @@ public partial class PowerPage
     private PowerPlan? _selected;
     private bool _busy;
     private bool _suppressLock;
+    private string? _said;
+    private bool _saidOk;
 
     private void OnLockStatus(string message)
     {
@@ -290,6 +292,8 @@ public partial class PowerPage
             AmdBtn.IsEnabled = true;
             IntelBtn.IsEnabled = true;
             await RefreshAsync();
+            if (_said != null) Say(_said, _saidOk);
+            _said = null;
         }
     }
 
@@ -309,26 +313,29 @@ public partial class PowerPage
         }
 
         _busy = true;
-        StatusText.Text = Localization.T("正在切换到「{0}」…", DisplayNameOf(_selected));
+        var target = _selected;
+        StatusText.Text = Localization.T("正在切换到「{0}」…", DisplayNameOf(target));
 
         try
         {
             var (ok, msg) = await Task.Run(() =>
             {
-                var r = Power.SetActive(_selected.Guid, out var err);
+                var r = Power.SetActive(target.Guid, out var err);
                 return (r, err);
             });
 
             // The lock target follows the new plan only when the switch succeeded.
-            if (ok && PowerLock.Enabled) PowerLock.Retarget(_selected.Guid, DisplayNameOf(_selected));
+            if (ok && PowerLock.Enabled) PowerLock.Retarget(target.Guid, DisplayNameOf(target));
 
-            Say(ok ? Localization.T("已切换到「{0}」", DisplayNameOf(_selected))
+            Say(ok ? Localization.T("已切换到「{0}」", DisplayNameOf(target))
                    : Localization.T(msg), ok);
         }
         finally
         {
             _busy = false;
             await RefreshAsync();
+            if (_said != null) Say(_said, _saidOk);
+            _said = null;
         }
     }
 
@@ -364,12 +371,16 @@ public partial class PowerPage
         {
             _busy = false;
             await RefreshAsync();
+            if (_said != null) Say(_said, _saidOk);
+            _said = null;
         }
     }
 
     private void Say(string text, bool ok)
     {
         StatusText.Text = Localization.T(text);
+        _said = text;
+        _saidOk = ok;
         StatusText.Foreground = (System.Windows.Media.Brush)FindResource(ok ? "Ok" : "Danger");
     }
 }
