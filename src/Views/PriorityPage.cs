@@ -237,6 +237,7 @@ public partial class PriorityPage
         int io = IoLevel, mem = MemLevel, gpu = GpuLevel;
         bool sets = UseCpuSets, eco = EcoCheck.IsChecked == true, boost = BoostCheck.IsChecked == true;
         int pref = GpuPref;
+        string prefPath = _original?.Path;
         // The rule is saved before the live apply, so it is kept even when no instance is running.
         if (saveRule)
         {
@@ -262,7 +263,7 @@ public partial class PriorityPage
             {
                 SetEcoQos(exe, eco); SetPriorityBoost(exe, boost);
                 // The GPU preference is keyed by exe path, so it is skipped when no path is known.
-                if (pref >= 0 && !string.IsNullOrWhiteSpace(_original?.Path)) WriteGpuPreference(_original.Path, pref);
+                if (pref >= 0 && !string.IsNullOrWhiteSpace(prefPath)) WriteGpuPreference(prefPath, pref);
             });
 
         string result = ok > 0
