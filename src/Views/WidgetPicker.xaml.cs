@@ -225,6 +225,8 @@ public partial class WidgetPicker : Window
                 // height 199 → Round(49.75)*4 = 200.
                 width = Math.Clamp(Math.Round(width * 4) / 4, 0.5, 4);
                 heightPx = Math.Clamp(Math.Round(heightPx / 4) * 4, 148, 460);
+                _widths[definition.Id] = width;
+                _heightsPx[definition.Id] = heightPx;
                 sizeText.Text = $"宽度 {width:0.##} 列 · 高度 {heightPx:0}px";
                 widthValueText.Text = $"{width:0.##} 列";
                 heightValueText.Text = $"{heightPx:0}px";
@@ -363,7 +365,7 @@ public partial class WidgetPicker : Window
                 row.Id,
                 SizeForColumns(columns),
                 HeightForPixels(heightPx),
-                Math.Clamp(Math.Round(columns * 4) / 4, 1, 4),
+                Math.Clamp(Math.Round(columns * 4) / 4, 0.5, 4),
                 Math.Clamp(Math.Round(heightPx / 4) * 4, 148, 460)));
         }
         // The result goes through the same normalization the constructor applies to its input.
