@@ -60,7 +60,7 @@ public partial class DeepOptimizePage : UserControl
         if (tab != null) tab.IsChecked = true;
     }
 
-    /// <summary>Opens the startup-items tab (App.7's self-test finds this by name).</summary>
+    /// <summary>Opens the startup-items tab (App.SelfTests.xaml.cs finds this by name).</summary>
     private void ShowStartup() => TabStartup.IsChecked = true;
 
     // —— Switches ——

@@ -159,7 +159,7 @@ public partial class GpuPage : UserControl
     }
 
     /// <summary>
-    /// For captures (App.5 "gpu"/"gpuN"): waits up to 8 s for the list, then step 1 selects the
+    /// For captures (App.Shots.xaml.cs "gpu"/"gpuN"): waits up to 8 s for the list, then step 1 selects the
     /// first adapter and step 2 or later also fills the name box with a sample name. Nothing is
     /// written.
     /// </summary>
