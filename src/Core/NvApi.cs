@@ -351,13 +351,13 @@ public sealed class NvApi : IDisposable
         if (_findApp != null)
         {
             var app = new DrsApp { version = MakeVersion<DrsApp>(1) };
-            nint fpr = 0;
+            nint profile = 0;
             try
             {
                 // An exception from the driver's lookup is swallowed and the enumeration fallback
                 // runs instead.
-                if (_findApp(_session, exe, ref fpr, ref app) == 0 && fpr != 0)
-                    return fpr;
+                if (_findApp(_session, exe, ref profile, ref app) == 0 && profile != 0)
+                    return profile;
             }
             catch
             {

@@ -93,11 +93,11 @@ public static class OptimizePlans
         if (legacy is not null)
         {
             var mappedId = MapLegacyPlanId(legacy.ProfileId);
-            var profile = All.FirstOrDefault(p => p.Id.Equals(mappedId, StringComparison.OrdinalIgnoreCase));
+            var plan = All.FirstOrDefault(p => p.Id.Equals(mappedId, StringComparison.OrdinalIgnoreCase));
             _lastRun = new OptimizeRun
             {
-                PlanId = profile?.Id ?? legacy.ProfileId,
-                PlanName = profile?.Name ?? legacy.ProfileName,
+                PlanId = plan?.Id ?? legacy.ProfileId,
+                PlanName = plan?.Name ?? legacy.ProfileName,
                 Time = legacy.Time,
                 TweakIds = legacy.TweakIds ?? [],
                 OriginalPowerGuid = legacy.PreviousPowerGuid ?? "",
@@ -137,38 +137,38 @@ public static class OptimizePlans
     /// <summary>逐项分析：区分「就是这个值」与「被改成别的值」，提前告诉用户一键会覆盖什么。</summary>
     public static OptimizeAnalysis Analyze(OptimizePlan plan)
     {
-        // Ids with no spec are skipped and counted nowhere. A tweak counts as missing when Inspect
-        // reports none of its values applied, as different when any applied value does not match,
-        // and otherwise as already set. Only applied tweaks with a value that neither matches nor
-        // is recoverable become conflicts.
+        // Ids with no spec are skipped and counted nowhere. A tweak counts as unreadable when Inspect
+        // can read none of its values, as pending when any readable value is not the recommended
+        // one, and otherwise as already set. Only readable tweaks with a value that is neither the
+        // default nor the recommended one become conflicts.
         var specs = RegistryTweaks.Specs().ToDictionary(t => t.Id, StringComparer.OrdinalIgnoreCase);
         var conflictTitles = new List<string>();
         var already = 0;
-        var different = 0;
-        var missing = 0;
+        var pending = 0;
+        var unreadable = 0;
         foreach (var id in plan.TweakIds)
         {
             if (!specs.TryGetValue(id, out var tweak)) continue;
-            var anyApplied = false;
+            var anyReadable = false;
             var anyDrift = false;
-            var anyUnreadable = false;
+            var anyConflict = false;
             foreach (var v in tweak.Values)
             {
-                var (applied, recoverable, matches) = RegistryTweaks.Inspect(v);
-                if (!applied) continue;
-                anyApplied = true;
-                if (!matches) anyDrift = true;
-                if (!recoverable && !matches) anyUnreadable = true;
+                var (readable, isDefault, isRecommended) = RegistryTweaks.Inspect(v);
+                if (!readable) continue;
+                anyReadable = true;
+                if (!isRecommended) anyDrift = true;
+                if (!isDefault && !isRecommended) anyConflict = true;
             }
-            if (!anyApplied) missing++;
+            if (!anyReadable) unreadable++;
             else
             {
-                if (anyDrift) different++;
+                if (anyDrift) pending++;
                 else already++;
-                if (anyUnreadable) conflictTitles.Add(tweak.Title);
+                if (anyConflict) conflictTitles.Add(tweak.Title);
             }
         }
-        return new OptimizeAnalysis(conflictTitles.Count, already, different, missing, [.. conflictTitles]);
+        return new OptimizeAnalysis(conflictTitles.Count, already, pending, unreadable, [.. conflictTitles]);
     }
 
     public static QuickApplyResult Apply(OptimizePlan plan)
@@ -229,15 +229,15 @@ public static class OptimizePlans
             if (pro is null)
             {
                 // 没有就地创建
-                var g = Power.Import(Power.PresetFile(QuickOptimize.ProPlanKey()), proName, out var e);
+                var importedGuid = Power.Import(Power.PresetFile(QuickOptimize.ProPlanKey()), proName, out var importError);
                 // When the import fails nothing is activated, and the error goes into the message.
-                if (g is null) failDetail.Add("电源方案：" + e);
+                if (importedGuid is null) failDetail.Add("电源方案：" + importError);
                 else
-                    if (!Power.SetActive(g, out var f2)) failDetail.Add("电源计划：" + f2);
+                    if (!Power.SetActive(importedGuid, out var switchError)) failDetail.Add("电源计划：" + switchError);
             }
             else
             {
-                if (!Power.SetActive(pro.Guid, out var f2)) failDetail.Add("电源计划：" + f2);
+                if (!Power.SetActive(pro.Guid, out var switchError)) failDetail.Add("电源计划：" + switchError);
             }
         }
         else
@@ -246,8 +246,8 @@ public static class OptimizePlans
             if (!string.IsNullOrWhiteSpace(origGuid)
                 && currentPower is not null
                 && QuickOptimize.IsProPlan(currentPower)
-                && !Power.SetActive(origGuid, out var fb))
-                failDetail.Add("电源还原失败：" + fb);
+                && !Power.SetActive(origGuid, out var restoreError))
+                failDetail.Add("电源还原失败：" + restoreError);
         }
 
         // 若开了电源看门人：随方案切换目标，不然看门人还在盯着旧的
@@ -317,14 +317,14 @@ public static class OptimizePlans
 
         if (!string.IsNullOrWhiteSpace(last.OriginalPowerGuid))
         {
-            if (Power.SetActive(last.OriginalPowerGuid, out var e))
+            if (Power.SetActive(last.OriginalPowerGuid, out var restoreError))
             {
                 parts.Add($"电源已还原到「{last.OriginalPowerName}」");
                 // 看门人也指回去，否则它会把刚还原的方案又切回去
                 if (PowerLock.Enabled)
                     PowerLock.Retarget(last.OriginalPowerGuid, last.OriginalPowerName);
             }
-            else parts.Add("电源还原失败：" + e);
+            else parts.Add("电源还原失败：" + restoreError);
         }
 
         _lastRun = null;

@@ -105,7 +105,7 @@ Restore-Computer -RestorePoint {point.SequenceNumber} -Confirm:$false
     }
 
     private static (bool ok, string message, List<RestorePointInfo> points, RestorePointInfo? created) RunPointCommandFull(
-        string action, string? description, int point)
+        string action, string? description, int targetSequence)
     {
         var descPs = QuotePs(string.IsNullOrWhiteSpace(description) ? "OBTETEC · 备份 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") : description);
 
@@ -158,7 +158,7 @@ $created = $points | Where-Object { $_.description -eq $desc } | Select-Object -
             // description starts with OBTETEC is accepted as the safety point, and the message
             // becomes 'recent'. With no such point the script throws SAFETY_FAILED.
             body = Pre + $@"
-$target = @(Get-ComputerRestorePoint -ErrorAction Stop | Where-Object {{ [int]$_.SequenceNumber -eq {point} }} | Select-Object -First 1)
+$target = @(Get-ComputerRestorePoint -ErrorAction Stop | Where-Object {{ [int]$_.SequenceNumber -eq {targetSequence} }} | Select-Object -First 1)
 if (-not $target) {{ throw 'TARGET_NOT_FOUND' }}
 $safety = 'created'
 try {{

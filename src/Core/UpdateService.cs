@@ -84,7 +84,7 @@ public static class UpdateService
             // "检查超时". The client's own 5-minute timeout is meant for installer downloads.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
-            var ct2 = timeout.Token;
+            var checkToken = timeout.Token;
 
             var manifestUri = BuildManifestUri(ManifestUrl);
             using var request = new HttpRequestMessage(HttpMethod.Get, manifestUri);
@@ -93,7 +93,7 @@ public static class UpdateService
             // ResponseHeadersRead lets the status and Content-Length be checked before the body is
             // read.
             using var response = await Client.SendAsync(
-                request, HttpCompletionOption.ResponseHeadersRead, ct2).ConfigureAwait(false);
+                request, HttpCompletionOption.ResponseHeadersRead, checkToken).ConfigureAwait(false);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -107,7 +107,7 @@ public static class UpdateService
                 return Failed("清单过大");
             }
 
-            var json = await response.Content.ReadAsStringAsync(ct2).ConfigureAwait(false);
+            var json = await response.Content.ReadAsStringAsync(checkToken).ConfigureAwait(false);
             if (json.Length > MaxManifestBytes)
             {
                 return Failed("清单过大");
@@ -468,13 +468,13 @@ public static class UpdateService
             }
 
             // 只保留最近几个安装包，避免更新目录无限膨胀。
-            var keepList = new System.IO.DirectoryInfo(dir)
+            var installers = new System.IO.DirectoryInfo(dir)
                 .GetFiles("*.exe")
                 .OrderByDescending(f => f.LastWriteTime)
                 .ToList();
 
             // The three newest .exe files are kept, and the file just downloaded is never deleted.
-            foreach (var old in keepList.Skip(3))
+            foreach (var old in installers.Skip(3))
             {
                 if (!string.Equals(old.FullName, keep, StringComparison.OrdinalIgnoreCase))
                 {
