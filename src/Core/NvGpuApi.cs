@@ -88,6 +88,8 @@ public static class NvGpuApi
     private const int ClockOffset = 8;
     private const int ClockStride = 44;
     private const int ClockDeltaOffset = 12;
+    // A boost-table entry holds its kHz delta at +20.
+    private const int BoostEntryDeltaOffset = 20;
     [DllImport("nvapi64.dll", EntryPoint = "nvapi_QueryInterface", CallingConvention = CallingConvention.Cdecl)]
     private static extern nint QueryInterface(uint id);
 
@@ -304,11 +306,11 @@ public static class NvGpuApi
             // delta at 40. Every other byte stays zero.
             Marshal.WriteInt32(info, 8, 1); // pstateCount
             Marshal.WriteInt32(info, 12, 1); // clockCount
-            Marshal.WriteInt32(info, 20, 0); // P0
+            Marshal.WriteInt32(info, PstatesOffset, 0); // P0
 
-            int entry = 28; // clocks[0]
+            int entry = PstatesOffset + ClockOffset; // clocks[0]
             Marshal.WriteInt32(info, entry, 4); // Memory
-            Marshal.WriteInt32(info, entry + 12, checked(mhz * 1000));
+            Marshal.WriteInt32(info, entry + ClockDeltaOffset, checked(mhz * 1000));
 
             int status = _setPstates!(_gpu, info);
             if (status != 0)
@@ -659,7 +661,7 @@ public static class NvGpuApi
                 if (Marshal.ReadByte(maskInfo, enabledOffset + 4) == 0) continue;
                 int type = Marshal.ReadInt32(tableInfo, entryOffset);
                 if (type != 0) continue; // ClockDomain::Graphics only.
-                Marshal.WriteInt32(tableInfo, entryOffset + PstatesOffset, mhz * 1000);
+                Marshal.WriteInt32(tableInfo, entryOffset + BoostEntryDeltaOffset, mhz * 1000);
                 enabled++;
             }
             if (enabled == 0) { error = "ClockBoostTable 没有启用的图形时钟条目"; return -5; }
@@ -738,7 +740,7 @@ public static class NvGpuApi
                 {
                     Index = i,
                     Type = Marshal.ReadInt32(tableInfo, entryOffset),
-                    DeltaMhz = Marshal.ReadInt32(tableInfo, entryOffset + PstatesOffset) / 1000,
+                    DeltaMhz = Marshal.ReadInt32(tableInfo, entryOffset + BoostEntryDeltaOffset) / 1000,
                 });
             }
             return result;

@@ -13,6 +13,7 @@ public static class ProcessTuner
     private const int ProcessPowerThrottlingClass = 4;
     private const int ProcessIoPriorityClass = 33;
     private const uint QueryInformation = 0x0400;
+    private const uint MaxCpuSetIds = 256;
 
     [DllImport("kernel32.dll", SetLastError = true)] private static extern nint OpenProcess(uint access, bool inherit, int pid);
     [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
@@ -92,7 +93,7 @@ public static class ProcessTuner
                     if ((g.Mask & bit) != 0)
                     {
                         ccd = g.Label == "ALL" ? "CCD0" : g.Label;
-                        if (l3.TryGetValue(g.Mask, out int kb)) mb = kb / 1048576;
+                        if (l3.TryGetValue(g.Mask, out int bytes)) mb = bytes / 1048576;
                         break;
                     }
                 }
@@ -160,8 +161,7 @@ public static class ProcessTuner
                 if (p.MainWindowHandle != nint.Zero) continue;
                 string exe = p.ProcessName + ".exe";
                 if (Scheduler.IsProtectedName(exe) || Scheduler.IsSystemCritical(exe) || IsGameOrTool(exe)) continue;
-                const uint setQuota = 0x0100, queryInfo = 0x0400;
-                nint h = OpenProcess(setQuota | queryInfo, false, pid);
+                nint h = OpenProcess(SetQuota | QueryInformation, false, pid);
                 if (h == nint.Zero) continue;
                 try { if (EmptyWorkingSet(h)) done++; }
                 finally { CloseHandle(h); }
@@ -305,7 +305,7 @@ public static class ProcessTuner
         try
         {
             GetProcessDefaultCpuSets(h, null, 0, out uint required);
-            if (required == 0 || required > SetQuota) return Array.Empty<uint>();
+            if (required == 0 || required > MaxCpuSetIds) return Array.Empty<uint>();
             var ids = new uint[required];
             return GetProcessDefaultCpuSets(h, ids, required, out _) ? ids : Array.Empty<uint>();
         }

@@ -286,7 +286,7 @@ public static class Scheduler
     static bool SetMemoryPriority(IntPtr handle, int level)
     {
         var info = new MemoryPriorityInfo { MemoryPriority = (uint)level };
-        return SetProcessInformation(handle, 0 /* ProcessMemoryPriority */, ref info, Marshal.SizeOf<MemoryPriorityInfo>());
+        return SetProcessInformation(handle, ProcessMemoryPriorityClass, ref info, Marshal.SizeOf<MemoryPriorityInfo>());
     }
 
     // IO 优先级
@@ -294,7 +294,7 @@ public static class Scheduler
     {
         int value = io;
         // NtSetInformationProcess returns an NTSTATUS, where 0 means success.
-        return NtSetInformationProcess(handle, 33 /* ProcessIoPriority */, ref value, 4) == 0;
+        return NtSetInformationProcess(handle, ProcessIoPriorityClass, ref value, 4) == 0;
     }
 
     // 对正在运行的实例应用（无需授权 UAC；反作弊与系统进程绝不触碰）

@@ -18,7 +18,7 @@ namespace Obtetec.Core
         /// <summary>
         /// Matches the fallback id in LoadSavedState.
         /// </summary>
-        public static string CurrentId { get; private set; } = "05";
+        public static string CurrentId { get; private set; } = ThemeCatalog.DefaultId;
 
         /// <summary>
         /// A non-blank OBTETEC_DATA_DIR overrides the per-user application data folder. Whitespace
@@ -52,7 +52,7 @@ namespace Obtetec.Core
         /// </summary>
         public static (string id, bool dark, bool reduced) LoadSavedState()
         {
-            string id = "05";
+            string id = ThemeCatalog.DefaultId;
             bool dark = false;
             bool reduced = false;
             try
@@ -313,7 +313,7 @@ namespace Obtetec.Core
             var sunken = dark ? Mix(surface, Colors.Black, 0.45) : Mix(surface2, line, 0.16);
             var edgeSeed = dark ? Mix(line, ink, 0.34) : Mix(line, ink, 0.4);
             var edgeStrongSeed = dark ? Mix(line, ink, 0.55) : Mix(line, ink, 0.58);
-            var edgeSeed2 = dark ? Mix(line, ink, 0.24) : Mix(line, ink, 0.34);
+            var edge = dark ? Mix(line, ink, 0.24) : Mix(line, ink, 0.34);
             var edgeStrong = dark ? Mix(line, ink, 0.42) : Mix(line, ink, 0.48);
             var inkFaint = Mix(inkSoft, canvasTop, dark ? 0.3 : 0.18);
             var hover = dark ? Mix(raised, ink, 0.08) : Mix(raised, Colors.White, 0.55);
@@ -337,7 +337,7 @@ namespace Obtetec.Core
             C("Sunken", WithAlpha(sunken, dark ? (byte)238 : (byte)248));
             C("Line", WithAlpha(edgeSeed, dark ? (byte)168 : (byte)255));
             C("LineStrong", WithAlpha(edgeStrongSeed, dark ? (byte)208 : (byte)255));
-            C("Edge", edgeSeed2);
+            C("Edge", edge);
             C("EdgeStrong", edgeStrong);
             C("Ink", ink);
             C("InkSoft", inkSoft);
@@ -387,7 +387,7 @@ namespace Obtetec.Core
             B("Sunken", (Color)d["C.Sunken"]);
             B("Line", (Color)d["C.Line"]);
             B("LineStrong", (Color)d["C.LineStrong"]);
-            B("Edge", edgeSeed2);
+            B("Edge", edge);
             B("EdgeStrong", edgeStrong);
             B("Ink", ink);
             B("InkSoft", inkSoft);
@@ -444,7 +444,7 @@ namespace Obtetec.Core
                 (WithAlpha(edgeStrong, dark ? (byte)112 : (byte)176), 0),
                 (WithAlpha(Mix(accent, edgeStrong, 0.28), dark ? (byte)176 : (byte)224), 0.55),
                 (WithAlpha(edgeStrong, dark ? (byte)80 : (byte)144), 1));
-            B("HeaderLine", edgeSeed2);
+            B("HeaderLine", edge);
             Stops("PageBandFill",
                 (WithAlpha(accent, 51), 0),
                 (Colors.Transparent, 0.055),
@@ -463,7 +463,7 @@ namespace Obtetec.Core
             d["CardFillGlass"] = d["CardFill"];
             d["HeaderFillGlass"] = d["HeaderFill"];
             Stops("AccentGrad", (accent, 0), (accent2, 1));
-            B("CardLine", edgeSeed2);
+            B("CardLine", edge);
             var topRail = new LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 0) };
             topRail.GradientStops.Add(new GradientStop(WithAlpha(edgeStrong, 0), 0));
             topRail.GradientStops.Add(new GradientStop(WithAlpha(edgeStrong, dark ? (byte)200 : (byte)184), 0.06));

@@ -39,7 +39,7 @@ public sealed class ThemePalette
     public Color DangerSoft;
     public Color DisabledBackground;
     public Color DisabledForeground;
-    // Blob identity (spec/radial-blob-identity.md ◆2026-05-31 §2.10)
+    // Blob identity
     // 底 = 单色卡（纯屏基底）；背 = 深色（底 1 的 25% 层级，刻意与 frosted
     // 卡片同值）；正 = Ink；提示 = 底 15% 压暗。validation_error = danger。
     public Color BlobFaceBg;
