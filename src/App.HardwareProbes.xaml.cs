@@ -92,9 +92,9 @@ public partial class App : Application
                             // when the boost offset was readable, otherwise SetOffsets with no
                             // memory value.
                             int st = before.BoostReadable
-                                ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nv)
-                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nv);
-                            sb.AppendLine($"fallback.core.status={st} err={nv}");
+                                ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nvErr)
+                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nvErr);
+                            sb.AppendLine($"fallback.core.status={st} err={nvErr}");
                         }
                     }
                     else
@@ -107,9 +107,9 @@ public partial class App : Application
                         if (live.EffectiveCoreOffset != before.EffectiveCoreOffset)
                         {
                             int st = before.BoostReadable
-                                ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nv)
-                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nv);
-                            sb.AppendLine($"fallback.core.status={st} err={nv}");
+                                ? NvGpuApi.SetBoostCoreOffset(before.EffectiveCoreOffset, out string nvErr)
+                                : NvGpuApi.SetOffsets(before.EffectiveCoreOffset, null, out nvErr);
+                            sb.AppendLine($"fallback.core.status={st} err={nvErr}");
                         }
                     }
                 }
@@ -204,8 +204,8 @@ public partial class App : Application
                         sb.AppendLine($"after.restore.memory={restore.Snapshot.MemoryOffset}");
                     if (!restore.Success)
                     {
-                        int st = NvGpuApi.SetMemoryOffset(before.MemoryOffset, out string nv);
-                        sb.AppendLine($"fallback.memory.status={st} err={nv}");
+                        int st = NvGpuApi.SetMemoryOffset(before.MemoryOffset, out string nvErr);
+                        sb.AppendLine($"fallback.memory.status={st} err={nvErr}");
                     }
                 }
                 var final = GpuTuning.Read(includeOptional: true);

@@ -39,10 +39,10 @@ public partial class App : Application
                         CompositionTarget.Rendering += idleRec; await Task.Delay(1500); CompositionTarget.Rendering -= idleRec;
                         // The first sample is measured from the stopwatch start rather than from a
                         // previous frame, so it is not a frame interval and is dropped.
-                        var u = idle.Skip(1).ToList();
-                        double v = u.Count == 0 ? 0 : u.Sum() / u.Count;
-                        report.AppendLine("空闲基线：帧 " + u.Count + " 平均=" + v.ToString("0.0") + "ms 最大=" + (u.Count > 0 ? u.Max().ToString("0.0") : "0") +
-                                          "ms >20ms=" + u.Count(g => g > 20));
+                        var idleGaps = idle.Skip(1).ToList();
+                        double idleAvg = idleGaps.Count == 0 ? 0 : idleGaps.Sum() / idleGaps.Count;
+                        report.AppendLine("空闲基线：帧 " + idleGaps.Count + " 平均=" + idleAvg.ToString("0.0") + "ms 最大=" + (idleGaps.Count > 0 ? idleGaps.Max().ToString("0.0") : "0") +
+                                          "ms >20ms=" + idleGaps.Count(g => g > 20));
                     }
                     // The ScrollViewer with the largest ScrollableHeight anywhere in the window is
                     // the one scrolled. Effects are summed over every ScrollViewer subtree.
@@ -60,9 +60,9 @@ public partial class App : Application
                     var gapsAll = new System.Collections.Generic.List<double>();
                     EventHandler render = (_, _) =>
                     {
-                        double now2 = clock.Elapsed.TotalMilliseconds;
-                        gapsAll.Add(now2 - last);
-                        last = now2; offsets.Add(sv.VerticalOffset);
+                        double now = clock.Elapsed.TotalMilliseconds;
+                        gapsAll.Add(now - last);
+                        last = now; offsets.Add(sv.VerticalOffset);
                     };
                     CompositionTarget.Rendering += render;
                     // The counters are reset just before input, so the PerfReport at the end of

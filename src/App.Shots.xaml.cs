@@ -79,8 +79,8 @@ public partial class App : Application
                     {
                         // theme= is honoured only together with dark or light. An empty "theme="
                         // gives null.
-                        string? wt = themeToken != null && themeToken.Length > 6 ? themeToken.Substring(6) : null;
-                        win.ApplyTheme(darkShot, persist: false, id: wt);
+                        string? themeId = themeToken != null && themeToken.Length > 6 ? themeToken.Substring(6) : null;
+                        win.ApplyTheme(darkShot, persist: false, id: themeId);
                         // Let the theme change render before navigating, so the page is built
                         // under it.
                         await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -324,14 +324,14 @@ public partial class App : Application
                                         await Task.Delay(600);
                                         break;
                                     }
-                                    if (w is Obtetec.Views.IccPage icp1 && part.Equals("workshop", StringComparison.OrdinalIgnoreCase))
+                                    if (w is Obtetec.Views.IccPage iccWorkshop && part.Equals("workshop", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        icp1.OpenWorkshopForShot();
+                                        iccWorkshop.OpenWorkshopForShot();
                                         await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                                         await Task.Delay(600);
                                         break;
                                     }
-                                    if (w is Obtetec.Views.IccPage icp && part.StartsWith("icc=", StringComparison.OrdinalIgnoreCase))
+                                    if (w is Obtetec.Views.IccPage iccParam && part.StartsWith("icc=", StringComparison.OrdinalIgnoreCase))
                                     {
                                         var kv = part.Substring(4).Split(':');
                                         // An icc= value that fails to parse does not break, so the
@@ -342,15 +342,15 @@ public partial class App : Application
                                             System.Globalization.NumberStyles.Float,
                                             System.Globalization.CultureInfo.InvariantCulture, out double dv))
                                         {
-                                            icp.DemoSetParamForShot(kv[0], dv);
+                                            iccParam.DemoSetParamForShot(kv[0], dv);
                                             await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                                             await Task.Delay(700);
                                             break;
                                         }
                                     }
-                                    if (w is Obtetec.Views.IccPage icp2 && part.Equals("guide", StringComparison.OrdinalIgnoreCase))
+                                    if (w is Obtetec.Views.IccPage iccGuide && part.Equals("guide", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        icp2.OpenGuideForShot();
+                                        iccGuide.OpenGuideForShot();
                                         await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                                         await Task.Delay(600);
                                         break;

@@ -454,9 +454,9 @@ public partial class App : System.Windows.Application
                 if (win != null) { win.Activate(); await Task.Delay(250); }
                 // Second pass with a process name and the flag set. Its results are logged under
                 // "onlygame" to keep them apart from the first pass.
-                var gameUntracedOk = IccDisplay.Apply(preset.Settings.Clone(), "Obtetec.exe", true, out var gameUntracedError);
-                log.AppendLine("onlygame.ok=" + gameUntracedOk);
-                log.AppendLine("onlygame.error=" + gameUntracedError);
+                var onlyGameOk = IccDisplay.Apply(preset.Settings.Clone(), "Obtetec.exe", true, out var onlyGameError);
+                log.AppendLine("onlygame.ok=" + onlyGameOk);
+                log.AppendLine("onlygame.error=" + onlyGameError);
                 log.AppendLine("onlygame.applied=" + IccDisplay.Applied);
                 log.AppendLine("onlygame.message=" + IccDisplay.LastMessage);
                 // Stop again so the ramp from the second pass is not left applied when the app

@@ -21,7 +21,7 @@ public partial class App : System.Windows.Application
                 var cfg = arg.Split(',');
                 // true unless an option equal to "light" is given; the same value feeds both Seed
                 // and DarkOverride.
-                bool light = !cfg.Skip(1).Any(p => p.Equals("light", StringComparison.OrdinalIgnoreCase));
+                bool dark = !cfg.Skip(1).Any(p => p.Equals("light", StringComparison.OrdinalIgnoreCase));
                 double seconds = 10; int fps = 12; double speed = 3; string tag = "run";
                 foreach (var p in cfg.Skip(1))
                 {
@@ -44,13 +44,13 @@ public partial class App : System.Windows.Application
                 var specs = ThemeCatalog.All.ToArray();
                 for (int i = 0; i < specs.Length; i++)
                 {
-                    var s = specs[i]; var seed = s.Seed(light);
+                    var s = specs[i]; var seed = s.Seed(dark);
                     var cell = new System.Windows.Controls.Border { Margin = new Thickness(6), Background = new System.Windows.Media.SolidColorBrush(ThemeSpec.Parse(seed.Chrome)),
                         BorderBrush = new System.Windows.Media.SolidColorBrush(ThemeSpec.Parse(seed.Line)), BorderThickness = new Thickness(1) };
                     var panel = new System.Windows.Controls.Grid ();
                     panel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                     panel.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
-                    var bd = new Obtetec.Controls.AmbientBackdrop { ThemeOverride = s.Id, DarkOverride = light, MotionScale = speed,
+                    var bd = new Obtetec.Controls.AmbientBackdrop { ThemeOverride = s.Id, DarkOverride = dark, MotionScale = speed,
                         BaseTopColor = ThemeSpec.Parse(seed.Chrome), BaseBottomColor = ThemeSpec.Parse(seed.Surface),
                         AccentColor = ThemeSpec.Parse(seed.Accent), Accent2Color = ThemeSpec.Parse(seed.Accent2), InkColor = ThemeSpec.Parse(seed.Ink) };
                     panel.Children.Add(bd);

@@ -793,13 +793,13 @@ namespace Obtetec
                 ? (int)Math.Clamp(Math.Round(listH * 0.036), 22, 26)
                 : 0;
             // Space reserved for the six group headers; zero when labels are hidden.
-            int footerUsed = breakH * 6;
+            int headersUsed = breakH * 6;
             var allItems = new System.Collections.Generic.List<NavItem>();
             CollectNavItems(NavList, allItems);
             int visibleCount = allItems.Count(i => i.Visibility == Visibility.Visible);
             // The fallback count avoids a division by zero before any item is visible.
             if (visibleCount < 1) visibleCount = 16;
-            int pitch = (int)Math.Clamp(Math.Floor((listH - footerUsed - 4) / visibleCount), 26, 44);
+            int pitch = (int)Math.Clamp(Math.Floor((listH - headersUsed - 4) / visibleCount), 26, 44);
             foreach (var nav in allItems)
             {
                 nav.ItemHeight = pitch;
@@ -1063,7 +1063,7 @@ namespace Obtetec
                 _aspectNormalizing = false;
                 if (WindowState != WindowState.Normal) return;
                 double currentW = ActualWidth, currentH = ActualHeight;
-                if (currentW < 80 || currentH < NavCompactWidth) return;
+                if (currentW < 80 || currentH < 60) return;
                 double idealW = Math.Round(currentH * WindowAspect);
                 // Widths within 2.5 units of 14:11 are left alone. At 894 high, widths 1136 to
                 // 1140 pass.
@@ -1188,20 +1188,20 @@ namespace Obtetec
         public string NavProbe()
         {
             var navs = new[] { Nav0, NavQuick, NavProduct, Nav1, NavRegistry, Nav2, NavGpuTune, Nav3, Nav4, NavIcc, Nav5, Nav6, Nav7, NavPerformance, Nav8, Nav9, NavCrash, NavCompanion, NavBackup };
-            var sb = new List<string>();
+            var navEntries = new List<string>();
             foreach (var n in navs)
             {
                 var p = n.TranslatePoint(new Point(0, 0), this);
-                sb.Add($"{n.Name}=y{p.Y:0.0}/h{n.ActualHeight:0.0}");
+                navEntries.Add($"{n.Name}=y{p.Y:0.0}/h{n.ActualHeight:0.0}");
             }
-            var gRect = NavProductGroup.TranslatePoint(new Point(0, 0), this);
+            var groupPos = NavProductGroup.TranslatePoint(new Point(0, 0), this);
             var bp = BrandBlock.TranslatePoint(new Point(0, 0), this);
             return $"window_w={ActualWidth:0.0}; brand_x={bp.X:0.0}/w{BrandBlock.ActualWidth:0.0}/center{bp.X + BrandBlock.ActualWidth / 2:0.0}; " +
                    $"shell_h={NavShell.ActualHeight:0.0}; scroll_h={NavScroll.ActualHeight:0.0}; extent={NavScroll.ExtentHeight:0.0}; offset={NavScroll.VerticalOffset:0.0}; " +
                    $"footer={NavFooter.Visibility}/{NavFooter.ActualHeight:0.0}; " +
                    $"compact={_navCompact}; category_y={NavProductCategory.TranslatePoint(new Point(0, 0), this).Y:0.0}/h{NavProductCategory.ActualHeight:0.0}; " +
-                   $"header={NavProductGroup.Visibility} y{gRect.Y:0.0} h{NavProductGroup.ActualHeight:0.0}; " +
-                   $"{String.Join("; ", sb)}";
+                   $"header={NavProductGroup.Visibility} y{groupPos.Y:0.0} h{NavProductGroup.ActualHeight:0.0}; " +
+                   $"{String.Join("; ", navEntries)}";
         }
 
         // ====== Startup ======
@@ -1727,8 +1727,7 @@ namespace Obtetec
                     ? "当前是浏览模式：「" + action + "」需要管理员权限，点上面的按钮重启后即可修改。"
                     : "「" + action + "」需要管理员权限，点上面的按钮重启即可继续。";
                 ElevateHint.Visibility = Visibility.Visible;
-                var a = new DoubleAnimation(1, 0.45, TimeSpan.FromMilliseconds(420)) { AutoReverse = true, RepeatBehavior = new RepeatBehavior(2) };
-                ElevateBtn.BeginAnimation(OpacityProperty, a);
+                ElevateBtn.BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0.45, TimeSpan.FromMilliseconds(420)) { AutoReverse = true, RepeatBehavior = new RepeatBehavior(2) });
             });
         }
 
