@@ -355,7 +355,7 @@ public sealed class AmbientBackdrop : FrameworkElement
         _fieldVersion++;
         var version = _fieldVersion;
         // A new 480x270 bitmap on every CPU restart; it is stretched to the control's full size.
-        _fieldBitmap = new WriteableBitmap(480, 270, 96, 96, PixelFormats.Bgra32, null);
+        _fieldBitmap = new WriteableBitmap(AuroraField.RenderWidth, AuroraField.RenderHeight, 96, 96, PixelFormats.Bgra32, null);
         var cts = new System.Threading.CancellationTokenSource();
         _fieldCts = cts;
         // Read once per loop start and floored at 0.1, so 0 or a negative value still moves
@@ -470,7 +470,7 @@ public sealed class AmbientBackdrop : FrameworkElement
         try
         {
             // 480x270 px * 4 bytes = 518,400 bytes.
-            var bytes = new byte[518400];
+            var bytes = new byte[AuroraField.RenderWidth * AuroraField.RenderHeight * 4];
             var field = new AuroraField(spec, false);
             var clock = Stopwatch.StartNew();
             // _active is also checked, so Pause ends the loop even if no cancellation arrives.
@@ -500,7 +500,7 @@ public sealed class AmbientBackdrop : FrameworkElement
         // Frames from a cancelled loop can still be queued on the dispatcher; the version check
         // drops them, so an old loop never writes into the bitmap that a newer restart created.
         if (version != _fieldVersion || _fieldBitmap is null) return;
-        _fieldBitmap.WritePixels(new Int32Rect(0, 0, 480, 270), bytes, 480 * 4, 0);
+        _fieldBitmap.WritePixels(new Int32Rect(0, 0, AuroraField.RenderWidth, AuroraField.RenderHeight), bytes, AuroraField.RenderWidth * 4, 0);
         if (!_firstFrameSent)
         {
             _firstFrameSent = true;
@@ -704,13 +704,13 @@ public sealed class AmbientBackdrop : FrameworkElement
         dc.PushTransform(new RotateTransform(rot, cx, cy));
         for (var i = 0; i < 5; i++)
         {
-            var px = w * (.18 + i * .066);
-            var py = h * (.062 + i * .030);
+            var rx = w * (.18 + i * .066);
+            var ry = h * (.062 + i * .030);
             var a = _t * (.016 + i * .005) + i * .55;
             var pen = i == 0 ? _orbitPen : _orbitFaint;
-            DrawOrbitArc(dc, cx, cy, px, py, a, 44, pen);
-            DrawOrbitArc(dc, cx, cy, px, py, a + Math.PI, 34, pen);
-            DrawOrbitArc(dc, cx, cy, px, py, a + Math.PI / 2, 18, pen);
+            DrawOrbitArc(dc, cx, cy, rx, ry, a, 44, pen);
+            DrawOrbitArc(dc, cx, cy, rx, ry, a + Math.PI, 34, pen);
+            DrawOrbitArc(dc, cx, cy, rx, ry, a + Math.PI / 2, 18, pen);
         }
 
         const int ticks = 52;
@@ -719,10 +719,10 @@ public sealed class AmbientBackdrop : FrameworkElement
             // Only every third of the 52 positions is drawn, which gives 18 ticks.
             if (i % 3 != 0) continue;
             var a = i / (double)ticks * Math.PI * 2 + _t * .016;
-            var px = w * .18;
-            var py = h * .062;
-            var p0 = new Point(cx + px * Math.Cos(a), cy + py * Math.Sin(a));
-            var p1 = new Point(cx + (px + 9) * Math.Cos(a), cy + (py + 5) * Math.Sin(a));
+            var rx = w * .18;
+            var ry = h * .062;
+            var p0 = new Point(cx + rx * Math.Cos(a), cy + ry * Math.Sin(a));
+            var p1 = new Point(cx + (rx + 9) * Math.Cos(a), cy + (ry + 5) * Math.Sin(a));
             dc.DrawLine(_techTick, p0, p1);
         }
         dc.Pop();
@@ -769,9 +769,9 @@ public sealed class AmbientBackdrop : FrameworkElement
                 ctx.BeginFigure(new Point(left, -h * .08), true, true);
                 ctx.LineTo(new Point(left + width, -h * .08), true, false);
                 const int n = 24;
-                for (var pi = n; pi >= 0; pi--)
+                for (var j = n; j >= 0; j--)
                 {
-                    var f = pi / (double)n;
+                    var f = j / (double)n;
                     var x = left + width * f;
                     var y = baseY + amp * Math.Sin(f * 4.6 + _t * .11 + phase) + amp * .35 * Math.Sin(f * 10.4 - _t * .07 + phase * 1.6);
                     ctx.LineTo(new Point(x, y), true, false);
@@ -979,12 +979,12 @@ public sealed class AmbientBackdrop : FrameworkElement
         _scanPen = FrozenPen(Colors.Transparent, 1);
 
         // The vignette: a centre-weighted radial darkening toward the edges, stronger in dark mode.
-        var breath = new RadialGradientBrush { Center = new Point(.5, .46), GradientOrigin = new Point(.5, .46), RadiusX = .84, RadiusY = .86 };
-        breath.GradientStops.Add(new GradientStop(Colors.Transparent, .34));
-        breath.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(_dark ? 32 : 16), 0, 0, 0), .74));
-        breath.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(_dark ? 114 : 40), 0, 0, 0), 1));
-        breath.Freeze();
-        _vignette = breath;
+        var vignette = new RadialGradientBrush { Center = new Point(.5, .46), GradientOrigin = new Point(.5, .46), RadiusX = .84, RadiusY = .86 };
+        vignette.GradientStops.Add(new GradientStop(Colors.Transparent, .34));
+        vignette.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(_dark ? 32 : 16), 0, 0, 0), .74));
+        vignette.GradientStops.Add(new GradientStop(Color.FromArgb((byte)(_dark ? 114 : 40), 0, 0, 0), 1));
+        vignette.Freeze();
+        _vignette = vignette;
 
         var masked = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
         masked.GradientStops.Add(new GradientStop(Color.FromArgb(230, 255, 255, 255), 0));

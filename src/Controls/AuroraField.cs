@@ -32,12 +32,11 @@ internal sealed class AuroraField
 
     /// <summary>
     /// Fills a 480x270 frame in B,G,R,A order with alpha always 255. bgra must hold at least
-    /// 480*270*4 = 518,400 bytes. The loop bounds are literals that match RenderWidth and
-    /// RenderHeight.
+    /// 480*270*4 = 518,400 bytes.
     /// </summary>
     public void Render(double time, byte[] bgra)
     {
-        const double GW = 480, GH = 270;
+        const double GW = RenderWidth, GH = RenderHeight;
         double aspect = 1.267605633802817;
         for (int row = 0; row < GH; row++)
         {
@@ -84,7 +83,7 @@ internal sealed class AuroraField
 
     private double Evaluate(double u, double v, double time)
     {
-        double seed = time * 0.42 + _seedPhase;
+        double seededTime = time * 0.42 + _seedPhase;
         double driftT = time * 0.62;
         double breathe = 1 + 0.034 * Math.Sin(driftT * 0.55);
         // Preview uses the smaller multiplier, so fewer and larger features fit in the frame.
@@ -96,16 +95,16 @@ internal sealed class AuroraField
         // SoftChecks.
         return _spec.Shape switch
         {
-            "abyss"       => Abyss(u, v, seed),
-            "steel"       => Steel(u, v, seed),
-            "ember"       => Ember(u, v, seed),
-            "redshift"    => Redshift(u, v, seed),
-            "ribbon"      => Ribbon(u, v, seed),
-            "jadevein"    => Jade(u, v, seed),
-            "goldcurtain" => GoldCurtain(u, v, seed),
-            "roselattice" => RoseLattice(u, v, seed),
-            "monolith"    => Monolith(u, v, seed),
-            _             => SoftChecks(u, v, seed),
+            "abyss"       => Abyss(u, v, seededTime),
+            "steel"       => Steel(u, v, seededTime),
+            "ember"       => Ember(u, v, seededTime),
+            "redshift"    => Redshift(u, v, seededTime),
+            "ribbon"      => Ribbon(u, v, seededTime),
+            "jadevein"    => Jade(u, v, seededTime),
+            "goldcurtain" => GoldCurtain(u, v, seededTime),
+            "roselattice" => RoseLattice(u, v, seededTime),
+            "monolith"    => Monolith(u, v, seededTime),
+            _             => SoftChecks(u, v, seededTime),
         };
     }
 
@@ -245,11 +244,11 @@ internal sealed class AuroraField
     private Color Sample(double field)
     {
         if (_palette.Length == 1) return _palette[0];
-        Color field17 = Lerp(_palette[0], _palette[Math.Min(1, _palette.Length - 1)], 0.5);
+        Color firstPairMid = Lerp(_palette[0], _palette[Math.Min(1, _palette.Length - 1)], 0.5);
         double mix = _preview ? 0.66 : 0.5;
         double f = 0.5 + (Math.Clamp(field, 0, 1) - 0.5) * 0.45;
         Color ramp = Ramp(_preview ? 0.14 + 0.64 * f : 0.10 + 0.52 * f);
-        Color composed = Lerp(field17, ramp, mix);
+        Color composed = Lerp(firstPairMid, ramp, mix);
         double second = Math.Pow(Math.Clamp(field, 0, 1), 4) * (_preview ? 0.55 : 0.35);
         return Lerp(composed, _palette[^1], second);
     }

@@ -223,7 +223,7 @@ public sealed partial class CockpitCluster
         DrawCpuNeedle(dc, c, r);
         DrawSegmentedCollar(dc, c, r, 265, 95);
 
-        // 图 1 最外侧独立哑灰/陶瓷灰细环；颜色需与白高亮和碳纤维保持区分。
+        // 最外侧独立哑灰/陶瓷灰细环；颜色需与白高亮和碳纤维保持区分。
         DrawArc(dc, c, r + 2.9, 225 + 229.5, 40.5, Pen(WithAlpha(176, Color.FromRgb(122, 122, 122)), 1.9), true);
     }
 
@@ -310,7 +310,7 @@ public sealed partial class CockpitCluster
         DrawingContext dc, Point c, double r,
         params double[] highlightAngles)
     {
-        // 图 1：炭黑分段外环，边界干净；文案区保持暗底，没有彩色外描边。
+        // 炭黑分段外环，边界干净；文案区保持暗底，没有彩色外描边。
         var inner = r + 1.2;
         var outer = r + 4.6;
         var radius = (inner + outer) * 0.5;
@@ -346,7 +346,7 @@ public sealed partial class CockpitCluster
     private void DrawJointCollar(
         DrawingContext dc, Point c, double r, double angle, double sweep)
     {
-        // 图 1 的侧片不是平滑塑料：中间一条浅灰分段线 + 两侧阴影倒角，使显示器与分音器各自独立成形。
+        // 侧片不是平滑塑料：中间一条浅灰分段线 + 两侧阴影倒角，使显示器与分音器各自独立成形。
         var start = angle - sweep * 0.5;
         var inner = r + 1.4;
         var outer = r + 8.4;
@@ -355,7 +355,7 @@ public sealed partial class CockpitCluster
         DrawArc(dc, c, r + 8, start - 3, sweep + 6, Pen(WithAlpha(128, Black), 9), true);
         DrawArc(dc, c, radius, start, sweep, Pen(WithAlpha(242, Color.FromRgb(22, 22, 22)), thickness), true);
         const int segments = 5;
-        const double gap = 2.0; // 与图 1 一致的极窄复合分隔，不是张口。
+        const double gap = 2.0; // 极窄的复合分隔，不是张口。
         var segment = sweep / segments;
         for (int i = 0; i < segments; i++)
         {
@@ -365,7 +365,7 @@ public sealed partial class CockpitCluster
             DrawArc(dc, c, radius, segmentStart, segmentSweep,
                 Pen(WithAlpha(232, Color.FromRgb(brightness, brightness, brightness)), thickness - 2.2), true);
         }
-        // 上边缘/下边缘双层倒角，形成图 1 中的台阶和阴影高光。
+        // 上边缘/下边缘双层倒角，形成台阶和阴影高光。
         DrawArc(dc, c, inner + 0.8, start, sweep, Pen(WithAlpha(232, Black), 1.1), true);
         DrawArc(dc, c, inner + 1.6, start + 1, sweep - 2, Pen(WithAlpha(80, _skin.RimEdge), 0.7), true);
         DrawArc(dc, c, outer - 0.6, start + 1, sweep - 2, Pen(
@@ -380,7 +380,7 @@ public sealed partial class CockpitCluster
 
     private void DrawCpuWhiteCollar(DrawingContext dc, Point c, double r)
     {
-        // 按需求范围 1.png：CPU 碟盘是把陶瓷白材质与碳纤维表盘合到同一壳体里的凹陷区域。
+        // CPU 碟盘是把陶瓷白材质与碳纤维表盘合到同一壳体里的凹陷区域。
         // 白色比碳黑更高：外侧白壁、中间白色下陷碟面，碳纤维环窄窄夹在白壁和碟面之间。
         var whiteRecess = new SolidColorBrush(Color.FromRgb(230, 230, 230));
         whiteRecess.Freeze();
@@ -449,7 +449,7 @@ public sealed partial class CockpitCluster
             DrawProgress(dc, c, r - 14, _memPct, 135, 270, false);
         });
         DrawMutedWhiteRing(dc, c, r, innerOffset: 6, outerOffset: 1.5, strength: 160);
-        // 图 8：与 GPU 同款开缝环，但开口朝右。
+        // 与 GPU 同款开缝环，但开口朝右。
         DrawSegmentedCollar(dc, c, r, 87);
         Text(dc, "MEMORY", new Point(c.X, c.Y - 44), 15, Brush(WithAlpha(232, _skin.Text)), ArtFace);
         Text(dc, $"{_memPct:0}%", new Point(c.X, c.Y + 4), 29, Brush(_skin.Text), NumFace);
@@ -609,7 +609,7 @@ public sealed partial class CockpitCluster
     /// <summary>外置置物台：厚边框（含顶底厚度体）+ 外缘描边，边界永远可渲染，不受表面渐变影响。</summary>
     private void DrawBezel(DrawingContext dc, Point c, double r, bool compact)
     {
-        // 图 1 的晶沙环从第一笔开始就是凹陷分离缝，没有任何突出于陶瓷环的亮圈。
+        // 晶沙环从第一笔开始就是凹陷分离缝，没有任何突出于陶瓷环的亮圈。
         dc.DrawEllipse(null, Pen(WithAlpha(compact ? (byte)34 : (byte)52, Color.FromRgb(0, 0, 0)),
             compact ? 10 : 18), c, r + 2.6, r + 2.6);
         // compact selects thinner strokes and smaller insets, used only by the 88-px pods.
@@ -642,7 +642,7 @@ public sealed partial class CockpitCluster
         }
         else
         {
-            // 按需求范围 5/8.png：非贯通开口不留渐变边框；用黑陶瓷+碳纤维自身过渡形成开放上下文舱。
+            // 非贯通开口不留渐变边框；用黑陶瓷+碳纤维自身过渡形成开放上下文舱。
             DrawArc(dc, c, r - 2.6, startAngle, sweep, Pen(WithAlpha(222, _skin.Rim), compact ? 3.6 : 7), true);
             DrawArc(dc, c, r - 6, startAngle, sweep, Pen(WithAlpha(142, _skin.RimShadow), 1.8), true);
             DrawArc(dc, c, r - 7.6, startAngle, sweep, Pen(WithAlpha(74, _skin.RimEdge), 0.8), true);

@@ -667,13 +667,13 @@ public class CrownSplash : FrameworkElement
         if (_darkTheme)
         {
             // The canvas colours, pushed slightly toward black, blended top to bottom.
-            Color vignetteTop = MixColor(_canvasTop, Colors.Black, 0.10);
-            Color vignetteBottom = MixColor(_canvasBottom, Colors.Black, 0.12);
-            Color vignetteMid = MixColor(vignetteTop, vignetteBottom, 0.52);
+            Color groundTop = MixColor(_canvasTop, Colors.Black, 0.10);
+            Color groundBottom = MixColor(_canvasBottom, Colors.Black, 0.12);
+            Color groundMid = MixColor(groundTop, groundBottom, 0.52);
             var bg = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0.18, 1) };
-            bg.GradientStops.Add(new GradientStop(vignetteTop, 0));
-            bg.GradientStops.Add(new GradientStop(vignetteMid, 0.52));
-            bg.GradientStops.Add(new GradientStop(vignetteBottom, 1));
+            bg.GradientStops.Add(new GradientStop(groundTop, 0));
+            bg.GradientStops.Add(new GradientStop(groundMid, 0.52));
+            bg.GradientStops.Add(new GradientStop(groundBottom, 1));
             bg.Freeze();
             dc.DrawRectangle(bg, null, new Rect(0, 0, w, h));
 
@@ -699,15 +699,15 @@ public class CrownSplash : FrameworkElement
         else
         {
             // Light theme: the canvas colours lifted toward white, drawn translucent.
-            Color tipEdge = MixColor(_canvasTop, Colors.White, 0.42);
-            Color tipCenter = MixColor(_canvasBottom, Colors.White, 0.22);
-            Color tipBottom = MixColor(tipCenter, Colors.White, 0.20);
+            Color groundTop = MixColor(_canvasTop, Colors.White, 0.42);
+            Color groundMid = MixColor(_canvasBottom, Colors.White, 0.22);
+            Color groundBottom = MixColor(groundMid, Colors.White, 0.20);
             var bg = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0.18, 1) };
             // Alphas of 52..68 keep this base translucent, so what sits behind the element shows
             // through.
-            bg.GradientStops.Add(new GradientStop(Color.FromArgb(52, tipEdge.R, tipEdge.G, tipEdge.B), 0));
-            bg.GradientStops.Add(new GradientStop(Color.FromArgb(60, tipCenter.R, tipCenter.G, tipCenter.B), 0.52));
-            bg.GradientStops.Add(new GradientStop(Color.FromArgb(68, tipBottom.R, tipBottom.G, tipBottom.B), 1));
+            bg.GradientStops.Add(new GradientStop(Color.FromArgb(52, groundTop.R, groundTop.G, groundTop.B), 0));
+            bg.GradientStops.Add(new GradientStop(Color.FromArgb(60, groundMid.R, groundMid.G, groundMid.B), 0.52));
+            bg.GradientStops.Add(new GradientStop(Color.FromArgb(68, groundBottom.R, groundBottom.G, groundBottom.B), 1));
             bg.Freeze();
             dc.DrawRectangle(bg, null, new Rect(0, 0, w, h));
 

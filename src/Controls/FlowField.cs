@@ -1180,18 +1180,18 @@ public class FlowField : FrameworkElement
         double comp = 0.5 + 0.5 * Math.Cos(_time * (Math.PI * 2 / 4.4));
         double heat = 0.32 + 0.68 * comp;
         double breath = 0.984 + 0.034 * comp;
-        // MarkScale is read once into cr, so the conditional push here and the conditional pop at
+        // MarkScale is read once into markScale, so the conditional push here and the conditional pop at
         // the end always agree.
-        double cr = Math.Max(0.1, MarkScale);
+        double markScale = Math.Max(0.1, MarkScale);
         // A NaN anchor falls back to the lens centre; otherwise the anchor is a fraction of the
         // element's size.
         double cx = double.IsNaN(MarkAnchorX) ? _cx : MarkAnchorX * ActualWidth;
         double cy = double.IsNaN(MarkAnchorY) ? _cy : MarkAnchorY * ActualHeight;
         const double ma = -0.42;
-        double cr_ = Math.Cos(ma), sr = Math.Sin(ma);
+        double cr = Math.Cos(ma), sr = Math.Sin(ma);
 
         // Scaling about (cx, cy) keeps the anchor fixed while the mark grows or shrinks.
-        if (Math.Abs(cr - 1) > 0.001) dc.PushTransform(new ScaleTransform(cr, cr, cx, cy));
+        if (Math.Abs(markScale - 1) > 0.001) dc.PushTransform(new ScaleTransform(markScale, markScale, cx, cy));
 
         double X(double dx) => cx + dx * breath;
         double Y(double dy) => cy + dy * breath;
@@ -1200,7 +1200,7 @@ public class FlowField : FrameworkElement
         Point O(double a)
         {
             double dx = Math.Cos(a) * 48, dy = Math.Sin(a) * 20;
-            return new Point(cx + (dx * cr_ - dy * sr) * breath, cy + (dx * sr + dy * cr_) * breath);
+            return new Point(cx + (dx * cr - dy * sr) * breath, cy + (dx * sr + dy * cr) * breath);
         }
 
         // Soft blue star-bed halo.
@@ -1213,7 +1213,7 @@ public class FlowField : FrameworkElement
         }
 
         // Faint orbital plane.
-        double J = 0.5 + 0.26 * comp; // orbit gain
+        double orbitGain = 0.5 + 0.26 * comp;
         var rg = new StreamGeometry();
         using (var ctx = rg.Open())
         {
@@ -1226,7 +1226,7 @@ public class FlowField : FrameworkElement
             }
         }
         rg.Freeze();
-        dc.PushOpacity(J * 0.18);
+        dc.PushOpacity(orbitGain * 0.18);
         dc.DrawGeometry(null, _orbitPen, rg);
         dc.Pop();
 
@@ -1244,7 +1244,7 @@ public class FlowField : FrameworkElement
                 ctx.LineTo(O(a0 + 0.060), true, true);
             }
             ge.Freeze();
-            dc.PushOpacity(J * d * 1.1);
+            dc.PushOpacity(orbitGain * d * 1.1);
             dc.DrawGeometry(null, _orbitPen, ge);
             dc.Pop();
         }
@@ -1256,7 +1256,7 @@ public class FlowField : FrameworkElement
             var p = O(s + i * (Math.PI / 4));
             bool bright = i == 0;
             double d = 0.45 + 0.55 * (Math.Sin(_time * 1.1 + i * 1.35) * 0.5 + 0.5);
-            dc.PushOpacity(J * d * (bright ? 1.7 : 1.15) * 0.95);
+            dc.PushOpacity(orbitGain * d * (bright ? 1.7 : 1.15) * 0.95);
             dc.DrawEllipse(_orbitDot, null, p, bright ? 1.7 : 1.2, bright ? 1.7 : 1.2);
             dc.Pop();
             if (bright)
@@ -1302,7 +1302,7 @@ public class FlowField : FrameworkElement
         dc.Pop();
         dc.Pop();
 
-        if (Math.Abs(cr - 1) > 0.001) dc.Pop();
+        if (Math.Abs(markScale - 1) > 0.001) dc.Pop();
     }
 
     // ---------- Animation ----------
@@ -1378,7 +1378,7 @@ public class FlowField : FrameworkElement
         DrawStreaks(dc, w, h);
         DrawFront(dc, w, h);
         DrawSparks(dc, w, h);
-        DrawComets(dc, w, h);
+        DrawNetworkDashes(dc, w, h);
     }
 
     private void DrawBands(DrawingContext dc, double w, double h)
@@ -1430,14 +1430,14 @@ public class FlowField : FrameworkElement
         }
 
         // Engraved accents and the code band shimmer on their own phases.
-        double a1 = 0.82 + 0.18 * Math.Sin(_time * 0.86 + 0.4);
-        double a2 = 0.84 + 0.16 * Math.Sin(_time * 0.68 + 2.1);
-        double a3 = 0.80 + 0.20 * Math.Sin(_time * 0.52 + 4.3);
-        double a5 = 0.76 + 0.24 * Math.Sin(_time * 1.05 + 3.2);
-        if (_engraveGeo3 != null) { dc.PushOpacity(a3); dc.DrawGeometry(null, _engrave3, _engraveGeo3); dc.Pop(); }
-        if (_engraveGeo2 != null) { dc.PushOpacity(a2); dc.DrawGeometry(null, _engrave2, _engraveGeo2); dc.Pop(); }
-        if (_engraveGeo != null) { dc.PushOpacity(a1); dc.DrawGeometry(null, _engrave, _engraveGeo); dc.Pop(); }
-        if (_codeGeo != null) { dc.PushOpacity(a5); dc.DrawGeometry(null, _code, _codeGeo); dc.Pop(); }
+        double engraveAlpha = 0.82 + 0.18 * Math.Sin(_time * 0.86 + 0.4);
+        double engrave2Alpha = 0.84 + 0.16 * Math.Sin(_time * 0.68 + 2.1);
+        double engrave3Alpha = 0.80 + 0.20 * Math.Sin(_time * 0.52 + 4.3);
+        double codeAlpha = 0.76 + 0.24 * Math.Sin(_time * 1.05 + 3.2);
+        if (_engraveGeo3 != null) { dc.PushOpacity(engrave3Alpha); dc.DrawGeometry(null, _engrave3, _engraveGeo3); dc.Pop(); }
+        if (_engraveGeo2 != null) { dc.PushOpacity(engrave2Alpha); dc.DrawGeometry(null, _engrave2, _engraveGeo2); dc.Pop(); }
+        if (_engraveGeo != null) { dc.PushOpacity(engraveAlpha); dc.DrawGeometry(null, _engrave, _engraveGeo); dc.Pop(); }
+        if (_codeGeo != null) { dc.PushOpacity(codeAlpha); dc.DrawGeometry(null, _code, _codeGeo); dc.Pop(); }
         dc.Pop(); // process opacity
 
         DrawSignals(dc);
@@ -1554,8 +1554,7 @@ public class FlowField : FrameworkElement
 
             // Speed in pixels per second is Speed × 190 × load, so the slowest streak at idle
             // moves about 24px/s.
-            double inc = s.Speed * 190 * load * _dt;
-            s.Pos += inc;
+            s.Pos += s.Speed * 190 * load * _dt;
             // Pos grows without bound. Folding it once it passes a million spans keeps the double
             // precise and leaves pos % span unchanged.
             if (s.Pos > span * 1e6) s.Pos %= span;
@@ -1602,12 +1601,12 @@ public class FlowField : FrameworkElement
             // k is a 0..1 sawtooth. Each dash travels 130px from the rim, fading in over the first
             // seventh and out linearly.
             double k = (_time * (0.9 + f % 7 * 0.22) + phase * 3) % 1.0;
-            double leftW = f % 5 * 7 + 8;
+            double dashLen = f % 5 * 7 + 8;
             double fx = rx + k * 130;
             double a = (1 - k) * (0.3 + f % 3 * 0.1) * Math.Min(1, k * 7);
             if (fx > w) continue;
             dc.PushOpacity(Math.Min(1, a));
-            dc.DrawRectangle(_sHead, null, new Rect(fx, fy - 0.5, leftW, 1));
+            dc.DrawRectangle(_sHead, null, new Rect(fx, fy - 0.5, dashLen, 1));
             dc.Pop();
         }
     }
@@ -1639,7 +1638,7 @@ public class FlowField : FrameworkElement
 
     /// <summary>Network traffic dashes: nothing below 0.25, then up to 18 bright dashes whose
     /// number and opacity grow with traffic until it reaches 40.</summary>
-    private void DrawComets(DrawingContext dc, double w, double h)
+    private void DrawNetworkDashes(DrawingContext dc, double w, double h)
     {
         if (_net < 0.25) return;
         double emergence = Math.Min(1, _net / 40.0);

@@ -324,10 +324,10 @@ public sealed class SiliconMap : FrameworkElement
                           c, 0.55);
 
                 // зона влажности — туман, без границы
-                double ach = Humidity(x, y) * (0.78 + Noise(i + 7, j + 3) * 0.34);
+                double fogAmount = Humidity(x, y) * (0.78 + Noise(i + 7, j + 3) * 0.34);
                 Color bog = dark ? Color.FromRgb(118, 94, 184)
                                  : Color.FromRgb(172, 150, 206);
-                c = Blend(c, bog, Math.Clamp(ach * 0.62, 0, 0.62));
+                c = Blend(c, bog, Math.Clamp(fogAmount * 0.62, 0, 0.62));
 
                 // изолинии: тонкие (14 уровней) и основные (9 уровней),
                 // ширина нормирована на градиент — линии ровной толщины

@@ -6,7 +6,7 @@ using Obtetec.Core;
 
 namespace Obtetec.Controls;
 
-/// <summary>Sculpted Aurora ambience behind the Home telemetry. It reacts to the selected mockup and overlaps the telemetry panel cleanly.</summary>
+/// <summary>Sculpted Aurora ambience behind the Home telemetry. It draws the style chosen by Mode and overlaps the telemetry panel cleanly.</summary>
 public sealed class VitalsWings : FrameworkElement
 {
     /// <summary>
