@@ -218,10 +218,10 @@ public partial class BackupRestorePage : UserControl
         }
         var matched = Obtetec.Core.SystemBackup.FindConfigBackupForPoint(point);
         var matchedText = matched is null ? "匹配配置备份：无（只还原系统）" : "同时恢复配置：" + matched.Display;
-        var ok = MessageBox.Show(
+        var answer = MessageBox.Show(
             $"将把 Windows 还原到：\n{point.Display}\n\n{matchedText}\n\n还原前会创建当前状态的安全点；电脑会自动重启，未保存的工作会丢失。\n\n继续吗？",
             "一键还原并重启", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (ok != MessageBoxResult.Yes) return;
+        if (answer != MessageBoxResult.Yes) return;
 
         SetBusy(true, "正在保存当前配置…");
         try

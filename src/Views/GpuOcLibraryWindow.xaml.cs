@@ -55,19 +55,19 @@ namespace Obtetec.Views
             var work = SystemParameters.WorkArea;
             var main = Owner;
             // Scale is clamped to 1.0–1.45. An owner that is not MainWindow gets 1.0.
-            double f = main is MainWindow m ? Math.Clamp(m.UiScale, 1.0, 1.45) : 1.0;
-            // Example: work area 1920, main window 1000 wide gives maxW 976, and at f 1.2 Width is
+            double scale = main is MainWindow m ? Math.Clamp(m.UiScale, 1.0, 1.45) : 1.0;
+            // Example: work area 1920, main window 1000 wide gives maxW 976, and at scale 1.2 Width is
             // min(984, 976) = 976. It never drops below 480, even for a tiny owner.
             double maxW = Math.Max(480.0, Math.Min(work.Width, main != null ? main.ActualWidth : work.Width) - 24.0);
             double maxH = Math.Max(360.0, Math.Min(work.Height, main != null ? main.ActualHeight : work.Height) - 24.0);
-            Width = Math.Min(820.0 * f, maxW);
-            MinHeight = Math.Min(640.0 * f, maxH);
+            Width = Math.Min(820.0 * scale, maxW);
+            MinHeight = Math.Min(640.0 * scale, maxH);
             MaxHeight = maxH;
-            Height = Math.Min(640.0 * f, maxH);
+            Height = Math.Min(640.0 * scale, maxH);
             // Manual, so the explicit sizes above are kept rather than recomputed from content.
             SizeToContent = SizeToContent.Manual;
             // Scale is skipped near 1.0 to leave the layout untransformed.
-            Root.LayoutTransform = f > 1.001 ? new ScaleTransform(f, f) : Transform.Identity;
+            Root.LayoutTransform = scale > 1.001 ? new ScaleTransform(scale, scale) : Transform.Identity;
             if (main != null)
             {
                 // 相对主窗口居中。

@@ -228,12 +228,12 @@ public partial class GpuTuningPage : UserControl
         try
         {
             // slider ranges expose the driver-reported safe envelope when available
-            CoreSlider.Minimum = Math.Max(s.CoreOffsetMin, -100);
+            CoreSlider.Minimum = Math.Max(s.CoreOffsetMin, GpuTuning.SafeCoreMin);
             // Maximum is kept at least Minimum + 1 so the slider range is never empty. For
             // example, a driver range of −200…0 becomes −100…0, and 300…400 is capped to 250…251.
-            CoreSlider.Maximum = Math.Max(CoreSlider.Minimum + 1, Math.Min(s.CoreOffsetMax, 250));
-            MemSlider.Minimum = Math.Max(s.MemoryOffsetMin, -100);
-            MemSlider.Maximum = Math.Min(s.MemoryOffsetMax, 3000);
+            CoreSlider.Maximum = Math.Max(CoreSlider.Minimum + 1, Math.Min(s.CoreOffsetMax, GpuTuning.SafeCoreMax));
+            MemSlider.Minimum = Math.Max(s.MemoryOffsetMin, GpuTuning.SafeMemoryMin);
+            MemSlider.Maximum = Math.Min(s.MemoryOffsetMax, GpuTuning.SafeMemoryMax);
             // Power sliders work in percent of the default wattage. For example, 150 W min and 342
             // W max on a 285 W default give 53–120%.
             PowerSlider.Minimum = PercentOf(s.MinPowerW, defaultPower);
@@ -286,7 +286,7 @@ public partial class GpuTuningPage : UserControl
             if (!_dirty && s.TempTargetC <= 0) TempValueInput.Text = "—";
             if (!_dirty && s.FanPercent <= 0) FanValueInput.Text = "—";
             CoreRangeText.Text = $"Obtetec 安全 {CoreSlider.Minimum:0} ~ +{CoreSlider.Maximum:0} MHz · 驱动 {s.CoreOffsetMin} ~ +{s.CoreOffsetMax}";
-            MemRangeText.Text = $"驱动允许 {s.MemoryOffsetMin} ~ +{s.MemoryOffsetMax} MHz · Obtetec 安全 {-100} ~ +{3000} MHz";
+            MemRangeText.Text = $"驱动允许 {s.MemoryOffsetMin} ~ +{s.MemoryOffsetMax} MHz · Obtetec 安全 {GpuTuning.SafeMemoryMin} ~ +{GpuTuning.SafeMemoryMax} MHz";
             PowerRangeText.Text = $"默认 100% = {defaultPower:0} W · 范围 {PowerSlider.Minimum:0}–{PowerSlider.Maximum:0}%";
             TempRangeText.Text = $"驱动允许 {s.TempMinC}–{s.TempMaxC} °C · 默认 84 °C";
         }
@@ -1191,14 +1191,14 @@ public partial class GpuTuningPage : UserControl
         // Slots save the live GPU readings, not the slider targets. Memory uses the Pstates20
         // offset when memory is writable, then the boost-table offset, then a positive clock gap,
         // then the Pstates offset, in the same order as Render.
-        var boostMem = _snap.MemorySupported ? _snap.MemoryOffset
+        var memoryOffset = _snap.MemorySupported ? _snap.MemoryOffset
             : _snap.BoostMemoryReadable ? _snap.BoostMemoryOffset
             : (_snap.MaxMemoryMhz > 0 && _snap.MemoryMhz > _snap.MaxMemoryMhz
                 ? _snap.MemoryMhz - _snap.MaxMemoryMhz : _snap.MemoryOffset);
         var s = new GpuTuningSettings
         {
             CoreOffset = _snap.EffectiveCoreOffset,
-            MemoryOffset = boostMem,
+            MemoryOffset = memoryOffset,
             PowerLimitW = (int)Math.Round(_snap.PowerLimitW),
             TempLimitC = _snap.TempTargetC,
             FanManual = _snap.FanManual,
@@ -1231,10 +1231,10 @@ public partial class GpuTuningPage : UserControl
         {
             var p = GpuTuningStore.Slot(i);
             // Percent labels use the current default power, which is 285 W before any read.
-            var power = _snap != null && _snap.DefaultPowerW > 0 ? _snap.DefaultPowerW : 285;
+            var defaultPower = _snap != null && _snap.DefaultPowerW > 0 ? _snap.DefaultPowerW : 285;
             _slotNames[i].Text = p.Occupied ? Localization.T(p.Name) : Localization.T("空档位");
             _slotMetas[i].Text = p.Occupied
-                ? $"{Signed(p.CoreOffset)} / {Signed(p.MemoryOffset)} · {PercentOf(p.PowerLimitW, power)}%"
+                ? $"{Signed(p.CoreOffset)} / {Signed(p.MemoryOffset)} · {PercentOf(p.PowerLimitW, defaultPower)}%"
                 : "—";
             _slotNames[i].Foreground = Br(p.Occupied ? "Ink" : "InkFaint");
         }

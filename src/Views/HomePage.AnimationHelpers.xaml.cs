@@ -29,7 +29,7 @@ public partial class HomePage : System.Windows.Controls.UserControl
     /// </summary>
     internal static double Clamp01(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
 
-    internal static DoubleAnimationUsingKeyFrames Ad(double durationMs, params (double ms, double to, IEasingFunction? easing)[] frames)
+    internal static DoubleAnimationUsingKeyFrames BuildKeyFrames(double durationMs, params (double ms, double to, IEasingFunction? easing)[] frames)
     {
         var a = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(durationMs) };
         foreach (var f in frames)
@@ -62,10 +62,10 @@ public partial class HomePage : System.Windows.Controls.UserControl
     }
 
     /// <summary>Ease-in-out cubic -- gentle in/out on a 0..1 value.</summary>
-    internal static double Easeio3(double x) => x < 0.5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2;
+    internal static double EaseInOutCubic(double x) => x < 0.5 ? 4 * x * x * x : 1 - Math.Pow(-2 * x + 2, 3) / 2;
 
-    /// <summary>Easeio3 on the value clamped to 0..1, so inputs past either end hold at 0 or 1.</summary>
-    internal static double Ease01(double x) => Easeio3(Clamp01(x));
+    /// <summary>EaseInOutCubic on the value clamped to 0..1, so inputs past either end hold at 0 or 1.</summary>
+    internal static double Ease01(double x) => EaseInOutCubic(Clamp01(x));
 
     /// <summary>Smoothstep on the value clamped to 0..1: x*x*(3-2x), flat at both ends.</summary>
     internal static double Smooth01(double x)

@@ -27,51 +27,51 @@ public partial class HomePage : UserControl
     // 首页标题动画：先复位各层，再由每帧回调驱动揭示蒙版与扫光。
     private void StartWordmarkLive()
     {
-        ((System.Windows.UIElement)Wordmark).UpdateLayout();   // 首轮取量前强制布局
+        Wordmark.UpdateLayout();   // 首轮取量前强制布局
 
         // 主标题可见，其余层复位
-        ((System.Windows.UIElement)Wordmark).Opacity = 1d;
-        ((System.Windows.UIElement)WmBase).Opacity = 0d;
+        Wordmark.Opacity = 1d;
+        WmBase.Opacity = 0d;
         WmBaseBlur.Radius = 6d;
         WmScale.ScaleX = 0.6; WmScale.ScaleY = 1.03;
         WmSkew.AngleX = 0d;
         WmDrift.X = 0d;
         WmDrift.Y = 0d;
-        ((System.Windows.UIElement)WmOrb).Opacity = 0d;
-        ((System.Windows.UIElement)WmOrbCore).Opacity = 0d;
-        ((System.Windows.UIElement)WmFlash).Opacity = 0d;
-        ((System.Windows.UIElement)WmSphere).Opacity = 0d;
-        ((System.Windows.UIElement)WmBallShade).Opacity = 0d;
-        ((System.Windows.UIElement)WmBallRim).Opacity = 0d;
-        ((System.Windows.UIElement)WmBallSpec).Opacity = 0d;
-        ((System.Windows.UIElement)WmSoft).Opacity = 0d;
-        ((System.Windows.UIElement)WmHalo).Opacity = 0d;
-        ((System.Windows.UIElement)WmReflection).Opacity = 0d;
-        ((System.Windows.UIElement)WmStreak).Opacity = 0d;
-        ((System.Windows.UIElement)WmSheenWord).Opacity = 0d;
+        WmOrb.Opacity = 0d;
+        WmOrbCore.Opacity = 0d;
+        WmFlash.Opacity = 0d;
+        WmSphere.Opacity = 0d;
+        WmBallShade.Opacity = 0d;
+        WmBallRim.Opacity = 0d;
+        WmBallSpec.Opacity = 0d;
+        WmSoft.Opacity = 0d;
+        WmHalo.Opacity = 0d;
+        WmReflection.Opacity = 0d;
+        WmStreak.Opacity = 0d;
+        WmSheenWord.Opacity = 0d;
         WmSheenShift.X = -0.7;
-        ((System.Windows.UIElement)WmGhostC).Opacity = 0d;
-        ((System.Windows.UIElement)WmGhostM).Opacity = 0d;
+        WmGhostC.Opacity = 0d;
+        WmGhostM.Opacity = 0d;
         WmGhostCX.X = -2.5;
         WmGhostMX.X = 2.5;
-        ((System.Windows.UIElement)WmBallRef).Opacity = 0d;
-        ((System.Windows.UIElement)WmDrop2).Opacity = 0d;
-        ((System.Windows.UIElement)WmDropRim2).Opacity = 0d;
-        ((System.Windows.UIElement)WmDropSpec2).Opacity = 0d;
-        ((System.Windows.UIElement)WmDropRef2).Opacity = 0d;
-        ((System.Windows.UIElement)WmFloor2).Opacity = 0d;
-        ((System.Windows.UIElement)WmStage).Opacity = 0d;
-        ((System.Windows.UIElement)WmBlade).Opacity = 0d;
-        ((System.Windows.UIElement)WmWater2).Opacity = 0d;
+        WmBallRef.Opacity = 0d;
+        WmDrop2.Opacity = 0d;
+        WmDropRim2.Opacity = 0d;
+        WmDropSpec2.Opacity = 0d;
+        WmDropRef2.Opacity = 0d;
+        WmFloor2.Opacity = 0d;
+        WmStage.Opacity = 0d;
+        WmBlade.Opacity = 0d;
+        WmWater2.Opacity = 0d;
 
         { WmDepthDeep.Opacity = 0; WmDepthMid.Opacity = 0; WmDepthFar.Opacity = 0;
           WmBevel.Opacity = 0;
           WmSpark.Opacity = 0; WmSpark2.Opacity = 0; }
 
         // 5 个分字层复位（蒙版、透明度、平移/缩放/旋转）
-        var B=new[]{WmB0,WmB1,WmB2,WmB3,WmB4}; var S=new[]{WmS0,WmS1,WmS2,WmS3,WmS4}; var R=new[]{WmR0,WmR1,WmR2,WmR3,WmR4}; var BX=new[]{WmBX0,WmBX1,WmBX2,WmBX3,WmBX4};
+        var letters=new[]{WmB0,WmB1,WmB2,WmB3,WmB4}; var scales=new[]{WmS0,WmS1,WmS2,WmS3,WmS4}; var rotations=new[]{WmR0,WmR1,WmR2,WmR3,WmR4}; var shifts=new[]{WmBX0,WmBX1,WmBX2,WmBX3,WmBX4};
         // A centred origin makes each letter scale and rotate about its own middle.
-        for (int i=0;i<B.Length;i++){ B[i].OpacityMask=null; B[i].Opacity=1; B[i].RenderTransformOrigin=new System.Windows.Point(0.5,0.5); BX[i].X=0;BX[i].Y=0; S[i].ScaleX=1;S[i].ScaleY=1; R[i].Angle=0; }
+        for (int i=0;i<letters.Length;i++){ letters[i].OpacityMask=null; letters[i].Opacity=1; letters[i].RenderTransformOrigin=new System.Windows.Point(0.5,0.5); shifts[i].X=0;shifts[i].Y=0; scales[i].ScaleX=1;scales[i].ScaleY=1; rotations[i].Angle=0; }
 
         // 揭示蒙版：自右向左，停靠点由每帧回调移动
         var rEdge0 = new System.Windows.Media.GradientStop(System.Windows.Media.Colors.Transparent, 0);
@@ -80,7 +80,7 @@ public partial class HomePage : UserControl
         var rTail = new System.Windows.Media.GradientStop(System.Windows.Media.Colors.White, 1);
         var reveal = new System.Windows.Media.LinearGradientBrush { StartPoint = new System.Windows.Point(1,0), EndPoint = new System.Windows.Point(0,0), GradientStops = {
             rEdge0, rEdge1, rSolid, rTail }};
-        ((System.Windows.UIElement)WmBase2).OpacityMask = reveal; ((System.Windows.UIElement)WmBase2).Opacity = 0;
+        WmBase2.OpacityMask = reveal; WmBase2.Opacity = 0;
 
         var clock = System.Diagnostics.Stopwatch.StartNew();
         // 布局实测（只读）：带高 vs 文字块高 vs 基线位移
@@ -97,7 +97,7 @@ public partial class HomePage : UserControl
         {
             double t = clock.Elapsed.TotalMilliseconds;
             // This logs at most six lines, each at the first frame past 0, 300, 600 … 1500 ms.
-            if (logged < 6 && t > logged * 300) { WmLog($"t={t:0} sx={WmScale.ScaleX:0.00} base={((System.Windows.UIElement)WmBase).Opacity:0.00} win={((System.Windows.UIElement)System.Windows.Window.GetWindow(this))?.IsVisible}"); logged++; }
+            if (logged < 6 && t > logged * 300) { WmLog($"t={t:0} sx={WmScale.ScaleX:0.00} base={WmBase.Opacity:0.00} win={System.Windows.Window.GetWindow(this)?.IsVisible}"); logged++; }
             //   0→1.3s  揭示
             //   之后每 2.6s 一轮，前 0.9s 扫光
             double head = 0d, peak = 0d;
@@ -123,7 +123,7 @@ public partial class HomePage : UserControl
                     WmSheenShift2.X = -0.8 + 2.2 * p;
                 }
             }
-            ((System.Windows.UIElement)WmBase2).OpacityMask = reveal;
+            WmBase2.OpacityMask = reveal;
             // Offset 0 is the right edge and 1 the left. Text at offsets at or past head is
             // opaque, with an 0.18-wide fade before it. At head 1.2 the fade starts at 1.02, past
             // the left edge, so nothing shows; at head 0.5 offsets 0–0.32 stay clear and full
@@ -133,16 +133,16 @@ public partial class HomePage : UserControl
             // These values are rewritten every frame, so the scale, blur, drift and depth layers
             // stay at rest for as long as the loop is attached.
             WmScale.ScaleX = 1; WmScale.ScaleY = 1; WmBaseBlur2.Radius = 0;
-            ((System.Windows.UIElement)WmBase2).Opacity = 1;
-            ((System.Windows.UIElement)WmSheen2).Opacity = peak;
-            ((System.Windows.UIElement)WmFlash2).Opacity = 0;
-            ((System.Windows.UIElement)WmHalo).Opacity = 0;
+            WmBase2.Opacity = 1;
+            WmSheen2.Opacity = peak;
+            WmFlash2.Opacity = 0;
+            WmHalo.Opacity = 0;
             // The halo stays off during the reveal. Afterwards it eases in over 600 ms toward a
             // base of 0.11, rising to 0.17 at the sheen peak.
             if (t < 1300d)
-                ((System.Windows.UIElement)WmHalo2).Opacity = 0;
+                WmHalo2.Opacity = 0;
             else
-                ((System.Windows.UIElement)WmHalo2).Opacity = (0.11 + 0.06 * peak) * Ease01((t - 1300d) / 600d);
+                WmHalo2.Opacity = (0.11 + 0.06 * peak) * Ease01((t - 1300d) / 600d);
 
             WmDrift.X = 0; WmDrift.Y = 0;
             { WmDepthDeep.Opacity = 0; WmDepthMid.Opacity = 0; WmDepthFar.Opacity = 0;
@@ -239,7 +239,7 @@ public partial class HomePage : UserControl
         double ww = Wordmark.ActualWidth, wh = Wordmark.ActualHeight;
         if (ww < 10 || wh < 10) return;
         try { System.IO.File.AppendAllText(System.IO.Path.Combine(dir, "values.csv"),
-            $"{fileName},sx={WmScale.ScaleX:0.000},base={((System.Windows.UIElement)WmBase).Opacity:0.00},drop={((System.Windows.UIElement)WmDrop2).Opacity:0.00}\n"); } catch { }
+            $"{fileName},sx={WmScale.ScaleX:0.000},base={WmBase.Opacity:0.00},drop={WmDrop2.Opacity:0.00}\n"); } catch { }
         var win = System.Windows.Window.GetWindow(this);
         if (win == null) return;
         var wpos = Wordmark.TransformToAncestor(win).TransformBounds(new System.Windows.Rect(0, 0, Wordmark.ActualWidth, Wordmark.ActualHeight));

@@ -131,10 +131,10 @@ namespace Obtetec.Views
             // FinishWidgetResize clears it.
             _resizeCommitting = true;
             string id = _resizeWidgetId;
-            double targetWidth = _resizeTargetWidthColumns;
+            double targetColumns = _resizeTargetWidthColumns;
             // The animation ends at the snapped pixel width, while the commit receives the column
             // span.
-            double startWidth = _resizeTargetWidth;
+            double targetWidthPx = _resizeTargetWidth;
             double targetHeight = _resizeTargetHeightPx;
             double endWidth = _resizeHost?.Width ?? _resizeStartWidth, endHeight = _resizeHost?.Height ?? _resizeStartHeightPx;
             // Moves within half a pixel of the start size count as no resize.
@@ -148,7 +148,7 @@ namespace Obtetec.Views
                 return;
             }
             // 先做几何动画过渡，动画结束后再落盘 + Rebuild。
-            AnimateWidgetResize(startWidth, targetHeight, completed: () => CommitWidgetResize(id, targetWidth, targetHeight));
+            AnimateWidgetResize(targetWidthPx, targetHeight, completed: () => CommitWidgetResize(id, targetColumns, targetHeight));
         }
 
         private void AnimateWidgetResize(double targetWidth, double targetHeight, Action completed)

@@ -187,9 +187,9 @@ namespace Obtetec.Views
             if (at < 0) at = PageStack.Children.IndexOf(AuroraRow);
             if (at >= 0) PageStack.Children.Insert(at, VitalsSection);
             VitalsSection.Margin = new Thickness(0, 8, 2, 0);
-            string agent = (Environment.GetEnvironmentVariable("OBTETEC_VITALS_WINGS") ?? "").Trim();
+            string wingsMode = (Environment.GetEnvironmentVariable("OBTETEC_VITALS_WINGS") ?? "").Trim();
             // An unset or blank variable falls back to "orbit".
-            VitalsWings.Mode = string.IsNullOrWhiteSpace(agent) ? "orbit" : agent;
+            VitalsWings.Mode = string.IsNullOrWhiteSpace(wingsMode) ? "orbit" : wingsMode;
             VitalsWings.Visibility = Visibility.Collapsed;
         }
 

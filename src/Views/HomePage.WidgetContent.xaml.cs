@@ -153,18 +153,17 @@ public partial class HomePage : UserControl
                     if (refs.Detail != null) refs.Detail.Text = capture == null ? "完成一次采样后自动归档" : "最近 " + GameName(capture);
                     break;
                 case "system-vitals" when refs.Cluster != null:
-                    var gd = _lastGpu;
-                    bool all = gd is { Available: true };
+                    bool gpuUp = _lastGpu is { Available: true };
                     double cpu = PctValue(CpuPct.Text);
                     // GPU load comes from the GPU reading when it is available. Otherwise it is
                     // parsed from the on-screen percentage.
-                    double gpu = all ? Math.Clamp(_lastGpu.Util, 0, 100) : PctValue(GpuPct.Text);
+                    double gpu = gpuUp ? Math.Clamp(_lastGpu.Util, 0, 100) : PctValue(GpuPct.Text);
                     double mem = PctValue(MemPct.Text);
                     // Falls back to the base clock until a sampled clock exists.
                     int cMhz = _clusterCpuMhz > 0 ? _clusterCpuMhz : _cpuBaseMhz;
-                    int gMhz = all ? _lastGpu.CoreMhz : 0;
+                    int gMhz = gpuUp ? _lastGpu.CoreMhz : 0;
                     refs.Cluster.Update(cpu, _clusterCpuTempC < 0 ? (int?)null : _clusterCpuTempC,
-                        cMhz / 1000d, gpu, all && _lastGpu.TempC > 0 ? _lastGpu.TempC : (int?)null,
+                        cMhz / 1000d, gpu, gpuUp && _lastGpu.TempC > 0 ? _lastGpu.TempC : (int?)null,
                         gMhz / 1000d, mem, _clusterMemSpeedMt);
                     break;
                 case "stutter-box":
@@ -186,10 +185,10 @@ public partial class HomePage : UserControl
         var now = DateTime.Now;
         bool gpuUp = _lastGpu is { Available: true };
         // Clock priority is the live value first, then the cluster sample, then the base clock.
-        int c = _liveCpuMhz > 0 ? _liveCpuMhz : _clusterCpuMhz;
-        if (c <= 0) c = _cpuBaseMhz;
-        int g = _liveGpuMhz > 0 ? _liveGpuMhz : (gpuUp ? _lastGpu.CoreMhz : 0);
-        HomeVitals.SetClocks(c / 1000d, g / 1000d);
+        int cpuMhz = _liveCpuMhz > 0 ? _liveCpuMhz : _clusterCpuMhz;
+        if (cpuMhz <= 0) cpuMhz = _cpuBaseMhz;
+        int gpuMhz = _liveGpuMhz > 0 ? _liveGpuMhz : (gpuUp ? _lastGpu.CoreMhz : 0);
+        HomeVitals.SetClocks(cpuMhz / 1000d, gpuMhz / 1000d);
         VitalsWings.SetAmbient(_cpuName, _cpuCores, _memTotalGb, _liveProcs, _liveNet,
             now - _startedAt);
         // The clocks and ambient info above update on every call. The rest is throttled to once
@@ -207,7 +206,7 @@ public partial class HomePage : UserControl
             if (int.TryParse(Environment.GetEnvironmentVariable("OBTETEC_SHOT_CPU_TEMP"), out var shotC))
                 cTemp = Math.Clamp(shotC, 0, 100);
             int? gTemp = gpuUp && _lastGpu.TempC > 0 ? _lastGpu.TempC : (int?)null;
-            HomeVitals.Update(cpu, cTemp, c / 1000d, gpu, gTemp, g / 1000d, mem, _clusterMemSpeedMt);
+            HomeVitals.Update(cpu, cTemp, cpuMhz / 1000d, gpu, gTemp, gpuMhz / 1000d, mem, _clusterMemSpeedMt);
 
             VitalsStatusText.Text = cTemp.HasValue ? "只读 · 2S · 实时温度" : "只读 · 2S";
             int rpm = 0;
@@ -327,7 +326,7 @@ public partial class HomePage : UserControl
             titleText.Margin = new Thickness(10, 0, 0, 0);
             titleText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             Grid.SetColumn(titleText, 1); h.Children.Add(titleText);
-            var chev = new Path
+            var compactIcon = new Path
             {
                 Data = Geometry.Parse(def.IconData), Width = 15, Height = 15, Stretch = Stretch.Uniform,
                 StrokeThickness = 1.2, Fill = Brushes.Transparent, StrokeLineJoin = PenLineJoin.Round,
@@ -335,8 +334,8 @@ public partial class HomePage : UserControl
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
-            chev.SetResourceReference(Path.StrokeProperty, "InkFaint");
-            Grid.SetColumn(chev, 2); h.Children.Add(chev);
+            compactIcon.SetResourceReference(Path.StrokeProperty, "InkFaint");
+            Grid.SetColumn(compactIcon, 2); h.Children.Add(compactIcon);
             return h;
         }
         var grid = new Grid();
@@ -378,11 +377,11 @@ public partial class HomePage : UserControl
         Grid.SetColumn(title, 1);
         grid.Children.Add(title);
 
-        var goMark = MakeMono(def.Code, 9.5, featured ? "Accent" : "InkFaint");
-        goMark.VerticalAlignment = System.Windows.VerticalAlignment.Top;
-        goMark.Margin = new Thickness(0, 2, 0, 0);
-        Grid.SetColumn(goMark, 2);
-        grid.Children.Add(goMark);
+        var codeLabel = MakeMono(def.Code, 9.5, featured ? "Accent" : "InkFaint");
+        codeLabel.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+        codeLabel.Margin = new Thickness(0, 2, 0, 0);
+        Grid.SetColumn(codeLabel, 2);
+        grid.Children.Add(codeLabel);
 
         return grid;
     }

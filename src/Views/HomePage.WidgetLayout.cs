@@ -112,8 +112,8 @@ public partial class HomePage : UserControl
 
         // This index is read after VitalsSection was removed, so the lower grid lands directly
         // under AuroraRow.
-        var aurora = PageStack.Children.IndexOf(AuroraRow);
-        PageStack.Children.Insert(aurora + 1, lower);
+        var auroraIndex = PageStack.Children.IndexOf(AuroraRow);
+        PageStack.Children.Insert(auroraIndex + 1, lower);
 
         VitalsCard.Background = cardFill;
         VitalsCard.BorderBrush = cardLine;
@@ -336,7 +336,7 @@ public partial class HomePage : UserControl
         if (_homeVariant == "G" && def.Id != "system-vitals") outerHeight = 180;
         if (_homeVariant == "H" && def.Id != "system-vitals") outerHeight = 146;
         var editorOnly = def.Id == "quick-dock";
-        var startupTile = new Button
+        var tileButton = new Button
         {
             Style = (Style)FindResource(def.Id == "system-vitals"
                 ? "QuickInstrumentButton"
@@ -353,7 +353,7 @@ public partial class HomePage : UserControl
             IsHitTestVisible = !_widgetEditMode,
             Focusable = !_widgetEditMode
         };
-        startupTile.Click += (_, _) => _host.GoTo(def.PageIndex);
+        tileButton.Click += (_, _) => _host.GoTo(def.PageIndex);
 
         var body = new Grid();
         body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -403,8 +403,8 @@ public partial class HomePage : UserControl
         }
         else
         {
-            startupTile.Content = body;
-            cardContent = startupTile;
+            tileButton.Content = body;
+            cardContent = tileButton;
         }
 
         var card = new Grid

@@ -108,128 +108,128 @@ public partial class HomePage : UserControl
 
         // === INTRO SEQUENCE (entrance) ===
 
-        var s = new SineEase { EasingMode = EasingMode.EaseOut };
-        var si = new SineEase { EasingMode = EasingMode.EaseInOut };
-        var ce = new CubicEase { EasingMode = EasingMode.EaseOut };
+        var sineOut = new SineEase { EasingMode = EasingMode.EaseOut };
+        var sineInOut = new SineEase { EasingMode = EasingMode.EaseInOut };
+        var cubicOut = new CubicEase { EasingMode = EasingMode.EaseOut };
 
         // Phase 1: THE GHOST: Base appears as a whisper
         Animate(WmBase, UIElement.OpacityProperty, BuildFramesAlt(1200,
             (0, 0.28, null),
-            (260, 0.55, s),
-            (700, 0.88, si),
-            (1050, 1.0, s)
+            (260, 0.55, sineOut),
+            (700, 0.88, sineInOut),
+            (1050, 1.0, sineOut)
         ));
 
         // Metals manifest: compressed, weak, overlapping - pulled by gravity
         Animate(WmScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(1500,
             (0,    0.58, null),
-            (450,  0.66, si),
-            (850,  0.82, si),
-            (1150, 0.97, ce),
-            (1320, 1.045, s),  // Compress/charge squash
-            (1480, 1.0,  si)
+            (450,  0.66, sineInOut),
+            (850,  0.82, sineInOut),
+            (1150, 0.97, cubicOut),
+            (1320, 1.045, sineOut),  // Compress/charge squash
+            (1480, 1.0,  sineInOut)
         ));
         Animate(WmScale, ScaleTransform.ScaleYProperty, BuildFramesAlt(1300,
             (0,    1.04, null),
-            (600,  1.02, si),
-            (1200, 1.0,  ce)
+            (600,  1.02, sineInOut),
+            (1200, 1.0,  cubicOut)
         ));
 
         // Base blur resolves: focus on the combined form
         Animate(WmBaseBlur, BlurEffect.RadiusProperty, BuildFramesAlt(1500,
             (0,    7.0,  null),
-            (350,  5.6,  si),
-            (800,  3.2,  si),
-            (1200, 1.2,  si),
-            (1450, 0.0,  s)
+            (350,  5.6,  sineInOut),
+            (800,  3.2,  sineInOut),
+            (1200, 1.2,  sineInOut),
+            (1450, 0.0,  sineOut)
         ));
 
         // Energy resolves (one-directional, very soft)
         Animate(WmStreak, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.12, null),
-            (500,  0.17, si),
-            (1200, 0.13, si),
-            (1900, 0.09, s),
+            (500,  0.17, sineInOut),
+            (1200, 0.13, sineInOut),
+            (1900, 0.09, sineOut),
             (2400, 0.08, null)
         ));
         Animate(WmStreakScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(1200,
             (0,   0.35, null),
-            (300, 0.55, si),
-            (900, 1.02, ce),
-            (1100,1.05, si)
+            (300, 0.55, sineInOut),
+            (900, 1.02, cubicOut),
+            (1100,1.05, sineInOut)
         ));
 
         // Sheen: soft radial glow floating left→right
         Animate(WmSheenWord, UIElement.OpacityProperty, BuildFramesAlt(1500,
             (0,    0.0,  null),
             (650,  0.0,  null),
-            (850,  0.55, s),
-            (1200, 0.25, si),
-            (1450, 0.0,  s)
+            (850,  0.55, sineOut),
+            (1200, 0.25, sineInOut),
+            (1450, 0.0,  sineOut)
         ));
         Animate(WmSheenShift, TranslateTransform.XProperty, BuildFramesAlt(1300,
             (0,    -0.72, null),
             (0,    -0.72, null),
-            (1150,  1.28,  si)
+            (1150,  1.28,  sineInOut)
         ));
 
         // Depth + mid + far + bevel (monolithic)
         Animate(WmDepthDeep, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1000, 0.0, null), (1750, 1.0, s)));
+            (0,    0.0,  null), (1000, 0.0, null), (1750, 1.0, sineOut)));
         Animate(WmDepthDeepT, TranslateTransform.XProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1000, 0.0, null), (1750, 1.1, s)));
+            (0,    0.0,  null), (1000, 0.0, null), (1750, 1.1, sineOut)));
         Animate(WmDepthDeepT, TranslateTransform.YProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1000, 0.0, null), (1750, 8.5, s)));
+            (0,    0.0,  null), (1000, 0.0, null), (1750, 8.5, sineOut)));
 
         Animate(WmDepthMid, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.44, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.44, sineOut)));
         Animate(WmDepthMidT, TranslateTransform.XProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.45, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.45, sineOut)));
         Animate(WmDepthMidT, TranslateTransform.YProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, 4.0, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, 4.0, sineOut)));
 
         Animate(WmDepthFar, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1100, 0.0, null), (1850, 0.4, s)));
+            (0,    0.0,  null), (1100, 0.0, null), (1850, 0.4, sineOut)));
         Animate(WmDepthFarT, TranslateTransform.XProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1100, 0.0, null), (1850, 2.2, s)));
+            (0,    0.0,  null), (1100, 0.0, null), (1850, 2.2, sineOut)));
         Animate(WmDepthFarT, TranslateTransform.YProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1100, 0.0, null), (1850, 13.0, s)));
+            (0,    0.0,  null), (1100, 0.0, null), (1850, 13.0, sineOut)));
 
         Animate(WmBevel, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.4, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, 0.4, sineOut)));
         Animate(WmBevelT, TranslateTransform.XProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, -0.4, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, -0.4, sineOut)));
         Animate(WmBevelT, TranslateTransform.YProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1050, 0.0, null), (1800, -1.0, s)));
+            (0,    0.0,  null), (1050, 0.0, null), (1800, -1.0, sineOut)));
 
         // Halo + soft present in final composition
         Animate(WmHalo, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (1150, 0.0, null), (1600, 0.10, si), (2100, 0.05, s)));
+            (0,    0.0,  null), (1150, 0.0, null), (1600, 0.10, sineInOut), (2100, 0.05, sineOut)));
         // Soft fades back to 0 by 2250 ms, while halo keeps 0.05 until its loop takes over.
         Animate(WmSoft, UIElement.OpacityProperty, BuildFramesAlt(2400,
             (0,    0.0,  null), (1150, 0.0, null),
-            (1600, 0.08, si), (2000, 0.02, si), (2250, 0.0, s)));
+            (1600, 0.08, sineInOut), (2000, 0.02, sineInOut), (2250, 0.0, sineOut)));
 
         // Chromatic ghost subtle at settle
         Animate(WmGhostC, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (950, 0.0, null), (1250, 0.05, si), (1650, 0.0, s)));
+            (0,    0.0,  null), (950, 0.0, null), (1250, 0.05, sineInOut), (1650, 0.0, sineOut)));
         Animate(WmGhostM, UIElement.OpacityProperty, BuildFramesAlt(2400,
-            (0,    0.0,  null), (950, 0.0, null), (1250, 0.04, si), (1650, 0.0, s)));
+            (0,    0.0,  null), (950, 0.0, null), (1250, 0.04, sineInOut), (1650, 0.0, sineOut)));
 
         // === ENDLESS LIVE LOOP (breath + shimmer) ===
         // Breathing drift
         Animate(WmDrift, TranslateTransform.XProperty, BuildFramesAlt(6000,
             (0,    0.0,   null),
-            (2400, 1.2,   si),
-            (4200,-0.9,   si),
+            (2400, 1.2,   sineInOut),
+            (4200,-0.9,   sineInOut),
             (5600, 0.5,   null),
             (6000, 0.0,   null)
         ), repeat: true, beginOffsetMs: 2000);
 
         Animate(WmDrift, TranslateTransform.YProperty, BuildFramesAlt(6000,
             (0,    0.0,   null),
-            (2600,-0.6,   si),
-            (4400, 0.4,   si),
+            (2600,-0.6,   sineInOut),
+            (4400, 0.4,   sineInOut),
             (5800,-0.2,   null),
             (6000, 0.0,   null)
         ), repeat: true, beginOffsetMs: 2000);
@@ -237,16 +237,16 @@ public partial class HomePage : UserControl
         // Subtle scale breathe
         Animate(WmScale, ScaleTransform.ScaleXProperty, BuildFramesAlt(6000,
             (0,    1.0,   null),
-            (900,  1.012, si),
-            (1800, 1.0,   si),
+            (900,  1.012, sineInOut),
+            (1800, 1.0,   sineInOut),
             (6000, 1.0,   null)
         ), repeat: true, beginOffsetMs: 1900);
 
         // Halo breathes
         Animate(WmHalo, UIElement.OpacityProperty, BuildFramesAlt(6000,
             (0,     0.07, null),
-            (1100,  0.12, si),
-            (2300,  0.07, si),
+            (1100,  0.12, sineInOut),
+            (2300,  0.07, sineInOut),
             (6000,  0.07, null)
         ), repeat: true, beginOffsetMs: 1900);
 
@@ -254,9 +254,9 @@ public partial class HomePage : UserControl
         Animate(WmSheenWord, UIElement.OpacityProperty, BuildFramesAlt(6000,
             (0,    0.0,  null),
             (900,  0.0,  null),
-            (1350, 0.55, s),
-            (2200, 0.3,  si),
-            (2900, 0.0,  si),
+            (1350, 0.55, sineOut),
+            (2200, 0.3,  sineInOut),
+            (2900, 0.0,  sineInOut),
             (6000, 0.0,  null)
         ), repeat: true, beginOffsetMs: 2400);
 
@@ -266,7 +266,7 @@ public partial class HomePage : UserControl
         Animate(WmSheenShift, TranslateTransform.XProperty, BuildFramesAlt(6000,
             (0,    -0.7, null),
             (900,  -0.7, null),
-            (2400,  1.26, si),
+            (2400,  1.26, sineInOut),
             (6000, -0.7, null)
         ), repeat: true, beginOffsetMs: 2300);
     }

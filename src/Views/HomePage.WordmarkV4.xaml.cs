@@ -83,68 +83,68 @@ namespace Obtetec.Views
             // parsed with the current culture, so the decimal separator follows the machine's
             // locale.
             double wmd; var startDelay = double.TryParse(System.Environment.GetEnvironmentVariable("OBTETEC_WM_DELAY"), out wmd) ? TimeSpan.FromSeconds(wmd) : TimeSpan.Zero;
-            // V4's track call: StartStagedAlt after this start delay; sync repeats the track and
-            // phase adds a further delay in ms.
-            void adu(DependencyObject target, DependencyProperty property, DoubleAnimationUsingKeyFrames animation, bool sync = false, double phase = 0) =>
-                StartStagedAlt(target, property, animation, startDelay, sync, phase);
+            // V4's track call: StartStagedAlt after this start delay; forever repeats the track and
+            // beginMs adds a further delay in ms.
+            void StartTrack(DependencyObject target, DependencyProperty property, DoubleAnimationUsingKeyFrames animation, bool forever = false, double beginMs = 0) =>
+                StartStagedAlt(target, property, animation, startDelay, forever, beginMs);
 
             var sSplit = new Storyboard();
-            SineEase split = new SineEase { EasingMode = EasingMode.EaseOut }, burstIn = new SineEase { EasingMode = EasingMode.EaseInOut };
-            CubicEase burstOut = new CubicEase { EasingMode = EasingMode.EaseOut };
-            adu(WmFlash, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (110, 0.60, null), (280, 0.30, burstIn), (430, 0.06, split), (560, 0, null)));
-            adu(WmFlashS, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (140, 0.62, null), (480, 1.35, split), (700, 1.50, null)));
-            adu(WmFlashS, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (140, 0.62, null), (480, 1.35, split), (700, 1.50, null)));
-            adu(WmStage, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (320, 0.62, split), (1300, 0.62, null), (1850, 0.30, burstIn), (2350, 0, split)));
-            adu(WmSphere, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.72, null), (300, 0.80, burstIn), (650, 0.46, burstIn), (950, 0, split)));
-            adu(WmSphereS, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.84, null), (400, 1.02, split), (900, 1.12, split)));
-            adu(WmSphereS, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2700, (0, 0.84, null), (400, 1.02, split), (900, 1.12, split)));
+            SineEase sineOut = new SineEase { EasingMode = EasingMode.EaseOut }, sineInOut = new SineEase { EasingMode = EasingMode.EaseInOut };
+            CubicEase cubicOut = new CubicEase { EasingMode = EasingMode.EaseOut };
+            StartTrack(WmFlash, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (110, 0.60, null), (280, 0.30, sineInOut), (430, 0.06, sineOut), (560, 0, null)));
+            StartTrack(WmFlashS, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (140, 0.62, null), (480, 1.35, sineOut), (700, 1.50, null)));
+            StartTrack(WmFlashS, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (140, 0.62, null), (480, 1.35, sineOut), (700, 1.50, null)));
+            StartTrack(WmStage, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (320, 0.62, sineOut), (1300, 0.62, null), (1850, 0.30, sineInOut), (2350, 0, sineOut)));
+            StartTrack(WmSphere, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.72, null), (300, 0.80, sineInOut), (650, 0.46, sineInOut), (950, 0, sineOut)));
+            StartTrack(WmSphereS, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.84, null), (400, 1.02, sineOut), (900, 1.12, sineOut)));
+            StartTrack(WmSphereS, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2700, (0, 0.84, null), (400, 1.02, sineOut), (900, 1.12, sineOut)));
             // Both start and end at 0, which keeps shade and rim hidden for the whole entrance.
-            adu(WmBallShade, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (2700, 0, null)));
-            adu(WmBallRim, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (2700, 0, null)));
-            adu(WmBallSpec, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (240, 0.92, split), (520, 0.60, burstIn), (820, 0, split)));
-            adu(WmWater2, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.42, null), (600, 0.55, split), (1500, 0.62, burstIn), (2200, 0.34, burstIn), (2600, 0.22, burstIn)));
-            adu(WmBaseBlur, BlurEffect.RadiusProperty, BuildStagedFramesAlt(2700, (0, 4.0, null), (700, 4.2, burstIn), (1200, 3.4, burstIn), (1600, 1.8, burstIn), (2000, 0, split)));
-            adu(WmSoft, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.34, burstIn), (2150, 0.10, burstIn), (2400, 0, split)));
-            adu(WmHalo, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2000, 0.18, burstIn), (2300, 0.10, split)));
-            adu(WmReflection, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1500, 0, null), (1750, 0.30, burstIn), (2000, 0.36, burstIn), (2200, 0.34, burstIn), (2500, 0.30, split)));
-            adu(WmBallRef, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.68, null), (300, 0.72, burstIn), (850, 0.44, burstIn), (1300, 0.14, burstIn), (1600, 0, split)));
-            adu(WmFloor2, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1300, 0, null), (1700, 0.22, burstIn), (2200, 0.18, burstIn), (2500, 0.15, split)));
-            adu(WmStreak, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.90, null), (500, 0.80, burstIn), (1500, 0.60, burstIn), (2300, 0.32, burstIn), (2650, 0.22, split)));
-            adu(WmStreakScale, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.28, null), (2200, 1.0, burstIn), (2650, 1.05, null)));
+            StartTrack(WmBallShade, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (2700, 0, null)));
+            StartTrack(WmBallRim, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (2700, 0, null)));
+            StartTrack(WmBallSpec, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.55, null), (240, 0.92, sineOut), (520, 0.60, sineInOut), (820, 0, sineOut)));
+            StartTrack(WmWater2, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.42, null), (600, 0.55, sineOut), (1500, 0.62, sineInOut), (2200, 0.34, sineInOut), (2600, 0.22, sineInOut)));
+            StartTrack(WmBaseBlur, BlurEffect.RadiusProperty, BuildStagedFramesAlt(2700, (0, 4.0, null), (700, 4.2, sineInOut), (1200, 3.4, sineInOut), (1600, 1.8, sineInOut), (2000, 0, sineOut)));
+            StartTrack(WmSoft, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.34, sineInOut), (2150, 0.10, sineInOut), (2400, 0, sineOut)));
+            StartTrack(WmHalo, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2000, 0.18, sineInOut), (2300, 0.10, sineOut)));
+            StartTrack(WmReflection, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1500, 0, null), (1750, 0.30, sineInOut), (2000, 0.36, sineInOut), (2200, 0.34, sineInOut), (2500, 0.30, sineOut)));
+            StartTrack(WmBallRef, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.68, null), (300, 0.72, sineInOut), (850, 0.44, sineInOut), (1300, 0.14, sineInOut), (1600, 0, sineOut)));
+            StartTrack(WmFloor2, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1300, 0, null), (1700, 0.22, sineInOut), (2200, 0.18, sineInOut), (2500, 0.15, sineOut)));
+            StartTrack(WmStreak, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0.90, null), (500, 0.80, sineInOut), (1500, 0.60, sineInOut), (2300, 0.32, sineInOut), (2650, 0.22, sineOut)));
+            StartTrack(WmStreakScale, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2700, (0, 0.28, null), (2200, 1.0, sineInOut), (2650, 1.05, null)));
             // One shimmer event per mark: it fades in once and leaves.
-            adu(WmGhostC, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.06, burstIn), (2100, 0.05, burstIn), (2300, 0, split)));
-            adu(WmGhostM, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.055, burstIn), (2100, 0.045, burstIn), (2300, 0, split)));
+            StartTrack(WmGhostC, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.06, sineInOut), (2100, 0.05, sineInOut), (2300, 0, sineOut)));
+            StartTrack(WmGhostM, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (1900, 0.055, sineInOut), (2100, 0.045, sineInOut), (2300, 0, sineOut)));
             // The two ghosts mirror each other: one moves from -2.5 toward -1.2 and the other from
             // 2.5 toward 1.2. These start values match the reset above.
-            adu(WmGhostCX, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, -2.5, null), (1500, -2.0, burstIn), (2100, -1.6, burstIn), (2700, -1.2, null)));
-            adu(WmGhostMX, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 2.5, null), (1500, 2.0, burstIn), (2100, 1.6, burstIn), (2700, 1.2, null)));
+            StartTrack(WmGhostCX, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, -2.5, null), (1500, -2.0, sineInOut), (2100, -1.6, sineInOut), (2700, -1.2, null)));
+            StartTrack(WmGhostMX, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 2.5, null), (1500, 2.0, sineInOut), (2100, 1.6, sineInOut), (2700, 1.2, null)));
             // Holds at 0.16 until 550, overshoots to 1.025 at 1850, dips to 0.992 and then settles
             // at 1.0 by 2200.
-            adu(WmScale, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2400, (0, 0.16, null), (550, 0.16, null), (900, 0.24, burstIn), (1200, 0.40, burstIn), (1450, 0.62, burstIn), (1650, 0.85, burstOut), (1850, 1.025, split), (2050, 0.992, burstIn), (2200, 1.0, burstIn)));
-            adu(WmScale, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2400, (0, 0.96, null), (900, 0.965, burstIn), (1650, 1.0, burstOut), (1850, 1.012, burstIn), (2050, 1.0, burstIn)));
+            StartTrack(WmScale, ScaleTransform.ScaleXProperty, BuildStagedFramesAlt(2400, (0, 0.16, null), (550, 0.16, null), (900, 0.24, sineInOut), (1200, 0.40, sineInOut), (1450, 0.62, sineInOut), (1650, 0.85, cubicOut), (1850, 1.025, sineOut), (2050, 0.992, sineInOut), (2200, 1.0, sineInOut)));
+            StartTrack(WmScale, ScaleTransform.ScaleYProperty, BuildStagedFramesAlt(2400, (0, 0.96, null), (900, 0.965, sineInOut), (1650, 1.0, cubicOut), (1850, 1.012, sineInOut), (2050, 1.0, sineInOut)));
             // The depth layers fade in staggered between 1700 and 2250. Deep drops 8.5 and far
             // drops 13, while the bevel moves up and left as a highlight.
-            adu(WmDepthDeep, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 0.9, split)));
-            adu(WmDepthDeepT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 1.1, split)));
-            adu(WmDepthDeepT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 8.5, split)));
-            adu(WmDepthMid, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 0.34, split)));
-            adu(WmDepthMidT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 0.45, split)));
-            adu(WmDepthMidT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 4.0, split)));
-            adu(WmDepthFar, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 0.7, split)));
-            adu(WmDepthFarT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 2.2, split)));
-            adu(WmDepthFarT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 13.0, split)));
-            adu(WmBevel, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, 0.28, split)));
-            adu(WmBevelT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, -0.4, split)));
-            adu(WmBevelT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, -1.0, split)));
+            StartTrack(WmDepthDeep, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 0.9, sineOut)));
+            StartTrack(WmDepthDeepT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 1.1, sineOut)));
+            StartTrack(WmDepthDeepT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1700, 0, null), (2150, 8.5, sineOut)));
+            StartTrack(WmDepthMid, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 0.34, sineOut)));
+            StartTrack(WmDepthMidT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 0.45, sineOut)));
+            StartTrack(WmDepthMidT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2200, 4.0, sineOut)));
+            StartTrack(WmDepthFar, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 0.7, sineOut)));
+            StartTrack(WmDepthFarT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 2.2, sineOut)));
+            StartTrack(WmDepthFarT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1800, 0, null), (2250, 13.0, sineOut)));
+            StartTrack(WmBevel, UIElement.OpacityProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, 0.28, sineOut)));
+            StartTrack(WmBevelT, TranslateTransform.XProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, -0.4, sineOut)));
+            StartTrack(WmBevelT, TranslateTransform.YProperty, BuildStagedFramesAlt(2700, (0, 0, null), (1750, 0, null), (2150, -1.0, sineOut)));
 
             // The drift starts and ends at 0, so each 6000 cycle joins the next without a jump.
-            adu(WmDrift, TranslateTransform.XProperty, BuildStagedFramesAlt(6000, (0, 0, null), (2500, 1.6, burstIn), (4100, -1.3, burstIn), (5600, 0.7, burstIn), (6000, 0, null)), sync: true, phase: 2650);
-            adu(WmDrift, TranslateTransform.YProperty, BuildStagedFramesAlt(6000, (0, 0, null), (2800, -0.8, burstIn), (4400, 0.6, burstIn), (5800, -0.3, burstIn), (6000, 0, null)), sync: true, phase: 2650);
+            StartTrack(WmDrift, TranslateTransform.XProperty, BuildStagedFramesAlt(6000, (0, 0, null), (2500, 1.6, sineInOut), (4100, -1.3, sineInOut), (5600, 0.7, sineInOut), (6000, 0, null)), forever: true, beginMs: 2650);
+            StartTrack(WmDrift, TranslateTransform.YProperty, BuildStagedFramesAlt(6000, (0, 0, null), (2800, -0.8, sineInOut), (4400, 0.6, sineInOut), (5800, -0.3, sineInOut), (6000, 0, null)), forever: true, beginMs: 2650);
 
-            adu(WmSheenWord, UIElement.OpacityProperty, BuildStagedFramesAlt(6000, (0, 0, null), (1700, 0, null), (2000, 0.7, split), (2900, 0.5, burstIn), (3500, 0, burstIn), (6000, 0, null)), sync: true, phase: 2650);
+            StartTrack(WmSheenWord, UIElement.OpacityProperty, BuildStagedFramesAlt(6000, (0, 0, null), (1700, 0, null), (2000, 0.7, sineOut), (2900, 0.5, sineInOut), (3500, 0, sineInOut), (6000, 0, null)), forever: true, beginMs: 2650);
             // The sheen moves from -0.7 to 1.26 and back to -0.7, matching its own start value at
             // the cycle boundary.
-            adu(WmSheenShift, TranslateTransform.XProperty, BuildStagedFramesAlt(6000, (0, -0.7, null), (1700, -0.7, null), (3200, 1.26, burstIn), (6000, -0.7, null)), sync: true, phase: 2500);
+            StartTrack(WmSheenShift, TranslateTransform.XProperty, BuildStagedFramesAlt(6000, (0, -0.7, null), (1700, -0.7, null), (3200, 1.26, sineInOut), (6000, -0.7, null)), forever: true, beginMs: 2500);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace Obtetec.Views
             var exit = new SineEase { EasingMode = EasingMode.EaseIn };
             var out3 = new CubicEase { EasingMode = EasingMode.EaseOut };
 
-            SetAnimation(WmBaseBlur, BlurEffect.RadiusProperty, Ad(1600,
+            SetAnimation(WmBaseBlur, BlurEffect.RadiusProperty, BuildKeyFrames(1600,
                 (0, 6, null), (400, 5, exit), (900, 2, exit), (1350, .6, exit), (1600, 0, settle)), false);
 
             for (var i = 0; i < letters.Length; i++)
@@ -100,68 +100,68 @@ namespace Obtetec.Views
                 // Letters start 95 ms apart: 100, 195, 290, 385 and 480 ms. The last one finishes
                 // its scale at 480 + 520 = 1000 ms.
                 var start = 100 + i * 95;
-                SetAnimation(letters[i], OpacityProperty, Ad(260,
+                SetAnimation(letters[i], OpacityProperty, BuildKeyFrames(260,
                     (0, 0, null), (200, 1, settle)), false, start);
                 // The scale overshoots to 1.035 at 380 ms, then eases back to exactly 1.
-                SetAnimation(scales[i], ScaleTransform.ScaleXProperty, Ad(520,
+                SetAnimation(scales[i], ScaleTransform.ScaleXProperty, BuildKeyFrames(520,
                     (0, .52, null), (380, 1.035, out3), (520, 1, exit)), false, start);
-                SetAnimation(scales[i], ScaleTransform.ScaleYProperty, Ad(460,
+                SetAnimation(scales[i], ScaleTransform.ScaleYProperty, BuildKeyFrames(460,
                     (0, .94, null), (400, 1, out3)), false, start);
-                SetAnimation(drifts[i], TranslateTransform.YProperty, Ad(420,
+                SetAnimation(drifts[i], TranslateTransform.YProperty, BuildKeyFrames(420,
                     (0, 8, null), (380, 0, out3)), false, start);
             }
 
             // The streak stays hidden until 820 ms, after the last letter has faded in at 680 ms.
-            SetAnimation(WmStreak, OpacityProperty, Ad(2600,
+            SetAnimation(WmStreak, OpacityProperty, BuildKeyFrames(2600,
                 (0, 0, null), (820, 0, null), (920, .42, settle), (1500, .22, exit), (2200, .14, settle), (2600, .12, null)), false);
-            SetAnimation(WmStreakScale, ScaleTransform.ScaleXProperty, Ad(1700,
+            SetAnimation(WmStreakScale, ScaleTransform.ScaleXProperty, BuildKeyFrames(1700,
                 (0, .08, null), (820, .10, null), (1550, 1, out3)), false);
             // The depth layers enter 50 ms apart (850, 900, 950). The bevel shares the mid layer's
             // timing but shifts the opposite way.
-            SetAnimation(WmDepthDeep, OpacityProperty, Ad(2400,
+            SetAnimation(WmDepthDeep, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (850, 0, null), (1650, 1, settle)), false);
-            SetAnimation(WmDepthDeepT, TranslateTransform.XProperty, Ad(2400,
+            SetAnimation(WmDepthDeepT, TranslateTransform.XProperty, BuildKeyFrames(2400,
                 (0, 0, null), (850, 0, null), (1650, 1.1, settle)), false);
-            SetAnimation(WmDepthDeepT, TranslateTransform.YProperty, Ad(2400,
+            SetAnimation(WmDepthDeepT, TranslateTransform.YProperty, BuildKeyFrames(2400,
                 (0, 0, null), (850, 0, null), (1650, 8.5, settle)), false);
-            SetAnimation(WmDepthMid, OpacityProperty, Ad(2400,
+            SetAnimation(WmDepthMid, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, .44, settle)), false);
-            SetAnimation(WmDepthMidT, TranslateTransform.XProperty, Ad(2400,
+            SetAnimation(WmDepthMidT, TranslateTransform.XProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, .45, settle)), false);
-            SetAnimation(WmDepthMidT, TranslateTransform.YProperty, Ad(2400,
+            SetAnimation(WmDepthMidT, TranslateTransform.YProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, 4, settle)), false);
-            SetAnimation(WmDepthFar, OpacityProperty, Ad(2400,
+            SetAnimation(WmDepthFar, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (950, 0, null), (1750, .40, settle)), false);
-            SetAnimation(WmDepthFarT, TranslateTransform.XProperty, Ad(2400,
+            SetAnimation(WmDepthFarT, TranslateTransform.XProperty, BuildKeyFrames(2400,
                 (0, 0, null), (950, 0, null), (1750, 2.2, settle)), false);
-            SetAnimation(WmDepthFarT, TranslateTransform.YProperty, Ad(2400,
+            SetAnimation(WmDepthFarT, TranslateTransform.YProperty, BuildKeyFrames(2400,
                 (0, 0, null), (950, 0, null), (1750, 13, settle)), false);
-            SetAnimation(WmBevel, OpacityProperty, Ad(2400,
+            SetAnimation(WmBevel, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, .40, settle)), false);
-            SetAnimation(WmBevelT, TranslateTransform.XProperty, Ad(2400,
+            SetAnimation(WmBevelT, TranslateTransform.XProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, -0.4, settle)), false);
-            SetAnimation(WmBevelT, TranslateTransform.YProperty, Ad(2400,
+            SetAnimation(WmBevelT, TranslateTransform.YProperty, BuildKeyFrames(2400,
                 (0, 0, null), (900, 0, null), (1700, -1, settle)), false);
             // The halo holds at 0.05, while the soft glow returns to 0.
-            SetAnimation(WmHalo, OpacityProperty, Ad(2400,
+            SetAnimation(WmHalo, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (1000, 0, null), (1450, .10, exit), (1950, .05, settle)), false);
-            SetAnimation(WmSoft, OpacityProperty, Ad(2400,
+            SetAnimation(WmSoft, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (1000, 0, null), (1450, .08, exit), (1850, .02, exit), (2150, 0, settle)), false);
-            SetAnimation(WmGhostC, OpacityProperty, Ad(2400,
+            SetAnimation(WmGhostC, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (850, 0, null), (1150, .05, exit), (1550, 0, settle)), false);
-            SetAnimation(WmGhostM, OpacityProperty, Ad(2400,
+            SetAnimation(WmGhostM, OpacityProperty, BuildKeyFrames(2400,
                 (0, 0, null), (850, 0, null), (1150, .04, exit), (1550, 0, settle)), false);
             // Both drift axes end at 0 on the 7000 ms key, so each cycle joins the next without a
             // jump.
-            SetAnimation(WmDrift, TranslateTransform.XProperty, Ad(7000,
+            SetAnimation(WmDrift, TranslateTransform.XProperty, BuildKeyFrames(7000,
                 (0, 0, null), (3000, 1.2, exit), (4800, -.9, exit), (6500, .5, null), (7000, 0, null)), true, 1900);
-            SetAnimation(WmDrift, TranslateTransform.YProperty, Ad(7000,
+            SetAnimation(WmDrift, TranslateTransform.YProperty, BuildKeyFrames(7000,
                 (0, 0, null), (3200, -.6, exit), (5000, .4, exit), (6800, -.2, null), (7000, 0, null)), true, 1900);
-            SetAnimation(WmSheenWord, OpacityProperty, Ad(7000,
+            SetAnimation(WmSheenWord, OpacityProperty, BuildKeyFrames(7000,
                 (0, 0, null), (2600, 0, null), (3000, .38, settle), (3900, .26, exit), (4500, 0, exit), (7000, 0, null)), true, 2100);
             // The sheen slides back to -0.7 during the stretch where its opacity is 0, so the
             // return is never seen.
-            SetAnimation(WmSheenShift, TranslateTransform.XProperty, Ad(7000,
+            SetAnimation(WmSheenShift, TranslateTransform.XProperty, BuildKeyFrames(7000,
                 (0, -.7, null), (2600, -.7, null), (4100, 1.26, exit), (7000, -.7, null)), true, 2000);
         }
     }

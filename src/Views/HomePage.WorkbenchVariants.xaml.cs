@@ -319,8 +319,7 @@ public partial class HomePage
             WmStage.HorizontalAlignment = HorizontalAlignment.Center;
             WmStage.Margin = new Thickness(0, 18, 0, 0);
 
-            DependencyObject parent = Wordmark.Parent;
-            if (parent is StackPanel wordRow)
+            if (Wordmark.Parent is StackPanel wordRow)
             {
                 Grid.SetColumn(wordRow, 1);
                 wordRow.HorizontalAlignment = HorizontalAlignment.Center;

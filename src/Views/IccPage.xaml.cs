@@ -160,7 +160,7 @@ public partial class IccPage {
 
     /// <summary>把色彩预设的显示高度钉在一个固定比例的视口里（高度取自当前窗口）。</summary>
     private void FitPresetViewport() {
-        double window = (Window.GetWindow(this) as FrameworkElement)?.ActualHeight ?? ActualHeight;
+        double window = Window.GetWindow(this)?.ActualHeight ?? ActualHeight;
         // 42% of the window height, kept between 420 and 620. For example, a 1000 px window gives
         // 420 and a 1300 px window gives 546.
         double height = Math.Clamp(window * 0.42, 420, 620);

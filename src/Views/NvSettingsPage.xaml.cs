@@ -132,8 +132,8 @@ public partial class NvSettingsPage : UserControl
 
     // 要读的字段全集：每次进页面或切游戏时一次读完
     private static readonly uint[] AllIds =
-        [283962569, 274197361, 270426537, 282245910, 8703344,
-         279476687, 983226, 983227, 784929, 390467, 8102046, 11306135];
+        [NvIds.CudaSysmemFallback, NvIds.PowerManagement, NvIds.AnisoLevel, NvIds.AnisoMode, NvIds.AnisoFilterOptimization,
+         NvIds.MonitorTechnology, NvIds.RbarEnableV1, NvIds.RbarOptions, NvIds.RbarEnableV2, NvIds.LowLatencyMode, NvIds.MaxPrerenderedFrames, NvIds.ShaderCacheSize];
 
     private sealed class EnvInfo
     {
@@ -510,23 +510,23 @@ public partial class NvSettingsPage : UserControl
     private void BindFields(Dictionary<uint, NvFieldState> states)
     {
         BindField(SysmemCombo, SysmemNow, SysmemDot, states,
-            283962569, SysmemOptions);
-        BindField(PwrCombo, PwrNow, PwrDot, states, 274197361, PowerOptions);
+            NvIds.CudaSysmemFallback, SysmemOptions);
+        BindField(PwrCombo, PwrNow, PwrDot, states, NvIds.PowerManagement, PowerOptions);
         BindAniso(states);
         BindField(AnisoOptCombo, AnisoOptNow, AnisoOptDot, states,
-            8703344, AnisoOptOptions);
+            NvIds.AnisoFilterOptimization, AnisoOptOptions);
         BindField(MonitorCombo, MonitorNow, MonitorDot, states,
-            279476687, MonitorOptions);
+            NvIds.MonitorTechnology, MonitorOptions);
         BindField(Rbar1Combo, Rbar1Now, Rbar1Dot, states,
-            983226, RbarOptions, showPredefinedValue: true);
+            NvIds.RbarEnableV1, RbarOptions, showPredefinedValue: true);
         BindField(Rbar2Combo, Rbar2Now, Rbar2Dot, states,
-            784929, RbarV2Options);
+            NvIds.RbarEnableV2, RbarV2Options);
         BindField(RbarOptCombo, RbarOptNow, RbarOptDot, states,
-            983227, RbarOptOptions);
+            NvIds.RbarOptions, RbarOptOptions);
         BindField(LatencyCombo, LatencyNow, LatencyDot, states,
-            8102046, LatencyOptions);
+            NvIds.MaxPrerenderedFrames, LatencyOptions);
         BindField(ShaderCombo, ShaderNow, ShaderDot, states,
-            11306135, ShaderOptions);
+            NvIds.ShaderCacheSize, ShaderOptions);
     }
 
     // 字段不存在时显示「驱动默认」，灯为灰色。
@@ -568,8 +568,8 @@ public partial class NvSettingsPage : UserControl
     // 各向异性有两个字段：模式为 0 时是应用程序控制，否则显示覆盖的倍数。
     private void BindAniso(Dictionary<uint, NvFieldState> states)
     {
-        states.TryGetValue(270426537, out var over);
-        states.TryGetValue(282245910, out var mode);
+        states.TryGetValue(NvIds.AnisoLevel, out var over);
+        states.TryGetValue(NvIds.AnisoMode, out var mode);
         var hasOverride = over != null && over.Exists && !over.IsPredefined;
         var hasMode = mode != null && mode.Exists && !mode.IsPredefined;
         if (!hasOverride && !hasMode)
@@ -716,11 +716,11 @@ public partial class NvSettingsPage : UserControl
 
     private void ApplySysmem_Click(object sender, RoutedEventArgs e)
         => ApplyAsync($"显存回退 {LabelOf(SysmemOptions, ValueOf(SysmemCombo))}",
-            [(283962569, Pick(SysmemCombo))]);
+            [(NvIds.CudaSysmemFallback, Pick(SysmemCombo))]);
 
     private void ApplyPwr_Click(object sender, RoutedEventArgs e)
         => ApplyAsync($"电源模式 {LabelOf(PowerOptions, ValueOf(PwrCombo))}",
-            [(274197361, Pick(PwrCombo))]);
+            [(NvIds.PowerManagement, Pick(PwrCombo))]);
 
     // 「跟随驱动默认」= 两个字段都撤掉；指定倍数时模式写 1、倍数写进覆盖字段
     private void ApplyAniso_Click(object sender, RoutedEventArgs e)
@@ -729,38 +729,38 @@ public partial class NvSettingsPage : UserControl
         if (v < 0)
         {
             ApplyAsync($"各向异性过滤 驱动默认",
-                [(270426537, null), (282245910, null)]);
+                [(NvIds.AnisoLevel, null), (NvIds.AnisoMode, null)]);
             return;
         }
         if (v == AnisoAppControl)
         {
             ApplyAsync($"各向异性过滤 应用程序控制",
-                [(270426537, null), (282245910, 0)]);
+                [(NvIds.AnisoLevel, null), (NvIds.AnisoMode, 0)]);
             return;
         }
         // An explicit factor writes 1 to the mode field and the factor to the override field. For
-        // example, 8x writes 282245910 = 1 and 270426537 = 8.
+        // example, 8x writes AnisoMode = 1 and AnisoLevel = 8.
         ApplyAsync($"各向异性过滤 {LabelOf(AnisoOptions, v)}",
-            [(282245910, 1), (270426537, (uint)v)]);
+            [(NvIds.AnisoMode, 1), (NvIds.AnisoLevel, (uint)v)]);
     }
 
     private void ApplyAnisoOpt_Click(object sender, RoutedEventArgs e)
         => ApplyAsync($"过滤优化 {LabelOf(AnisoOptOptions, ValueOf(AnisoOptCombo))}",
-            [(8703344, Pick(AnisoOptCombo))]);
+            [(NvIds.AnisoFilterOptimization, Pick(AnisoOptCombo))]);
 
     private void ApplyMonitor_Click(object sender, RoutedEventArgs e)
         => ApplyAsync($"监视器技术 {LabelOf(MonitorOptions, ValueOf(MonitorCombo))}",
-            [(279476687, Pick(MonitorCombo))]);
+            [(NvIds.MonitorTechnology, Pick(MonitorCombo))]);
 
     private void ApplyRbar1_Click(object sender, RoutedEventArgs e)
     {
         var v = ValueOf(Rbar1Combo);
-        if (v < 0) { ApplyAsync("rBAR - Enable 驱动默认", [(983226, null)]); return; }
-        var list = new List<(uint, uint?)> { (983226, (uint)v) };
-        // Enabling also writes 1 to 784929, the id bound to the v2 combo, and that id goes in the
+        if (v < 0) { ApplyAsync("rBAR - Enable 驱动默认", [(NvIds.RbarEnableV1, null)]); return; }
+        var list = new List<(uint, uint?)> { (NvIds.RbarEnableV1, (uint)v) };
+        // Enabling also writes 1 to RbarEnableV2, the id bound to the v2 combo, and that id goes in the
         // bestEffort list. Choosing 0 leaves the v2 id out of the fields.
-        if (v == 1) list.Add((784929, 1));
-        ApplyAsync($"rBAR - Enable {LabelOf(RbarOptions, v)}", list, [784929]);
+        if (v == 1) list.Add((NvIds.RbarEnableV2, 1));
+        ApplyAsync($"rBAR - Enable {LabelOf(RbarOptions, v)}", list, [NvIds.RbarEnableV2]);
     }
 
     private void ApplyRbar2_Click(object sender, RoutedEventArgs e)
@@ -771,12 +771,12 @@ public partial class NvSettingsPage : UserControl
             Say("需要管理员权限：写这一项必须以管理员身份运行。用侧栏的「以管理员身份重启」再试。", false);
             return;
         }
-        if (v < 0) { ApplyAsync("rBAR - Enable v2 驱动默认", [(784929, null)]); return; }
-        var list = new List<(uint, uint?)> { (784929, (uint)v) };
-        // Choosing 2 also writes 0 to 983226, the id bound to the Enable combo, which is passed as
+        if (v < 0) { ApplyAsync("rBAR - Enable v2 驱动默认", [(NvIds.RbarEnableV2, null)]); return; }
+        var list = new List<(uint, uint?)> { (NvIds.RbarEnableV2, (uint)v) };
+        // Choosing 2 also writes 0 to RbarEnableV1, the id bound to the Enable combo, which is passed as
         // bestEffort.
-        if (v == 2) list.Add((983226, 0));
-        ApplyAsync($"rBAR - Enable v2 {LabelOf(RbarV2Options, v)}", list, [983226]);
+        if (v == 2) list.Add((NvIds.RbarEnableV1, 0));
+        ApplyAsync($"rBAR - Enable v2 {LabelOf(RbarV2Options, v)}", list, [NvIds.RbarEnableV1]);
     }
 
     private void ApplyRbarOpt_Click(object sender, RoutedEventArgs e)
@@ -787,8 +787,8 @@ public partial class NvSettingsPage : UserControl
             Say("需要管理员权限：写这一项必须以管理员身份运行。用侧栏的「以管理员身份重启」再试。", false);
             return;
         }
-        if (v < 0) { ApplyAsync("rBAR - Options 驱动默认", [(983227, null)]); return; }
-        ApplyAsync($"rBAR - Options 0x{(uint)v:X8}", [(983227, (uint)v)]);
+        if (v < 0) { ApplyAsync("rBAR - Options 驱动默认", [(NvIds.RbarOptions, null)]); return; }
+        ApplyAsync($"rBAR - Options 0x{(uint)v:X8}", [(NvIds.RbarOptions, (uint)v)]);
     }
 
     // 恢复默认时两个低延迟字段都撤掉；其余档位只写主字段的 0/1
@@ -798,18 +798,18 @@ public partial class NvSettingsPage : UserControl
         if (v < 0)
         {
             ApplyAsync("低延迟模式 驱动默认",
-                [(8102046, null), (390467, null)]);
+                [(NvIds.MaxPrerenderedFrames, null), (NvIds.LowLatencyMode, null)]);
             return;
         }
-        // Levels 1 and 2 both write 1 to 8102046. 390467 is only cleared on the default path and
+        // Levels 1 and 2 both write 1 to MaxPrerenderedFrames. LowLatencyMode is only cleared on the default path and
         // is never written here.
         ApplyAsync($"低延迟模式 {LabelOf(LatencyOptions, v)}",
-            [(8102046, (uint)(v != 0 ? 1 : 0))]);
+            [(NvIds.MaxPrerenderedFrames, (uint)(v != 0 ? 1 : 0))]);
     }
 
     private void ApplyShader_Click(object sender, RoutedEventArgs e)
         => ApplyAsync($"着色器缓存 {LabelOf(ShaderOptions, ValueOf(ShaderCombo))}",
-            [(11306135, Pick(ShaderCombo))]);
+            [(NvIds.ShaderCacheSize, Pick(ShaderCombo))]);
 
     // ───────────── 数据库只读 ─────────────
 

@@ -100,8 +100,7 @@ public partial class PowerPage
         try
         {
             // Listing the plans runs off the UI thread.
-            var plans = await Task.Run(Power.List);
-            _plans = plans;
+            _plans = await Task.Run(Power.List);
             // If no plan is marked active, the previous selection is kept, even though it belongs
             // to the old list.
             _selected = _plans.FirstOrDefault(p => p.Active) ?? _selected;

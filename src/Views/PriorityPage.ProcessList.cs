@@ -89,8 +89,7 @@ public partial class PriorityPage
         // The button stays disabled while reading so refreshes cannot overlap.
         RefreshBtn.IsEnabled = false;
         RefreshBtn.Content = T("读取中…");
-        var rows = await Task.Run(() => Priority.Running(120));
-        _rows = rows;
+        _rows = await Task.Run(() => Priority.Running(120));
         RefreshBtn.IsEnabled = true;
         RefreshBtn.Content = T("刷新进程");
         Render();
@@ -134,10 +133,10 @@ public partial class PriorityPage
 
     private static string BuildRowSubtitle(ProcRow row)
     {
-        var path = row.Desc.Length > 0 ? row.Desc : (row.Instances > 0 ? "运行中" : "已安装 · 未运行");
+        var detail = row.Desc.Length > 0 ? row.Desc : (row.Instances > 0 ? "运行中" : "已安装 · 未运行");
         var prefix = row.IsGameMain ? "游戏主进程 · " : "";
-        // T receives the prefix and path as one string.
-        return T(prefix + path);
+        // T receives the prefix and detail as one string.
+        return T(prefix + detail);
     }
 
     private Border BuildRow(ProcRow row)

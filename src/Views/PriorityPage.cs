@@ -644,8 +644,7 @@ public partial class PriorityPage
         // calls this with a null sender.
         PreviewBtn.IsEnabled = false;
         PreviewBtn.Content = "扫描中…";
-        var rows = await Task.Run(() => ReclaimCandidates(30));
-        _reclaimRows = rows;
+        _reclaimRows = await Task.Run(() => ReclaimCandidates(30));
         RenderReclaimRows();
         PreviewBtn.IsEnabled = true;
         PreviewBtn.Content = "预览候选";

@@ -568,8 +568,7 @@ namespace Obtetec.Views
             double dpi = 100;
             try
             {
-                var dpiInfo = VisualTreeHelper.GetDpi(this);
-                dpi = dpiInfo.DpiScaleX * 100;
+                dpi = VisualTreeHelper.GetDpi(this).DpiScaleX * 100;
             }
             catch { }
 

@@ -105,7 +105,7 @@ public partial class QuickOptimizePage : UserControl
     {
         CheckList.Children.Clear();
         // Tweak ids must be unique ignoring case, or ToDictionary throws and nothing renders.
-        var by = _specs.ToDictionary(t => t.Id, StringComparer.OrdinalIgnoreCase);
+        var tweaksById = _specs.ToDictionary(t => t.Id, StringComparer.OrdinalIgnoreCase);
         int pending = 0;
 
         if (_plan.UseProPlan)
@@ -125,7 +125,7 @@ public partial class QuickOptimizePage : UserControl
         foreach (string id in _plan.TweakIds)
         {
             // Plan ids that the scan did not return are skipped and not counted as pending.
-            if (!by.TryGetValue(id, out var t)) continue;
+            if (!tweaksById.TryGetValue(id, out var t)) continue;
             var (title, stateWords) = OptimizePlans.Describe(id);
             // An unreadable tweak is also not applied, so it still counts toward pending.
             if (!t.Applied) pending++;
