@@ -23,7 +23,7 @@ public partial class App : Application
                 "Obtetec", "gputune_test.txt");
             try
             {
-                var before = GpuTuning.Read(includeOptional: true);
+                var before = GpuTuning.Read(includeThermal: true);
                 // Logged with the same test the abort branch uses: elevated and not BrowseOnly.
                 sb.AppendLine($"admin={Admin.IsElevated && !Admin.BrowseOnly}");
                 sb.AppendLine($"before.ok={before.Ok}");
@@ -100,7 +100,7 @@ public partial class App : Application
                     else
                     {
                         // Even a "failed" call may have partially applied; read back what is actually live.
-                        var live = GpuTuning.Read(includeOptional: true);
+                        var live = GpuTuning.Read(includeThermal: true);
                         // Compares only the core offset against the reading taken before the
                         // probe. Power, temperature and fan are not rechecked here.
                         sb.AppendLine($"after.failure effective={live.EffectiveCoreOffset}");
@@ -115,7 +115,7 @@ public partial class App : Application
                 }
                 // The final read runs on every path, including the aborts, so each file ends with
                 // the live state.
-                var final = GpuTuning.Read(includeOptional: true);
+                var final = GpuTuning.Read(includeThermal: true);
                 sb.AppendLine($"final.core={final.CoreMhz} effective={final.EffectiveCoreOffset} power={final.PowerLimitW:0.0} temp={final.TempTargetC} fan={final.FanPercent}%");
                 sb.AppendLine($"final.ok={final.Ok} err={final.Error}");
             }
@@ -148,7 +148,7 @@ public partial class App : Application
                 "Obtetec", "gputune_mem_test.txt");
             try
             {
-                var before = GpuTuning.Read(includeOptional: true);
+                var before = GpuTuning.Read(includeThermal: true);
                 sb.AppendLine($"admin={Admin.IsElevated && !Admin.BrowseOnly}");
                 sb.AppendLine($"before.ok={before.Ok}");
                 sb.AppendLine($"before.error={before.Error}");
@@ -208,7 +208,7 @@ public partial class App : Application
                         sb.AppendLine($"fallback.memory.status={st} err={nvErr}");
                     }
                 }
-                var final = GpuTuning.Read(includeOptional: true);
+                var final = GpuTuning.Read(includeThermal: true);
                 sb.AppendLine($"final.memorySupported={final.MemorySupported} offset={final.MemoryOffset} core={final.EffectiveCoreOffset} power={final.PowerLimitW:0.0} temp={final.TempTargetC}");
                 sb.AppendLine($"final.ok={final.Ok} err={final.Error}");
             }
@@ -232,7 +232,7 @@ public partial class App : Application
                 "Obtetec", "gputune_combo_test.txt");
             try
             {
-                var before = GpuTuning.Read(includeOptional: true);
+                var before = GpuTuning.Read(includeThermal: true);
                 // 285 W stands in for the default when the driver reports none. Every percentage
                 // in this test is then relative to it.
                 double dflt = before.DefaultPowerW > 0 ? before.DefaultPowerW : 285.0;
@@ -287,7 +287,7 @@ public partial class App : Application
                     if (restore.Snapshot != null)
                         sb.AppendLine($"after.restore core={restore.Snapshot.EffectiveCoreOffset} mem={restore.Snapshot.MemoryOffset} power={restore.Snapshot.PowerLimitW:0.0} temp={restore.Snapshot.TempTargetC}");
                 }
-                var final = GpuTuning.Read(includeOptional: true);
+                var final = GpuTuning.Read(includeThermal: true);
                 sb.AppendLine($"final core={final.EffectiveCoreOffset} mem={final.MemoryOffset} power={final.PowerLimitW:0.0} temp={final.TempTargetC} ok={final.Ok}");
             }
             catch (Exception ex) { sb.AppendLine($"exception={ex}"); }
@@ -310,7 +310,7 @@ public partial class App : Application
                 "Obtetec", "gputune_power_test.txt");
             try
             {
-                var before = GpuTuning.Read(includeOptional: true);
+                var before = GpuTuning.Read(includeThermal: true);
                 double dflt = before.DefaultPowerW > 0 ? before.DefaultPowerW : 285.0;
                 // pctNow is the current limit as a whole percent of the default. For example, 300
                 // W over 285 W gives 105.26, which becomes 105. Any value of 106 or below picks
@@ -344,7 +344,7 @@ public partial class App : Application
                     sb.AppendLine($"apply.detail={result.Detail}");
                     // This is a fresh Read after Apply, used instead of result.Snapshot, so the
                     // logged value is what the driver reports now.
-                    var afterApply = GpuTuning.Read(includeOptional: true);
+                    var afterApply = GpuTuning.Read(includeThermal: true);
                     sb.AppendLine($"after.apply power={afterApply.PowerLimitW:0.0} pct={(int)Math.Round(afterApply.PowerLimitW / dflt * 100.0, MidpointRounding.AwayFromZero)}%");
                     // Restore to exactly what was there before.
                     var restore = GpuTuning.Apply(new GpuTuningSettings
@@ -367,7 +367,7 @@ public partial class App : Application
                         sb.AppendLine($"fallback.power={fb} err={nvErr}");
                     }
                 }
-                var final = GpuTuning.Read(includeOptional: true);
+                var final = GpuTuning.Read(includeThermal: true);
                 // Uses the same dflt as the start, so before and final percentages are comparable.
                 int finalPct = (int)Math.Round(final.PowerLimitW / dflt * 100.0, MidpointRounding.AwayFromZero);
                 sb.AppendLine($"final.power={final.PowerLimitW:0.0} pct={finalPct}% core={final.EffectiveCoreOffset} temp={final.TempTargetC} fan={final.FanPercent}%");

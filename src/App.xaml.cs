@@ -277,7 +277,7 @@ public partial class App : Application
 
         Section("GPU", () =>
         {
-            var g = Core.GpuTuning.Read(includeOptional: true);
+            var g = Core.GpuTuning.Read(includeThermal: true);
             sb.AppendLine("  watts=" + g.PowerW);
             sb.AppendLine("  temp=" + g.TempC);
             sb.AppendLine("  core=" + g.CoreMhz);
@@ -650,7 +650,7 @@ public partial class App : Application
         {
             try
             {
-                var snapshot = Core.GpuTuning.Read(includeOptional: true);
+                var snapshot = Core.GpuTuning.Read(includeThermal: true);
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("ok=" + snapshot.Ok);
                 sb.AppendLine("error=" + snapshot.Error);

@@ -292,14 +292,14 @@ public static class AurkynGameScanner
 					var dispName = Val(sk, "DisplayName");
 					if (dispName is null || NameBlocked(dispName)) continue;
 					var sys = sk.GetValue("SystemComponent");
-					if (sys is not null && int.TryParse(sys.ToString(), out var ssys) && ssys == 1) continue;
+					if (sys is not null && int.TryParse(sys.ToString(), out var componentFlag) && componentFlag == 1) continue;
 					if (Val(sk, "ParentKeyName") is not null) continue;
 					var loc = CleanPath(Val(sk, "InstallLocation"));
 					var icon = CleanPath(Val(sk, "DisplayIcon"));
 					string? dir = null;
 					if (loc is not null && Directory.Exists(loc)) dir = loc;
 					if (dir is null && icon is not null && File.Exists(icon))
-						dir = AscendLauncher(Path.GetDirectoryName(icon));
+						dir = AscendBinaryFolders(Path.GetDirectoryName(icon));
 					if (dir is null) dir = FindWeGameDir(dispName);
 					if (dir is null) continue;
 					var exe = FindMainExe(dir, sw);
@@ -327,7 +327,7 @@ public static class AurkynGameScanner
 	/// Climbs at most three generic binary folders, e.g. D:\Game\Binaries\Win64 becomes D:\Game. A
 	/// parent shorter than 4 characters, such as "D:\", stops the climb.
 	/// </summary>
-	private static string? AscendLauncher(string? dir)
+	private static string? AscendBinaryFolders(string? dir)
 	{
 		if (dir is null) return null;
 		var cur = dir;

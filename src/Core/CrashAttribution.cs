@@ -7,7 +7,7 @@ namespace Obtetec.Core;
 
 /// <summary>
 /// 把崩溃/异常关联到可能的原因：Windows 应用程序事件日志、系统日志（TDR/异常关机）、
-/// OBTETEC 界面异常与发生前的变更记录（CH21）。只读、本机、无上传。
+/// OBTETEC 界面异常与发生前的变更记录。只读、本机、无上传。
 /// </summary>
 public static class CrashAttribution
 {

@@ -81,11 +81,11 @@ namespace Obtetec.Core
                 }
                 foreach (var target in targets)
                 {
-                    var current = TryRead(target, out var value, out var error);
+                    var readOk = TryRead(target, out var value, out var error);
                     baseline.Values.TryGetValue(target.Key, out var original);
                     var hasBaseline = original != null;
-                    var currentMatchesDesired = current && MatchesDesired(target, value);
-                    if (current && currentMatchesDesired) continue;
+                    var currentMatchesDesired = readOk && MatchesDesired(target, value);
+                    if (readOk && currentMatchesDesired) continue;
 
                     differences.Add(new DeepBoost98DriftValue
                     {
@@ -93,12 +93,12 @@ namespace Obtetec.Core
                         Path = target.Path,
                         ValueName = target.Name,
                         Original = hasBaseline ? ValueText(original!) : "未记录",
-                        Current = current ? ValueText(value) : "读取失败",
+                        Current = readOk ? ValueText(value) : "读取失败",
                         Desired = Convert.ToString(target.Desired, CultureInfo.InvariantCulture) ?? "",
                         OriginalKnown = hasBaseline,
-                        MatchesOriginal = hasBaseline && current && Same(value, original!),
-                        CurrentMatchesDesired = current && MatchesDesired(target, value),
-                        ReadFailed = !current
+                        MatchesOriginal = hasBaseline && readOk && Same(value, original!),
+                        CurrentMatchesDesired = readOk && MatchesDesired(target, value),
+                        ReadFailed = !readOk
                     });
                 }
 

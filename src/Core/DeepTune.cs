@@ -369,8 +369,7 @@ namespace Obtetec.Core
                 }
                 else
                 {
-                    var current = key.GetValue(item.Name)?.ToString() ?? item.Command;
-                    map[token] = current;
+                    map[token] = key.GetValue(item.Name)?.ToString() ?? item.Command;
                     key.DeleteValue(item.Name, false);
                 }
                 SaveDisabled(map);

@@ -56,7 +56,7 @@ public static class DiagnosticPackage
         sb.AppendLine("OS: " + Hardware.OsInfo().friendly);
         sb.AppendLine("OS detail: " + Hardware.OsInfo().detail);
         sb.AppendLine("CPU: " + Hardware.CpuName());
-        sb.AppendLine("Threads: " + Hardware.CpuCores());
+        sb.AppendLine("Threads: " + Hardware.CpuThreads());
         var (total, used, percent) = Hardware.Memory();
         sb.AppendLine($"Memory: {used} / {total} MB ({percent}%)");
         sb.AppendLine("Elevated: " + Admin.IsElevated);

@@ -523,12 +523,12 @@ public static class FpsMonitor
     {
         var parts = new List<string>();
         var sb = new StringBuilder();
-        var q = false;
+        var inQuotes = false;
         foreach (var c in line)
         {
             if (c == '"')
-                q = !q;
-            else if (c == ',' && !q)
+                inQuotes = !inQuotes;
+            else if (c == ',' && !inQuotes)
             {
                 parts.Add(sb.ToString());
                 sb.Clear();

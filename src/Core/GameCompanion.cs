@@ -161,15 +161,15 @@ public static class CompanionHub
                 try
                 {
                     var state = PerformanceBaseline.Load();
-                    var best = PerformanceBaseline
+                    var latest = PerformanceBaseline
                         .HistoryFor(state, state.ActiveGameKey)
                         .FirstOrDefault();
                     // Uses the first history entry for the active game. A blank title falls back
                     // to the process name.
-                    _perfCache = best == null
+                    _perfCache = latest == null
                         ? ("未选择", 0, 0)
-                        : (string.IsNullOrWhiteSpace(best.GameTitle) ? best.ProcessName : best.GameTitle,
-                           best.OnePercentLowFps, best.AvgFps);
+                        : (string.IsNullOrWhiteSpace(latest.GameTitle) ? latest.ProcessName : latest.GameTitle,
+                           latest.OnePercentLowFps, latest.AvgFps);
                 }
                 catch
                 {

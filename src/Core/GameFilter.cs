@@ -59,10 +59,10 @@ public static class GameFilter
     {
         if (string.IsNullOrWhiteSpace(s))
             return "";
-        var a = s.ToLowerInvariant();
+        var normalized = s.ToLowerInvariant();
         foreach (var c in TrimChars)
-            a = a.Replace(c.ToString(), "");
-        return a;
+            normalized = normalized.Replace(c.ToString(), "");
+        return normalized;
     }
 
     /// <summary>是否判定为游戏：非工具 && 命中游戏特征。</summary>

@@ -70,8 +70,7 @@ public static class GameLibrary
         }
         // Without a known profile, the process name is Exe without its extension and the path is
         // left as given.
-        var fallback = Path.GetFileNameWithoutExtension(game.Exe);
-        return (game.ExePath, fallback);
+        return (game.ExePath, Path.GetFileNameWithoutExtension(game.Exe));
     }
 
     private static string? FindUnder(string root, string fileName, int depth)

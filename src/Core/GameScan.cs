@@ -90,9 +90,9 @@ public static class GameScan
         if (IsHelper(Path.GetFileNameWithoutExtension(exe))) return;
         // A second path with the same exe name never replaces the first one. It can only offer a
         // better title.
-        if (map.TryGetValue(exe, out var ex))
+        if (map.TryGetValue(exe, out var existing))
         {
-            if (Better(title, ex.Title)) ex.Title = title;
+            if (Better(title, existing.Title)) existing.Title = title;
             return;
         }
         map[exe] = new GameItem { Title = title, ExePath = exePath, Exe = exe };
@@ -183,9 +183,9 @@ public static class GameScan
         if (iconExe != null)
         {
             // Walks up to the nearest folder that exists, then adds it and its parent as roots.
-            string? d2 = Path.GetDirectoryName(iconExe);
-            while (d2 != null && !Directory.Exists(d2)) d2 = Path.GetDirectoryName(d2);
-            string? cur = d2;
+            string? iconDir = Path.GetDirectoryName(iconExe);
+            while (iconDir != null && !Directory.Exists(iconDir)) iconDir = Path.GetDirectoryName(iconDir);
+            string? cur = iconDir;
             for (int lvl = 0; lvl < 2 && cur != null; lvl++)
             {
                 if (Directory.Exists(cur)) roots.Add(cur!);
@@ -288,13 +288,13 @@ public static class GameScan
     {
         string? d = Path.GetDirectoryName(launcherExe); if (d == null) return null;
         string? parent = Path.GetDirectoryName(d); if (parent == null || !Directory.Exists(parent)) return null;
-        string? best = null; long bestLen = 0;
+        string? best = null; long bestScore = 0;
         foreach (var f in Files(parent, "*.exe", 3))
         {
             string n = Path.GetFileNameWithoutExtension(f);
             if (IsHelper(n) || Skip(f) || LooksLikeLauncher(f)) continue;
             long len; try { len = new FileInfo(f).Length; } catch { continue; }
-            // Files under 2 MB never win. Because bestLen starts at 0, any exe that passes the
+            // Files under 2 MB never win. Because bestScore starts at 0, any exe that passes the
             // filters can win.
             if (len < 2 * 1024 * 1024) continue;
             bool pref = prefer != null && prefer.Contains(Path.GetFileName(f).ToLowerInvariant());
@@ -305,7 +305,7 @@ public static class GameScan
             // in bytes.
             long score = (pref ? (main ? (1L << 41) : (1L << 42)) : 0)
                          + (ship ? (1L << 40) : 0) + len;
-            if (score > bestLen) { bestLen = score; best = f; }
+            if (score > bestScore) { bestScore = score; best = f; }
         }
         return best;
     }
@@ -324,7 +324,7 @@ public static class GameScan
 
     static string? ResolveInFolder(string root, HashSet<string>? prefer)
     {
-        string? best = null; long bestLen = 0;
+        string? best = null; long bestScore = 0;
         foreach (var f in Files(root, "*.exe", 3))
         {
             string n = Path.GetFileNameWithoutExtension(f);
@@ -336,7 +336,7 @@ public static class GameScan
             bool main = n.Contains("client", StringComparison.OrdinalIgnoreCase) || n.EndsWith("ux", StringComparison.OrdinalIgnoreCase);
             long score = (pref ? (main ? (1L << 41) : (1L << 42)) : 0)
                          + (ship ? (1L << 40) : 0) + len;
-            if (score > bestLen) { bestLen = score; best = f; }
+            if (score > bestScore) { bestScore = score; best = f; }
         }
         return best;
     }

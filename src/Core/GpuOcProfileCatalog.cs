@@ -214,9 +214,9 @@ public static class GpuOcProfileCatalog
                 result.Issues.Add(label + " 缺少型号索引");
             // The audit requires catalogue offsets to be positive, while Check accepts offsets
             // down to -100.
-            if (profile.CoreOffset <= 0 || profile.CoreOffset < -100 || profile.CoreOffset > 250)
+            if (profile.CoreOffset <= 0 || profile.CoreOffset < GpuTuning.SafeCoreMin || profile.CoreOffset > GpuTuning.SafeCoreMax)
                 result.Issues.Add($"{label} 核心偏移 {profile.CoreOffset} 超出安全范围");
-            if (profile.MemoryOffset <= 0 || profile.MemoryOffset < -100 || profile.MemoryOffset > 3000)
+            if (profile.MemoryOffset <= 0 || profile.MemoryOffset < GpuTuning.SafeMemoryMin || profile.MemoryOffset > GpuTuning.SafeMemoryMax)
                 result.Issues.Add($"{label} 显存偏移 {profile.MemoryOffset} 超出安全范围");
             if (profile.CoreOffset % 10 != 0)
                 result.Issues.Add(label + " 核心偏移不是 10 MHz 步进");
@@ -240,10 +240,10 @@ public static class GpuOcProfileCatalog
         if (!SameModel(snapshot.GpuName, profile.ModelKey))
             return new GpuOcCheckResult { Ok = false, Message = $"当前显卡为 {snapshot.GpuName}，与方案型号 {profile.Model} 不一致。" };
 
-        if (profile.CoreOffset < -100 || profile.CoreOffset > 250)
+        if (profile.CoreOffset < GpuTuning.SafeCoreMin || profile.CoreOffset > GpuTuning.SafeCoreMax)
             return new GpuOcCheckResult { Ok = false, Message = $"核心偏移 {profile.CoreOffset} MHz 超出 OBTETEC 安全范围（-100 ~ +250 MHz）。" };
 
-        if (profile.MemoryOffset < -100 || profile.MemoryOffset > 3000)
+        if (profile.MemoryOffset < GpuTuning.SafeMemoryMin || profile.MemoryOffset > GpuTuning.SafeMemoryMax)
             return new GpuOcCheckResult { Ok = false, Message = $"显存偏移 {profile.MemoryOffset} MHz 超出 OBTETEC 安全范围（-100 ~ +3000 MHz）。" };
 
         // When the driver reports no offset support, only the fixed -100..250 range applies to the

@@ -22,10 +22,10 @@ public static class GpuTuning
     /// </summary>
     private static readonly object Gate = new();
 
-    public static GpuTuningSnapshot Read(bool includeOptional = false)
+    public static GpuTuningSnapshot Read(bool includeThermal = false)
     {
         lock (Gate)
-            return ReadCore(includeOptional);
+            return ReadCore(includeThermal);
     }
 
     private static GpuTuningSnapshot ReadCore(bool includeThermal)
@@ -428,51 +428,51 @@ public static class GpuTuning
                 return Fail("检测到 MSI Afterburner 正在运行；请先退出它再恢复默认。", before);
 
             var stock = before.Stock;
-            var done = new List<string>();
+            var failures = new List<string>();
             // Each item is attempted even if an earlier one fails, and all failures are reported
             // together. Success requires no failed write and a zero readback.
             if (before.PowerSupported && !NvidiaSmi.SetPowerLimit(stock.PowerLimitW, out var e1))
-                done.Add("功耗：" + e1);
+                failures.Add("功耗：" + e1);
             if (before.TempSupported && !NvidiaSmi.SetTempTarget(stock.TempLimitC, out var e2))
-                done.Add("温度：" + e2);
+                failures.Add("温度：" + e2);
             if (before.FanSupported && NvGpuApi.SetFanAuto(out var e3) != 0)
-                done.Add("风扇：" + e3);
+                failures.Add("风扇：" + e3);
             if (before.BoostReadable)
             {
                 if (NvGpuApi.SetBoostCoreOffset(0, out var e4) != 0)
-                    done.Add("核心偏移：" + e4);
+                    failures.Add("核心偏移：" + e4);
             }
             else if (before.OffsetSupported)
             {
                 if (NvGpuApi.SetOffsets(0, null, out var e4) != 0)
-                    done.Add("核心偏移：" + e4);
+                    failures.Add("核心偏移：" + e4);
             }
             if (before.MemorySupported)
             {
                 if (NvGpuApi.SetMemoryOffset(0, out var e5) != 0)
-                    done.Add("显存偏移：" + e5);
+                    failures.Add("显存偏移：" + e5);
             }
 
             var after = ReadCore(includeThermal: true);
             if (!after.Ok)
-                done.Add("恢复后读取失败：" + after.Error);
+                failures.Add("恢复后读取失败：" + after.Error);
             else
             {
                 // The effective offset is what is checked, so a non-zero value on either core path
                 // counts as not restored.
                 if (after.EffectiveCoreOffset != 0)
-                    done.Add("核心偏移回读为 " + Signed(after.EffectiveCoreOffset) + " MHz，未回到 0");
+                    failures.Add("核心偏移回读为 " + Signed(after.EffectiveCoreOffset) + " MHz，未回到 0");
                 if (after.MemorySupported && after.MemoryOffset != 0)
-                    done.Add("显存偏移回读为 " + Signed(after.MemoryOffset) + " MHz，未回到 0");
+                    failures.Add("显存偏移回读为 " + Signed(after.MemoryOffset) + " MHz，未回到 0");
             }
 
             return new GpuTuningApplyResult
             {
-                Success = done.Count == 0,
-                Message = done.Count == 0
+                Success = failures.Count == 0,
+                Message = failures.Count == 0
                     ? "已恢复默认：核心偏移 0 MHz、显存偏移 0 MHz、功耗与温度墙回默认、风扇自动。"
-                    : "部分恢复失败：" + string.Join("；", done),
-                Detail = done.Count == 0 ? "已回读确认；显存偏移走 Pstates20 domain 4。" : "失败项可能仍保留在驱动中，请重新以管理员启动后再试。",
+                    : "部分恢复失败：" + string.Join("；", failures),
+                Detail = failures.Count == 0 ? "已回读确认；显存偏移走 Pstates20 domain 4。" : "失败项可能仍保留在驱动中，请重新以管理员启动后再试。",
                 Snapshot = after,
             };
         }

@@ -57,7 +57,7 @@ public static class Hardware
     public static string CpuName() => CpuNameValue.Value;
 
     /// <summary>Logical processors (threads).</summary>
-    public static int CpuCores() => Environment.ProcessorCount;
+    public static int CpuThreads() => Environment.ProcessorCount;
 
     /// <summary>The base clock Windows records for CPU 0 ("~MHz"), or 0.</summary>
     public static int CpuMhz() => ReadLocalMachine(CpuKey, "~MHz") is int mhz ? mhz : 0;

@@ -29,19 +29,19 @@ public static class HealthSnapshot
         try
         {
             var cpu = Hardware.CpuName();
-            var cores = Hardware.CpuCores();
+            var threads = Hardware.CpuThreads();
             var mhz = Hardware.CpuMhz();
-            Add("处理器", $"{cpu} · {cores} 线程",
+            Add("处理器", $"{cpu} · {threads} 线程",
                 "good", mhz > 0 ? $"{mhz} MHz 基准频率" : "");
         }
         catch (Exception ex) { Add("处理器", "读取失败", "warn", ex.Message); }
 
         try
         {
-            var (tot, avail, load) = Hardware.Memory();
+            var (totalMb, usedMb, load) = Hardware.Memory();
             // Load of 90 or more is bad, 78–89 is warn, and anything lower is good.
             var state = load >= 90 ? "bad" : load >= 78 ? "warn" : "good";
-            Add("内存", $"{avail / 1024.0:0.0} / {tot / 1024.0:0.0} GB · {load}%", state,
+            Add("内存", $"{usedMb / 1024.0:0.0} / {totalMb / 1024.0:0.0} GB · {load}%", state,
                 state == "good" ? "占用处于可用区间" : "关闭后台程序后再进游戏");
         }
         catch (Exception ex) { Add("内存", "读取失败", "warn", ex.Message); }

@@ -524,14 +524,14 @@ public static class Localization
             var stripped = original.Trim();
             // Reverse maps translated or Traditional text back to its Simplified source. A hit
             // here means the stored original was the app's own output.
-            if (Reverse.TryGetValue(stripped, out var eng))
-                original = eng;
+            if (Reverse.TryGetValue(stripped, out var simplifiedSource))
+                original = simplifiedSource;
             else
             {
                 var simp = ToSimplified(stripped);
                 if (!string.Equals(simp, stripped, StringComparison.Ordinal))
                 {
-                    if (Reverse.TryGetValue(simp, out eng)) original = eng;
+                    if (Reverse.TryGetValue(simp, out simplifiedSource)) original = simplifiedSource;
                     else if (Tables.TryGetValue("en", out var tableEng) && tableEng.ContainsKey(simp)) original = simp;
                 }
             }
@@ -563,12 +563,12 @@ public static class Localization
     private static bool IsSameOrTranslation(string current, string original)
     {
         if (string.Equals(current, original, StringComparison.Ordinal)) return true;
-        var englishOriginal = original.Trim();
+        var trimmedOriginal = original.Trim();
         // Both sides are compared trimmed, since T keeps the surrounding whitespace but the tables
         // do not include it.
-        if (Reverse.TryGetValue(current.Trim(), out var english) && string.Equals(english.Trim(), englishOriginal, StringComparison.Ordinal)) return true;
+        if (Reverse.TryGetValue(current.Trim(), out var simplifiedSource) && string.Equals(simplifiedSource.Trim(), trimmedOriginal, StringComparison.Ordinal)) return true;
         foreach (var table in Tables.Values)
-            if (table.TryGetValue(englishOriginal, out var translated) && string.Equals(translated.Trim(), current.Trim(), StringComparison.Ordinal))
+            if (table.TryGetValue(trimmedOriginal, out var translated) && string.Equals(translated.Trim(), current.Trim(), StringComparison.Ordinal))
                 return true;
         return false;
     }
@@ -579,11 +579,11 @@ public static class Localization
         var stripped = current.Trim();
         // Succeeds only when the current text maps back to a Chinese source, either directly or
         // after conversion to Simplified.
-        if (Reverse.TryGetValue(stripped, out var english) && HasChinese(english)) { source = english; return true; }
+        if (Reverse.TryGetValue(stripped, out var simplifiedSource) && HasChinese(simplifiedSource)) { source = simplifiedSource; return true; }
         var simp = ToSimplified(stripped);
         if (!string.Equals(simp, stripped, StringComparison.Ordinal))
         {
-            if (Reverse.TryGetValue(simp, out english) && HasChinese(english)) { source = english; return true; }
+            if (Reverse.TryGetValue(simp, out simplifiedSource) && HasChinese(simplifiedSource)) { source = simplifiedSource; return true; }
             if (Tables.TryGetValue("en", out var tableEng) && tableEng.ContainsKey(simp)) { source = simp; return true; }
         }
         return false;
@@ -782,9 +782,9 @@ public static class Localization
                     if (key.Length > 0 && !Reverse.ContainsKey(key))
                         Reverse[key] = simplified;
                     // 所有翻译家族（zh-Hant / en）均可能被混匹配捕获，反向表纳入繁体
-                    var tk = ToTraditional(simplified).Trim();
-                    if (tk.Length > 0 && !Reverse.ContainsKey(tk))
-                        Reverse[tk] = simplified;
+                    var traditionalKey = ToTraditional(simplified).Trim();
+                    if (traditionalKey.Length > 0 && !Reverse.ContainsKey(traditionalKey))
+                        Reverse[traditionalKey] = simplified;
                 }
         }
         catch { }

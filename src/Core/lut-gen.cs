@@ -485,7 +485,7 @@ namespace Obtetec.Core
 
         public static List<IccPreset> BuiltIn()
         {
-            IccPreset P(string id, string name, string cat, string scene, string tag, string desc, double b, double c, double g, double sh, double hi, double t, double sat)
+            IccPreset FromSliders(string id, string name, string cat, string scene, string tag, string desc, double b, double c, double g, double sh, double hi, double t, double sat)
             {
                 // Unlike FromTone, this goes through Create, which derives Master from the slider
                 // values.
@@ -510,7 +510,7 @@ namespace Obtetec.Core
                 FromTone("vt-cyan-lite-ng", "薄青", "室内", "室内", "轻冷青", "低饱和轻冷青，保留肤色与暗部层次。", new[] { 0d, 0.086, 0.282, 0.504, 0.716, 0.9, 0.968 }, -1.5, 3d,
                     new[] { 0d, 0.082, 0.278, 0.5, 0.714, 0.9, 0.968 },
                     new[] { 0d, 0.094, 0.29, 0.512, 0.722, 0.902, 0.972 }),
-                P("neutral", "原片", "基础", "通用", "对照", "所有参数归零，用来判断显示器或游戏本身的问题。", 0d, 0d, 1d, 0d, 0d, 0d, 0d),
+                FromSliders("neutral", "原片", "基础", "通用", "对照", "所有参数归零，用来判断显示器或游戏本身的问题。", 0d, 0d, 1d, 0d, 0d, 0d, 0d),
             };
 
             var series = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
@@ -600,7 +600,7 @@ namespace Obtetec.Core
     public sealed class IccState
     {
         public bool Enabled { get; set; }
-        public string SelectedPresetId { get; set; } = "vt-standard";
+        public string SelectedPresetId { get; set; } = IccCatalog.DefaultId;
         public bool OnlyGame { get; set; } = true;
         public string TargetExe { get; set; } = "DeltaForceClient-Win64-Shipping.exe";
         public string TargetPath { get; set; } = "";
@@ -617,7 +617,7 @@ namespace Obtetec.Core
         {
             if (Edit == null) Edit = IccSettings.Neutral();
             Edit.Normalize();
-            if (string.IsNullOrWhiteSpace(SelectedPresetId)) SelectedPresetId = "vt-standard";
+            if (string.IsNullOrWhiteSpace(SelectedPresetId)) SelectedPresetId = IccCatalog.DefaultId;
             if (string.IsNullOrWhiteSpace(TargetExe)) TargetExe = "DeltaForceClient-Win64-Shipping.exe";
 
             if (Slots == null) Slots = new List<IccSlot>();

@@ -289,7 +289,7 @@ public partial class HomePage : UserControl
         _loadedStatic = true;
         RefreshCruise();
         var (adapters, cpuName, cpuMhz, cores) = await Task.Run(() =>
-            (GpuSpoof.List(), Hardware.CpuName(), Hardware.CpuMhz(), Hardware.CpuCores()));
+            (GpuSpoof.List(), Hardware.CpuName(), Hardware.CpuMhz(), Hardware.CpuThreads()));
         _adapters = adapters; _cpuName = cpuName; _cpuCores = cores;
         _cpuBaseMhz = cpuMhz;
         _cpuMaxMhz = Hardware.CpuClock().Item2;
