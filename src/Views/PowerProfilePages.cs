@@ -290,9 +290,7 @@ public partial class PowerPage
             _busy = false;
             AmdBtn.IsEnabled = true;
             IntelBtn.IsEnabled = true;
-            await RefreshAsync();
-            if (_said != null) Say(_said, _saidOk);
-            _said = null;
+            await RefreshKeepingOutcomeAsync();
         }
     }
 
@@ -332,9 +330,7 @@ public partial class PowerPage
         finally
         {
             _busy = false;
-            await RefreshAsync();
-            if (_said != null) Say(_said, _saidOk);
-            _said = null;
+            await RefreshKeepingOutcomeAsync();
         }
     }
 
@@ -369,10 +365,17 @@ public partial class PowerPage
         finally
         {
             _busy = false;
-            await RefreshAsync();
-            if (_said != null) Say(_said, _saidOk);
-            _said = null;
+            await RefreshKeepingOutcomeAsync();
         }
+    }
+
+    // The refresh writes its own status line, so the outcome the action said is shown again
+    // after it.
+    private async Task RefreshKeepingOutcomeAsync()
+    {
+        await RefreshAsync();
+        if (_said != null) Say(_said, _saidOk);
+        _said = null;
     }
 
     private void Say(string text, bool ok)
