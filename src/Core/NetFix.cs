@@ -58,10 +58,7 @@ public static class NetFix
                 using var key = Registry.LocalMachine.OpenSubKey($@"{InterfaceRoot}\{ni.Id}");
                 if (key != null)
                 {
-                    var ns = key.GetValue("NameServer") as string ?? "";
-                    // Entries may be separated by commas or spaces, so both are split on.
-                    item.Dns = ns.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+                    item.Dns = SplitServers(key.GetValue("NameServer") as string);
                     // Only a value of exactly 1 counts as DHCP. A missing or non-integer value
                     // reads as false.
                     item.Dhcp = key.GetValue("EnableDHCP") is int d && d == 1;
@@ -120,12 +117,15 @@ public static class NetFix
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey($@"{InterfaceRoot}\{id}");
-            var ns = key?.GetValue("NameServer") as string ?? "";
-            return ns.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            return SplitServers(key?.GetValue("NameServer") as string);
         }
         catch { return new List<string>(); }
     }
+
+    // Entries may be separated by commas or spaces, so both are split on.
+    private static List<string> SplitServers(string? nameServer) =>
+        (nameServer ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
     // ---------------------------------------------------------------------
     // 动作
