@@ -95,7 +95,7 @@ namespace Obtetec.Core
                 try
                 {
                     if (IsProtected(proc.ProcessName)) { skipped++; continue; }
-                    const uint access = 0x0100 /*PROCESS_SET_QUOTA*/ | 0x0200 /*PROCESS_SET_INFORMATION*/;
+                    const uint access = 0x0100 /*PROCESS_SET_QUOTA*/ | 0x0200 /*PROCESS_SET_INFORMATION*/ | 0x0400 /*PROCESS_QUERY_INFORMATION*/;
                     handle = OpenProcess(access, false, proc.Id);
                     if (handle == IntPtr.Zero) { skipped++; continue; }
                     if (EmptyWorkingSet(handle)) cleaned++; else skipped++;
