@@ -525,6 +525,12 @@ public partial class NvSettingsPage : UserControl
             NvIds.RbarOptions, RbarOptOptions);
         BindField(LatencyCombo, LatencyNow, LatencyDot, states,
             NvIds.MaxPrerenderedFrames, LatencyOptions);
+        // The ultra level is the on level with LowLatencyMode set as well.
+        if (ValueOf(LatencyCombo) == 1 && states.TryGetValue(NvIds.LowLatencyMode, out var ultra) && ultra.Exists && !ultra.IsPredefined && ultra.Value != 0)
+        {
+            SelectByValue(LatencyCombo, 2, LatencyOptions);
+            LatencyNow.Text = LabelOf(LatencyOptions, 2);
+        }
         BindField(ShaderCombo, ShaderNow, ShaderDot, states,
             NvIds.ShaderCacheSize, ShaderOptions);
     }
@@ -791,7 +797,7 @@ public partial class NvSettingsPage : UserControl
         ApplyAsync($"rBAR - Options 0x{(uint)v:X8}", [(NvIds.RbarOptions, (uint)v)]);
     }
 
-    // 恢复默认时两个低延迟字段都撤掉；其余档位只写主字段的 0/1
+    // 恢复默认时两个低延迟字段都撤掉；其余档位写主字段的 0/1，超高档另把 LowLatencyMode 写 1，关闭 / 开启档撤掉它
     private void ApplyLatency_Click(object sender, RoutedEventArgs e)
     {
         var v = ValueOf(LatencyCombo);
@@ -801,10 +807,10 @@ public partial class NvSettingsPage : UserControl
                 [(NvIds.MaxPrerenderedFrames, null), (NvIds.LowLatencyMode, null)]);
             return;
         }
-        // Levels 1 and 2 both write 1 to MaxPrerenderedFrames. LowLatencyMode is only cleared on the default path and
-        // is never written here.
+        // Levels 1 and 2 both write 1 to MaxPrerenderedFrames. Level 2 also writes 1 to LowLatencyMode,
+        // and levels 0 and 1 clear it.
         ApplyAsync($"低延迟模式 {LabelOf(LatencyOptions, v)}",
-            [(NvIds.MaxPrerenderedFrames, (uint)(v != 0 ? 1 : 0))]);
+            [(NvIds.MaxPrerenderedFrames, (uint)(v != 0 ? 1 : 0)), (NvIds.LowLatencyMode, v == 2 ? 1u : null)]);
     }
 
     private void ApplyShader_Click(object sender, RoutedEventArgs e)
