@@ -279,9 +279,9 @@ public partial class QuickOptimizePage : UserControl
         _busy = false;
         ApplyBtn.IsEnabled = true;
         RefreshBtn.IsEnabled = true;
-        RunStatusText.Text = r.Message;
         UpdateLastRun();
         await RefreshChecksAsync();
+        RunStatusText.Text = r.Message;
     }
 
     private async void Undo_Click(object sender, RoutedEventArgs e)
@@ -298,10 +298,11 @@ public partial class QuickOptimizePage : UserControl
         var (ok, _, msg) = await Task.Run(() => OptimizePlans.Undo());
         _busy = false;
         UndoBtn.IsEnabled = true;
-        RunStatusText.Text = msg;
         UpdateLastRun();
-        // A failed undo leaves the list as it was and skips the rescan.
+        // A failed undo leaves the list as it was and skips the rescan. The undo result message is
+        // set after the rescan, which writes the plan description again.
         if (ok) await RefreshChecksAsync();
+        RunStatusText.Text = msg;
     }
 
     private void Elevate_Click(object sender, RoutedEventArgs e)
